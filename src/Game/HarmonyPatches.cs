@@ -52,7 +52,7 @@ namespace RallaNix.Game
                 if (!TryPatchClass(typeof(SpawnChancePatch), out _))
                 {
                     ModLog.Error("[Game] SpawnChancePatch failed; the mod cannot control spawning, so all patches are removed.");
-                    _harmony.UnpatchSelf();
+                    _harmony.UnpatchAll(HarmonyId);
                     _harmony = null;
                     return;
                 }
@@ -100,7 +100,7 @@ namespace RallaNix.Game
             {
                 ModLog.Error($"[Game] HarmonyPatches.Apply failed: {ex}");
                 // A failure part-way through undoes whatever was already patched under this id.
-                try { _harmony?.UnpatchSelf(); } catch (Exception e) { ModLog.Error("[Game] Unpatch after failure also failed: " + e.Message); }
+                try { _harmony?.UnpatchAll(HarmonyId); } catch (Exception e) { ModLog.Error("[Game] Unpatch after failure also failed: " + e.Message); }
                 _harmony = null;
             }
         }
@@ -574,7 +574,7 @@ namespace RallaNix.Game
                 // Only this class's own patch methods are removed from the original. Other patches
                 // on the same method under the same Harmony id stay in place, for example
                 // ShifterEnemyHurtBlockPatch alongside EnemyHurtPatch.
-                var merged = type.GetMergedFromType();
+                var merged = HarmonyMethodExtensions.GetMergedFromType(type);
                 var original = merged.declaringType == null || merged.methodName == null ? null
                     : AccessTools.DeclaredMethod(merged.declaringType, merged.methodName, merged.argumentTypes);
                 // If no original method can be resolved, there is nothing to unpatch.

@@ -4,7 +4,6 @@ using RallaNix.Config;
 using RallaNix.Enemies.Shifter.Logic;
 using RallaNix.Game;
 using RallaNix.Template;
-using RallaNix.Template.Entity;
 using RallaNix.Template.Logic;
 using UnityEngine;
 
@@ -427,7 +426,7 @@ namespace RallaNix.Enemies.Shifter
         private Enemy GameEnemy =>
             _gameEnemy != null ? _gameEnemy : (_gameEnemy = GetComponent<Enemy>());
 
-        private EnemyParent ParentEnemy =>
+        private new EnemyParent ParentEnemy =>
             _parentEnemy != null ? _parentEnemy : (_parentEnemy = GetComponentInParent<EnemyParent>());
 
         private ShifterDroneVisual Drone => semibotVisual != null ? semibotVisual.Drone : null;
@@ -476,7 +475,7 @@ namespace RallaNix.Enemies.Shifter
         private bool SeenWithin(float seconds) => Time.time - _lastSeenTime <= seconds;
 
         private bool SpawnAsDrone =>
-            SpawnFormSetting == ShifterSpawnForm.Drone ||
+            SpawnFormSetting == ShifterSpawnForm.AlwaysDrone ||
             (SpawnFormSetting == ShifterSpawnForm.DroneAfterTransform && _hasTransformed);
 
         private void Awake()

@@ -101,7 +101,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         // fight.
         _ignoreSightTimer = 0f; // a grab is a deliberate catch, sight judgement no longer applies
         NoteReengaged();
-        SetMode(_form == Form.Drone ? Mode.DroneNotice : Mode.Notice, "grabbed by player");
+        SetMode(Mode.Notice, "grabbed by player");
     }
 
     // A damage event: escape a running transform, or decide on the host whether the hurt starts one
@@ -203,7 +203,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             _voice.TickWarmup(near);
         }
         // A negative timer means the voice is prepared, and the preparation never runs again.
-        if (_voicePrepareTimer < 0f || _form != Form.Body) return;
+        if (_voicePrepareTimer < 0f || _form != Form.Semibot) return;
         _voicePrepareTimer -= dt;
         if (_voicePrepareTimer > 0f) return;
         if (NearestPlayerDistance(BodyPosition) <= 15f)
@@ -232,7 +232,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
     // Rare chat phrase in body form, spoken only near a player and sent to the other clients
     private void UpdateChatter(float dt)
     {
-        if (_form != Form.Body || _mode == Mode.Transform || Game.IsStunned(this)) return;
+        if (_form != Form.Semibot || _mode == Mode.Transform || Game.IsStunned(this)) return;
         // A negative timer means no roll yet. The first line comes 5–15s in.
         if (_chatTimer < 0f) _chatTimer = UnityEngine.Random.Range(5f, 15f); // first roll happens soon after spawn
         _chatTimer -= dt;
@@ -262,7 +262,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
     // Speak now if the voice is ready, otherwise hold the text as a pending line for a short while
     private void ApplyChat(string text)
     {
-        if (_form != Form.Body) return;
+        if (_form != Form.Semibot) return;
         if (!TryStartChat(text))
         {
             // Only one line is held. A newer line replaces the older one, and each line is held
@@ -291,7 +291,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
     private void UpdatePendingChat()
     {
         if (_pendingChat == null) return;
-        if (_form != Form.Body || Time.time > _pendingChatDeadline)
+        if (_form != Form.Semibot || Time.time > _pendingChatDeadline)
         {
             _pendingChat = null;
             return;
@@ -349,7 +349,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             Game.AlignAgentToBody(this);
             _modeTimer = UnityEngine.Random.Range(2f, 5f);
             // In body form there is a 35% chance of 2 extra idle seconds with the map open.
-            if (_form == Form.Body && UnityEngine.Random.value < 0.35f)
+            if (_form == Form.Semibot && UnityEngine.Random.value < 0.35f)
             {
                 _modeTimer += 2f;
                 SetMapOpen(true);
@@ -396,7 +396,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             }
 
             _modeTimer = 5f;
-            _roamWithMap = _form == Form.Body && UnityEngine.Random.value < 0.2f;
+            _roamWithMap = _form == Form.Semibot && UnityEngine.Random.value < 0.2f;
             SetMapOpen(_roamWithMap);
         }
 

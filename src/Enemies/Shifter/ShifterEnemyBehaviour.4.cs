@@ -1,7 +1,7 @@
 using System;
 using Photon.Pun;
 using UnityEngine;
-using Logic = RallaNix.Template.Logic;
+using Vec3 = RallaNix.Template.Logic.Vec3;
 using RallaNix.Game;
 using RallaNix.Template;
 
@@ -528,7 +528,7 @@ namespace RallaNix.Enemies.Shifter
             if (_attackPhase == AttackPhase.Charging)
             {
                 Vector3 sp = Position.ToUnity();
-                CmdFace(new Logic.Vec3(_blasterAim.x - sp.x, 0f, _blasterAim.z - sp.z),
+                CmdFace(new Vec3(_blasterAim.x - sp.x, 0f, _blasterAim.z - sp.z),
                     360f);
             }
             // While firing, shots stay within the front arc.
@@ -787,7 +787,7 @@ namespace RallaNix.Enemies.Shifter
         private void StopAttack()
         {
             // Read before _attackPhase is overwritten below.
-            bool was_pinned = _cannonAiming || _attackPhase != AttackPhase.None;
+            bool was_pinned = _cannonAiming || _attackPhase != AttackPhase.Cooldown;
             _attackPhase = AttackPhase.Cooldown;
             // Only the host broadcasts the stop.
             if (was_pinned && Game != null && Game.IsHost())

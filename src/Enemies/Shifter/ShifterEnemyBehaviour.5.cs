@@ -1,7 +1,5 @@
 using PhotonView = Photon.Pun.PhotonView;
 using UnityEngine;
-using RallaNix.Backport;
-using RallaNix.Enemies.Drone;
 using RallaNix.Template;
 using RallaNix.Template.Logic;
 
@@ -28,7 +26,7 @@ namespace RallaNix.Enemies.Shifter
         {
             // Applied locally first; the RPC sends the same values to the other clients.
             ApplyCannon(state, aim, chargeSeconds);
-            Game.SendRpc(this, nameof(ShifterHaloRpcLink.DalvirenShifterCannonRPC), false, state, aim, chargeSeconds);
+            Game.SendRpc(this, nameof(DalvirenShifterCannonRPC), false, state, aim, chargeSeconds);
         }
 
         private void ApplyCannon(int state, Vector3 aim, float chargeSeconds)
@@ -123,7 +121,7 @@ namespace RallaNix.Enemies.Shifter
                 var explosionDamage = BodyExplosionDamageSetting;
                 BeginTransformVisual(explosionDamage);
                 Game.SendRpc(this,
-                    nameof(ShifterHaloRpcLink.DalvirenShifterTransformRPC),
+                    nameof(DalvirenShifterTransformRPC),
                     false,
                     explosionDamage);
                 ModLog.Debug(() => string.Format("[Shifter] transform begin ({0}, {1:F1}s, settled={2})", _hurtPending ? "hurt" : "timer", sequence, settled));
@@ -181,7 +179,7 @@ namespace RallaNix.Enemies.Shifter
             // 0 marks the start of the escape. 1, sent later with the destination, marks the
             // reappearance.
             Game.SendRpc(this,
-                nameof(ShifterHaloRpcLink.DalvirenShifterEscapeRPC),
+                nameof(DalvirenShifterEscapeRPC),
                 false,
                 0,
                 Vector3.zero);
@@ -236,7 +234,7 @@ namespace RallaNix.Enemies.Shifter
             ModLog.Debug(() => string.Format("[Shifter] escape transform -> {0}", dest));
             BeginWarpFx(true, dest);
             Game.SendRpc(this,
-                nameof(ShifterHaloRpcLink.DalvirenShifterEscapeRPC),
+                nameof(DalvirenShifterEscapeRPC),
                 false,
                 1,
                 dest);
@@ -253,7 +251,7 @@ namespace RallaNix.Enemies.Shifter
             StopCombatState();
             _warpRespawnDelay = respawnDelay;
             StartWarp();
-            Game.SendRpc(this, nameof(ShifterHaloRpcLink.DalvirenShifterWarpRPC), false);
+            Game.SendRpc(this, nameof(DalvirenShifterWarpRPC), false);
         }
 
         private void StartWarp()
@@ -305,7 +303,7 @@ namespace RallaNix.Enemies.Shifter
             }
             ModLog.Warn("[Shifter] could not despawn after the warp; returning to idle");
             CancelWarp();
-            Game.SendRpc(this, nameof(ShifterHaloRpcLink.DalvirenShifterWarpCancelRPC), false);
+            Game.SendRpc(this, nameof(DalvirenShifterWarpCancelRPC), false);
         }
 
         private void CancelWarp()
@@ -353,7 +351,7 @@ namespace RallaNix.Enemies.Shifter
             ModLog.Debug(() => string.Format("[Shifter] blink to path ({0}) {1} -> {2} (t since enable={3:F2}s)", reason, Position, dest, Time.time - _enableTime));
             StartBlink(dest);
             Game.SendRpc(this,
-                nameof(ShifterHaloRpcLink.DalvirenShifterBlinkRPC),
+                nameof(DalvirenShifterBlinkRPC),
                 false,
                 dest);
             return true;
@@ -558,8 +556,8 @@ namespace RallaNix.Enemies.Shifter
             {
                 Game.OverrideBodyFollow(this, 5f, 8f);
             }
-            // The blink is tried once per return, when the state leaves Free.
-            if (_pathState == PathState.Free)
+            // The blink is tried once per return, when the state leaves Unchecked.
+            if (_pathState == PathState.Unchecked)
             {
                 _pathState = PathState.Returning;
                 // Short gaps (3 m or less) with a clear line are closed without a blink.

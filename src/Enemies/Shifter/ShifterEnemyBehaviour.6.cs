@@ -4,11 +4,8 @@ using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
 using RallaNix.Enemies.Shifter.Logic;
-using RallaNix.Enemies.Shifter.Services;
 using RallaNix.Template;
 using RallaNix.Template.Logic;
-using RallaNix.Unity.Services;
-using MonoMod.Utils;
 using Photon.Pun;
 using UnityEngine;
 
@@ -23,7 +20,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		if (distance < SemibotCeilingMargin) {
 			return false;
 		}
-		return ShifterPhysics.SphereCast(from + BodyCenterOffset, BodySweepRadius, delta / distance, distance, ShifterPhysics.SolidLayers, EnemyRoot, queryTriggerInteraction: true, ignoreCurrentRoomBoundaries: true, out var _);
+		return ShifterPhysics.SphereCast(from + BodyCenterOffset, BodySweepRadius, delta / distance, distance, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, skipStartOverlap: true, out var _);
 	}
 
 	private void ReleaseFlight() {
@@ -54,7 +51,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		float radius = (_capsule != null) ? Mathf.Max(_capsule.bounds.extents.x, _capsule.bounds.extents.z) : 0f;
 		// The sphere starts with its bottom 0.3 above the floor, so the floor itself is not hit.
 		Vector3 sweepOrigin = new Vector3(want.x, floorY + 0.3f + radius, want.z);
-		if (ShifterPhysics.SphereCast(sweepOrigin, radius, Vector3.up, targetY - sweepOrigin.y + headroom, ShifterPhysics.SolidLayers, EnemyRoot, queryTriggerInteraction: true, ignoreCurrentRoomBoundaries: true, out var hitInfo)) {
+		if (ShifterPhysics.SphereCast(sweepOrigin, radius, Vector3.up, targetY - sweepOrigin.y + headroom, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, skipStartOverlap: true, out var hitInfo)) {
 			// This is the hit sphere's top, which is the underside of the ceiling.
 			float ceilingY = sweepOrigin.y + hitInfo.distance + radius;
 			// Only a ceiling at or above the wanted height lowers the target.
@@ -75,7 +72,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 	private float LowFlightPivotHeight => 0.15f - ((_capsule != null) ? (BodyCenterOffset.y - _capsule.bounds.extents.y) : 0f);
 
 	private bool TryHitSolid(Vector3 from, Vector3 dir, float length, out float distance) {
-		bool result = ShifterPhysics.Raycast(from, dir, length, ShifterPhysics.SolidLayers, EnemyRoot, queryTriggerInteraction: true, out var hitInfo);
+		bool result = ShifterPhysics.Raycast(from, dir, length, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, out var hitInfo);
 		// A miss reports float.MaxValue.
 		distance = (result ? hitInfo.distance : float.MaxValue);
 		return result;
@@ -252,8 +249,8 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		IReadOnlyList<int> weights = ColorIndexList.Parse(ShifterSettings?.ColorIndices, count);
 		int index = ColorIndexList.Pick(weights, UnityEngine.Random.value);
 		ApplyColor(index);
-		// localCall is false because the host has already applied the colour.
-		Game.SendRpc(this, "DalvirenShifterColorRPC", localCall: false, index);
+		// includeSelf is false because the host has already applied the colour.
+		Game.SendRpc(this, "DalvirenShifterColorRPC", includeSelf: false, index);
 	}
 
 	private void ApplyColor(int index) {
@@ -265,7 +262,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		// Only the host picks the form. Clients apply it through the form RPC.
 		if (Game.IsHost() && next != _form) {
 			ApplyForm(next);
-			Game.SendRpc(this, "DalvirenShifterFormRPC", localCall: false, (int)next);
+			Game.SendRpc(this, "DalvirenShifterFormRPC", includeSelf: false, (int)next);
 			ModLog.Debug(() => $"[Shifter] form -> {next} ({reason})");
 		}
 	}
@@ -427,7 +424,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		Vector3 bottom = transform.TransformPoint(semibotColliderCenter) - transform.up * (height * 0.5f * scale);
 		Vector3 origin = bottom + transform.up * (radius + SemibotCeilingMargin);
 		float maxDistance = (height - radius * 2f) * scale;
-		if (!ShifterPhysics.SphereCast(origin, radius, transform.up, maxDistance, ShifterPhysics.SolidLayers, EnemyRoot, queryTriggerInteraction: true, ignoreCurrentRoomBoundaries: true, out var hitInfo)) {
+		if (!ShifterPhysics.SphereCast(origin, radius, transform.up, maxDistance, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, skipStartOverlap: true, out var hitInfo)) {
 			return height;
 		}
 		// Height in local units is hit distance plus diameter, divided by scale. With scale 1,
@@ -501,7 +498,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		if (Game != null && Game.IsHost() && open != _mapOpen) {
 			_mapOpen = open;
 			semibotVisual?.SetMapOpen(open);
-			Game.SendRpc(this, "DalvirenShifterMapRPC", localCall: false, open);
+			Game.SendRpc(this, "DalvirenShifterMapRPC", includeSelf: false, open);
 		}
 	}
 
@@ -658,7 +655,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		}
 		if (phase == 1 && IsFinite(dest)) {
 			_escaping = false;
-			BeginWarpFx(deferPositionChange: true, dest);
+			BeginWarpFx(appear: true, dest);
 		} else {
 			ModLog.WarnThrottled("ShifterEscapeRPC", $"[Shifter] ignored invalid escape message from host: phase={phase}", VoicePrepareLateRetrySeconds);
 		}

@@ -360,7 +360,7 @@ namespace RallaNix.Enemies.Shifter
     private const float LookoutTimeout = 8f;
     private const float LookoutWallClearance = 2.5f;
     private const float LookoutMoveSpeed = 5f;
-    private static readonly Vector3[] LookoutDirections;
+    private static readonly Vector3[] LookoutDirections = { Vector3.forward, Vector3.back, Vector3.left, Vector3.right };
     private bool _lookoutChecked;
     private bool _lookout;
     private bool _lookoutDescend;
@@ -383,11 +383,15 @@ namespace RallaNix.Enemies.Shifter
     private const float StuckMoveDistance = 0.4f;
     private float _tryingStuckTimer;
     private Vector3 _tryingStuckFrom;
-    private static readonly float[] ClimbExtraHeights;
+    private static readonly float[] ClimbExtraHeights = { 0f, 1f, 2f };
     private const float PropClearance = 0.5f;
 
     // ---------- 検知と形 ----------
-    private static readonly DetectionValues SemibotDetection;
+    private static readonly DetectionValues SemibotDetection = new DetectionValues
+    {
+      Distance = ShifterDefaults.DetectionRadius, Close = 3f, CloseCrouch = 1.5f, DotStanding = 0.3f, DotCrouch = 0.5f,
+      DotCrawl = 0.7f, ToTrigger = 2, ToTriggerCrouch = 4, ToTriggerCrawl = 8, NoiseRange = 1f,
+    };
     private EnemyVision _vision;
     private EnemyStateInvestigate _investigate;
     private bool _detectionCaptured;

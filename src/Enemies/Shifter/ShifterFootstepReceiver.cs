@@ -1,5 +1,4 @@
 using System;
-using RallaNix.Core;
 using UnityEngine;
 
 namespace RallaNix.Enemies.Shifter;

@@ -1,4 +1,3 @@
-using RallaNix.Core;
 using UnityEngine;
 
 namespace RallaNix.Enemies.Shifter;

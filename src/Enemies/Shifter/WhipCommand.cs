@@ -10,4 +10,5 @@ internal enum WhipCommand {
     Player,
     Object,
     Tell,
+    Release,
 }
