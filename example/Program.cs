@@ -1,6 +1,8 @@
-// The host's part: boots the plug-in as BepInEx would and runs the engine's frame loop.
-using RallaNix;
-using UnityEngine;
+// Starts the example: `dotnet run --project example -- FILE`, or commands on standard input.
+using System;
+using System.IO;
+using RallaNix.Example;
 
-new GameObject("BepInEx_Manager").AddComponent<RallaNixPlugin>();
-EngineLoop.RunFrame();
+var host = Host.Boot();
+if (args.Length > 0) using (var file = File.OpenText(args[0])) host.RunScript(file);
+else host.RunScript(Console.In);
