@@ -32,6 +32,7 @@ public sealed class RallaNixPlugin : BaseUnityPlugin {
         ShifterConfig = new ShifterConfig(Config);
 
         HarmonyPatches.Apply();
+        EnemyPrefabs.Register();
         ModLog.Info($"{PluginInfo.NAME} {PluginInfo.VERSION} loaded.");
     }
 }

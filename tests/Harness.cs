@@ -13,11 +13,25 @@ internal static class Harness
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(dir, "BepInEx", "config", PluginInfo.GUID + ".cfg"), config);
         Directory.SetCurrentDirectory(dir);
-        return Host.Boot();
+        var output = new StringWriter();
+        var previous = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            return Host.Boot();
+        }
+        finally
+        {
+            Console.SetOut(previous);
+            BootLog = output.ToString();
+        }
     }
 
+    /// <summary>What the last boot printed.</summary>
+    public static string BootLog { get; private set; } = "";
+
     /// <summary>Runs the commands (one a line) and returns what they printed.</summary>
-    public static string Run(this Host host, params string[] lines)
+    public static string Log(this Host host, params string[] lines)
     {
         var output = new StringWriter();
         var previous = Console.Out;

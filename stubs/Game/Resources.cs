@@ -82,6 +82,8 @@ public static class GameResources
         var go = Child(parent, "Part Prefab Explosion");
         var explosion = go.AddComponent<ParticlePrefabExplosion>();
         explosion.particleFire = Child(go, "Fire").AddComponent<ParticleSystem>();
+        explosion.particleFire.GetComponent<ParticleSystemRenderer>().sharedMaterial =
+            new Material(Shader.Find("Particles/Standard Unlit")) { name = "Particle Fire" };
         explosion.particleSmoke = Child(go, "Smoke").AddComponent<ParticleSystem>();
         explosion.light = Child(go, "Light").AddComponent<Light>();
         var hurt = ItemAttributes.NewHurtCollider(go.transform, "Hurt Collider", 2.5f);
