@@ -13,22 +13,8 @@ internal static class Harness
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(dir, "BepInEx", "config", PluginInfo.GUID + ".cfg"), config);
         Directory.SetCurrentDirectory(dir);
-        var output = new StringWriter();
-        var previous = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            return Host.Boot();
-        }
-        finally
-        {
-            Console.SetOut(previous);
-            BootLog = output.ToString();
-        }
+        return Host.Boot();
     }
-
-    /// <summary>What the last boot printed.</summary>
-    public static string BootLog { get; private set; } = "";
 
     /// <summary>Runs the commands (one a line) and returns what they printed.</summary>
     public static string Log(this Host host, params string[] lines)

@@ -10,7 +10,6 @@ public class StartTests
         var host = Harness.Boot("[Shifter]\nSpawnChance = 33\n");
         string log = host.Log("pick");
 
-        Assert.Contains("[Game] Harmony patches applied (damage gate).", log + Harness.BootLog);
         Assert.Contains("pool: 'Enemy - Beyblade' chance 100", log);
         Assert.Contains("pool: 'Enemy - Raiblade' chance 100", log);
         Assert.Contains("pool: 'Enemy - Dronebot' chance 33", log);

@@ -22,8 +22,9 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = fixedTime = realtimeSinceStartup = timeSinceLevelLoad = 0f;
-            fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0; inFixedTimeStep = false;
+            // A new scene: the clocks since the game's start (time, frameCount, ...) keep running.
+            deltaTime = unscaledDeltaTime = timeSinceLevelLoad = 0f;
+            fixedDeltaTime = 0.02f; timeScale = 1f; inFixedTimeStep = false;
         }
     }
 }
