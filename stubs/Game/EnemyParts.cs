@@ -52,8 +52,10 @@ public class EnemyRigidbody : MonoBehaviour
         }
         if (followTarget == null && enemy != null)
         {
+            // It starts where the body sits, so the body rests there (a flying body at its height).
             var target = new GameObject("Follow Target");
             target.transform.SetParent(enemy.transform, false);
+            target.transform.position = transform.position;
             followTarget = target.transform;
         }
     }
@@ -68,14 +70,15 @@ public class EnemyRigidbody : MonoBehaviour
         bool frozen = enemy != null && enemy.FreezeTimer > 0f;
         if (followTarget != null && !grabbed && !frozen && _followDisableTimer <= 0f && !rb.isKinematic)
         {
+            // Without gravity (a flying body) it follows the target's height too.
             Vector3 to = followTarget.position - transform.position;
-            to.y = 0f;
-            if (to.magnitude > warpDistance && _warpDisableTimer <= 0f) Teleport();
+            Vector3 flat = new Vector3(to.x, 0f, to.z);
+            if (flat.magnitude > warpDistance && _warpDisableTimer <= 0f) Teleport();
             else
             {
                 float speed = _followOverrideTimer > 0f ? _followOverrideSpeed : followSpeed;
-                Vector3 v = Vector3.ClampMagnitude(to * 10f, speed);
-                rb.linearVelocity = new Vector3(v.x, rb.linearVelocity.y, v.z);
+                Vector3 v = Vector3.ClampMagnitude((gravity ? flat : to) * 10f, speed);
+                rb.linearVelocity = new Vector3(v.x, gravity ? rb.linearVelocity.y : v.y, v.z);
             }
             float turn = _rotationOverrideTimer > 0f ? _rotationOverrideSpeed : 10f;
             transform.rotation = Quaternion.Slerp(transform.rotation, followTarget.rotation, Mathf.Clamp01(turn * dt));

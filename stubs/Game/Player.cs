@@ -28,11 +28,11 @@ public class PlayerAvatar : MonoBehaviour
     public float fallDamageResetTimer;
 
     // Host side: a player with a name at a point, with health, a physics body, a tumble, a grabber
-    // and a vision target 1.5 m up; registered in GameDirector.instance.PlayerList. The first one
+    // and a vision target 1.5 m up, on the "Player" layer; registered in GameDirector.instance.PlayerList. The first one
     // made is PlayerAvatar.instance (the local player).
     public static PlayerAvatar Create(string name, Vector3 position)
     {
-        var go = new GameObject("Player " + name);
+        var go = new GameObject("Player " + name) { layer = LayerMask.NameToLayer("Player") };
         go.transform.position = position;
         var capsule = go.AddComponent<CapsuleCollider>();
         capsule.height = Height;
@@ -160,6 +160,15 @@ public class PlayerTumble : MonoBehaviour
     }
 
     public void OverrideDisableLookAtCamera(float time) => lookAtCameraDisableTimer = time;
+
+    // While an impact hurt is set, the first hard knock (3 m/s or more) hurts the player by its damage.
+    private void OnCollisionEnter(Collision collision)
+    {
+        if (impactHurtTimer <= 0f || impactHurtDamage <= 0 || collision.relativeVelocity.magnitude < 3f) return;
+        impactHurtTimer = 0f;
+        GameLog.Write($"Player '{PlayerName}' strikes {collision.collider.name}");
+        playerAvatar?.playerHealth.Hurt(impactHurtDamage, true);
+    }
 }
 
 public class PlayerVisionTarget : MonoBehaviour

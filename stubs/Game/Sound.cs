@@ -82,7 +82,9 @@ public class Materials : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    public void Impulse(Vector3 origin, Vector3 direction, SoundType soundType, bool footstep, bool footstepParticles, MaterialTrigger materialTrigger, HostType hostType) { }
+    // Plays the surface's impact (or footstep) sound there, which the log reports.
+    public void Impulse(Vector3 origin, Vector3 direction, SoundType soundType, bool footstep, bool footstepParticles, MaterialTrigger materialTrigger, HostType hostType) =>
+        GameLog.Write($"{(footstep ? "Footstep" : "Impact")} {soundType} on the surface at {GameLog.Pos(origin)} ({hostType})");
 }
 
 // Muffles an audio source behind walls (no effect here).

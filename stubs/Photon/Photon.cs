@@ -55,6 +55,9 @@ namespace Photon.Pun
     {
         private static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();
         private static int _nextId = 1;
+
+        /// <summary>Every RPC this client sent (view, method, target, parameters), as the network would carry it.</summary>
+        public static readonly List<(PhotonView View, string Method, RpcTarget Target, object[] Parameters)> Sent = new();
         private int _viewId;
 
         public int ViewID
@@ -82,6 +85,7 @@ namespace Photon.Pun
         /// </summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
+            Sent.Add((this, methodName, target, parameters));
             bool reachesSelf = target != RpcTarget.Others && target != RpcTarget.OthersBuffered
                 && (target != RpcTarget.MasterClient || PhotonNetwork.IsMasterClient);
             if (reachesSelf) Receive(methodName, PhotonNetwork.MasterClient, parameters);

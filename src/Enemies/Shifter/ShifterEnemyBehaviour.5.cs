@@ -535,10 +535,6 @@ namespace RallaNix.Enemies.Shifter
             {
                 return true;
             }
-            if (_spawnGraceTimer > 0f)
-            {
-                return true;
-            }
             var point = Game.GetBodyTransform(this);
             if (point == null)
             {
@@ -550,6 +546,11 @@ namespace RallaNix.Enemies.Shifter
             {
                 _pathState = PathState.OnPath;
                 _lookoutDescend = false;
+                return true;
+            }
+            // The spawn grace comes after the on-path check, so a body on its path is still marked on it.
+            if (_spawnGraceTimer > 0f)
+            {
                 return true;
             }
             if (_lookoutDescend)
