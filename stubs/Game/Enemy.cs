@@ -27,6 +27,7 @@ public class Enemy : MonoBehaviour
     public bool SightingStinger = true;
     public int StuckCount;
     public float FreezeTimer;
+    public bool ForceLeave;
     public Transform KillLookAtTransform;
 
     internal string DisplayName => EnemyParent != null && !string.IsNullOrEmpty(EnemyParent.enemyName) ? EnemyParent.enemyName : gameObject.name;

@@ -12,11 +12,15 @@ public static class SemiFunc
     // An RPC that only the master may send: true in singleplayer or when the master sent it.
     public static bool MasterOnlyRPC(PhotonMessageInfo info) => !PhotonNetwork.InRoom || (info.Sender != null && info.Sender.IsMasterClient);
 
-    public static string LocaleGetCode() => "en";
+    // The game's language setting ("en", "ja", ...); a test may switch it.
+    public static string Locale = "en";
+
+    public static string LocaleGetCode() => Locale;
 
     public static bool EnemySpawnIdlePause() => false;
 
-    public static bool EnemyForceLeave(Enemy enemy) => false;
+    // The level tells an enemy to leave by setting its ForceLeave.
+    public static bool EnemyForceLeave(Enemy enemy) => enemy != null && enemy.ForceLeave;
 
     public static void EnemyLeaveStart(Enemy enemy)
     {
