@@ -26,6 +26,8 @@ public sealed class Host
     public static Host Boot()
     {
         EngineLoop.Reset();
+        // A fixed seed, so that a run repeats.
+        UnityEngine.Random.InitState(1);
         PhotonNetwork.InRoom = false;
         PhotonNetwork.IsMasterClient = true;
         GameResources.EnsureCreated();

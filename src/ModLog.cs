@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using UnityEngine;
 
 namespace RallaNix;
 
@@ -13,7 +14,7 @@ internal static class ModLog {
     private static ManualLogSource? _log;
     private static ConfigEntry<bool>? _verbose;
     private static readonly HashSet<string> Once = new();
-    private static readonly Dictionary<string, DateTime> LastThrottled = new();
+    private static readonly Dictionary<string, float> LastThrottled = new();
 
     public static void Init(ManualLogSource log, ConfigEntry<bool> verbose) {
         _log = log;
@@ -45,8 +46,8 @@ internal static class ModLog {
 
     /// <summary>At most one warning per key every <paramref name="seconds"/> of real time.</summary>
     public static void WarnThrottled(string key, string message, float seconds = 5f) {
-        var now = DateTime.UtcNow;
-        if (LastThrottled.TryGetValue(key, out var last) && (now - last).TotalSeconds < seconds) return;
+        float now = Time.realtimeSinceStartup;
+        if (LastThrottled.TryGetValue(key, out var last) && now - last < seconds) return;
         LastThrottled[key] = now;
         Warn(message);
     }

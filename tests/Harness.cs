@@ -1,8 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using RallaNix.Example;
+using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("RallaNix.Tests.CollectionsByName", "RallaNix.Tests")]
 
 namespace RallaNix.Tests;
+
+/// <summary>The scenes share the game's statics, so the test classes run in one fixed order.</summary>
+public sealed class CollectionsByName : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) =>
+        testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+}
 
 /// <summary>Boots the example host in a fresh folder whose config file holds the given lines.</summary>
 internal static class Harness

@@ -57,6 +57,9 @@ public class PatchTests
     {
         var (on, _) = Top("[Beigoma]\nImpactHeavyDamage = 40\n");
         on.Log("impact heavy");
+        Assert.Equal(150, Health(on)); // the game hurts by impacts only while stunned
+        on.Enemy!.Enemy.StateStunned.Set(1f);
+        on.Log("tick 0.3", "impact heavy");
         Assert.Equal(110, Health(on));
 
         var (off, _) = Top("[Beigoma]\nImpactHeavyDamage = 40\nImpactHurtEnabled = false\n");

@@ -22,7 +22,7 @@ public class StartTests
     public void EachEnemySpawnsThroughTheDirectorAndRunsItsActiveUpdates(string kind, string config, int health)
     {
         var host = Harness.Boot("[Debug]\nVerboseLogging = true\n" + config);
-        string log = host.Log($"spawn {kind} 0 0 5", "tick 5");
+        string log = host.Log($"spawn {kind} 0 0 5", "tick 10");
 
         Assert.DoesNotContain("[Error", log);
         Assert.Contains(" -> ", log); // a mode change, made by the active update

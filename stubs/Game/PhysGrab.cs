@@ -174,9 +174,10 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
         if (speed < impactLightSpeed || _cooldown > 0f) return;
         _cooldown = 0.2f;
         var body = GetComponent<EnemyRigidbody>();
-        var health = body != null && body.enemy != null ? body.enemy.Health : null;
         string level = speed >= impactHeavySpeed ? "Heavy" : speed >= impactMediumSpeed ? "Medium" : "Light";
-        if (health != null) GameLog.Write($"{level} impact on enemy '{body.enemy.DisplayName}' ({speed:F1} m/s)");
+        if (body != null && body.enemy != null) GameLog.Write($"{level} impact on enemy '{body.enemy.DisplayName}' ({speed:F1} m/s)");
+        // An enemy's impacts hurt it only while it is stunned.
+        var health = body != null && body.enemy != null && body.enemy.IsStunned() ? body.enemy.Health : null;
         if (level == "Heavy")
         {
             onBreakHeavy.Invoke();
