@@ -53,7 +53,7 @@ public class PatchTests
     }
 
     [Fact]
-    public void ImpactsHurtOnlyWhenEnabledAnImpactHitBecomesKnockbackAndADeathPitKills()
+    public void ImpactsHurtOnlyWhenEnabledAnImpactHitBecomesKnockbackADestroyedBodyAndADeathPitKill()
     {
         var (on, _) = Top("[Beigoma]\nImpactHeavyDamage = 40\n");
         on.Log("impact heavy");
@@ -75,6 +75,11 @@ public class PatchTests
         off.Items["Pit"].GetComponentInChildren<HurtCollider>(true).deathPit = true;
         off.Log("hit P Pit 1");
         Assert.True(off.Enemy.Enemy.Health.dead);
+
+        // The body broken by the game: the destruction's damage passes the gate.
+        var (broken, _) = Top("");
+        broken.Enemy!.Enemy.Rigidbody.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+        Assert.True(broken.Enemy.Enemy.Health.dead);
     }
 
     [Fact]

@@ -195,13 +195,19 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
         }
     }
 
-    // Breaks the object for good.
+    // Breaks the object for good; an enemy's body breaking deals the enemy its remaining health.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyObject(bool effects = true)
     {
         if (destroyed) return;
-        destroyed = true;
         GameLog.Write($"Object '{name}' destroyed");
+        var body = GetComponent<EnemyRigidbody>();
+        if (body != null && body.enemy != null && body.enemy.HasHealth)
+        {
+            body.enemy.Health.Hurt(body.enemy.Health.healthCurrent, Vector3.zero);
+            return;
+        }
+        destroyed = true;
         Destroy(gameObject);
     }
 }
