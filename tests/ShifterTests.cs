@@ -168,6 +168,23 @@ public class ShifterTests
         Assert.Matches(@"attack (Blaster|Whip) after n=[\d.]+s \(Long/Overwatch", log);
     }
 
+    [Fact]
+    public void DroneDescendsWhenAWallTakesItsOverwatchPoint()
+    {
+        // P stands on the step box; the drone holds its overwatch 1.6 m above P's eyes.
+        var host = Boot("SpawnForm = AlwaysDrone\n");
+        string log = host.Log("player P 12 0.3 -12", "spawn Shifter 12 0 -18", "tick 1.5");
+        Assert.Contains("overwatch point", log);
+        float high = Body(host).y;
+        // P steps down behind a wall: no point is left, and the drone is now 1.9 m above P's eyes.
+        var wall = new GameObject("Wall");
+        wall.transform.position = new Vector3(12f, 3f, -9.5f);
+        wall.AddComponent<BoxCollider>().size = new Vector3(8f, 6f, 0.5f);
+        log = host.Log("player P 12 0 -8", "tick 1.5");
+        InOrder(log, "stage Overwatch -> Descend (lost the overwatch point", "stage Descend -> PathApproach (descended below the target");
+        Assert.True(Body(host).y < high - 1f, $"{high} -> {Body(host).y}");
+    }
+
     [Theory]
     [InlineData("Single")]
     [InlineData("Burst")]
