@@ -6,12 +6,9 @@ using Xunit;
 namespace RallaNix.Tests;
 
 /// <summary>The Shifter's drone: wind, cable, whip, flight, hurt/stun/death/despawn, and its RPCs.</summary>
-public class ShifterCombatTests : System.IDisposable
+public class ShifterCombatTests
 {
     private const string Drone = "[Debug]\nVerboseLogging = true\n[Shifter]\nSpawnForm = AlwaysDrone\n";
-
-    // The stand-in's first seed again, so later tests roll as in a fresh run.
-    public void Dispose() => UnityEngine.Random.InitState(12345);
 
     // A fresh scene whose random rolls start from the seed (the seed picks the attack).
     private static RallaNix.Example.Host Boot(string config, int seed)
