@@ -37,7 +37,7 @@ public sealed class Host
         return new Host();
     }
 
-    // A 40 x 40 m floor with walls, a low step, one room and a ring of level points.
+    // A 40 x 40 m floor closed by 6 m walls and a ceiling, a low step, one room and a ring of level points.
     private static void BuildLevel()
     {
         Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f), walkable: true);
@@ -45,14 +45,15 @@ public sealed class Host
         for (int i = 0; i < 4; i++)
         {
             var side = Quaternion.Euler(0f, 90f * i, 0f);
-            var wall = Box("Wall " + i, side * new Vector3(0f, 1.5f, 20.5f), new Vector3(42f, 3f, 1f), walkable: false);
+            var wall = Box("Wall " + i, side * new Vector3(0f, 3f, 20.5f), new Vector3(42f, 6f, 1f), walkable: false);
             wall.transform.rotation = side;
         }
+        Box("Ceiling", new Vector3(0f, 6.5f, 0f), new Vector3(42f, 1f, 42f), walkable: false);
         var room = new GameObject("Room") { layer = LayerMask.NameToLayer("RoomVolume") };
         room.AddComponent<RoomVolume>();
         var volume = room.AddComponent<BoxCollider>();
-        volume.size = new Vector3(40f, 4f, 40f);
-        volume.center = new Vector3(0f, 2f, 0f);
+        volume.size = new Vector3(40f, 6f, 40f);
+        volume.center = new Vector3(0f, 3f, 0f);
         volume.isTrigger = true;
         for (int i = 0; i < 8; i++)
         {

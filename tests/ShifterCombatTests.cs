@@ -28,7 +28,7 @@ public class ShifterCombatTests
     [Fact]
     public void WindGustUnderTheDroneDealsWindDamageAndTumblesThePlayer()
     {
-        var host = Boot(Drone + "WindDamage = 33\n", 2);
+        var host = Boot(Drone + "WindDamage = 33\n", 7);
         string log = host.Log("player P 0 0 6", "spawn Shifter 0 0 4", "tick 4");
 
         Assert.Contains("engage Short/Wind", log);
@@ -57,8 +57,7 @@ public class ShifterCombatTests
     [InlineData(true)]
     public void WhipCatchesThePlayerOrTheItemInHand(bool holdsItem)
     {
-        var host = Boot(Drone + "WhipThrowDamage = 44\n", 3);
-        Box("Ceiling", new Vector3(0f, 3.5f, 0f), new Vector3(40f, 1f, 40f)); // a room, so the flung player strikes it
+        var host = Boot(Drone + "WhipThrowDamage = 44\n", 2);
         host.Log("player P 0 0 9", "item Crate 0 1 8.3");
         var player = host.Players["P"];
         var crate = host.Items["Crate"];
@@ -77,7 +76,9 @@ public class ShifterCombatTests
         {
             Assert.Contains("whip caught player P", log);
             Assert.Contains("whip flung player (impact damage 44)", log);
+            Assert.Contains("Sound.Play 'shifter whip throw'", log);
             Assert.Contains("[Game] Player 'P' took 44 damage (health 56)", log);
+            Assert.True(Mathf.Abs(player.transform.position.x) < 20f && Mathf.Abs(player.transform.position.z) < 20f, log); // still in the level
         }
     }
 
@@ -88,6 +89,7 @@ public class ShifterCombatTests
         string log = host.Log("spawn Shifter 0 0 4", "tick 3.5");
         var body = host.Enemy!.Enemy.Rigidbody.transform;
         Assert.Contains("[Shifter] lookout -> (0.00, 3.05, 4.00)", log);
+        Assert.Contains("Sound.PlayLoop 'shifter drone loop' starts", log);
         Assert.InRange(body.position.y, 2.5f, 3.5f);
         log += host.Log("tick 3");
         Assert.Contains("lookout done", log);
@@ -95,7 +97,7 @@ public class ShifterCombatTests
         Assert.InRange(body.position.y, 0.4f, 1.2f);
 
         // A low wall between the drone and the player: it flies over it to get over the player.
-        host = Boot(Drone, 2);
+        host = Boot(Drone, 7);
         Box("Low wall", new Vector3(0f, 0.6f, 6.5f), new Vector3(6f, 1.2f, 0.5f));
         log = host.Log("player P 0 0 9", "spawn Shifter 0 0 4", "tick 3");
         Assert.Contains("attack Wind after over the target", log);
@@ -121,6 +123,7 @@ public class ShifterCombatTests
         Assert.Contains(host.Enemy!.GetComponentsInChildren<MeshRenderer>(true), r => { r.GetPropertyBlock(flash); return flash.GetFloat("_OverlayAmount") > 0f; });
         log = host.Log("hit P Sword 60", "tick 0.1");
         Assert.Contains("Sound.Play 'shifter death'", log);
+        Assert.DoesNotContain("'shifter hurt'", log);
         var dissolve = host.Enemy.GetComponentsInChildren<ParticleSystem>(true).First(p => p.name == "PFX_ShifterDroneDissolve");
         Assert.True(dissolve.isPlaying);
         Assert.False(host.Enemy.Spawned);
@@ -134,7 +137,7 @@ public class ShifterCombatTests
     [Fact]
     public void HostRpcsReachTheHandlersAndAClientAppliesFormAndColour()
     {
-        var host = Boot(Drone, 2);
+        var host = Boot(Drone, 7);
         PhotonNetwork.InRoom = true; // the host of a room: its RPCs go to the others
         PhotonView.Sent.Clear();
         host.Log("player P 0 0 6", "spawn Shifter 0 0 4", "tick 4");

@@ -174,7 +174,7 @@ public class EnemyRigidbody : MonoBehaviour
     }
 }
 
-// Health: Hurt lowers it and fires onHurt; at zero onDeath fires and the enemy despawns.
+// Health: Hurt lowers it and fires onHurt on a hit it survives; at zero onDeath fires instead and the enemy despawns.
 public class EnemyHealth : MonoBehaviour
 {
     public int health = 100;
@@ -204,8 +204,8 @@ public class EnemyHealth : MonoBehaviour
         hurtDirection = _hurtDirection;
         healthCurrent = Mathf.Max(0, healthCurrent - _damage);
         GameLog.Write($"Enemy '{(Owner != null ? Owner.DisplayName : name)}' took {_damage} damage (health {healthCurrent}/{health})");
-        onHurt.Invoke();
         if (healthCurrent <= 0) Death();
+        else onHurt.Invoke();
     }
 
     private void Death()
