@@ -37,15 +37,22 @@ public class ShifterCombatTests
         Assert.Equal(67, host.Players["P"].playerHealth.health);
     }
 
-    [Fact]
-    public void CableStrikesAPlayerHidingUnderCover()
+    [Theory]
+    [InlineData(2.2f)]  // underside 0.5 m above the eyes
+    [InlineData(2.95f)] // underside 1.25 m above the eyes: past the 1.2 m cover ray
+    public void CableStrikesAPlayerHidingUnderCover(float roofY)
     {
         var host = Boot(Drone + "CableSwingDamage = 12\n", 1);
-        Box("Roof", new Vector3(0f, 2.2f, 8f), new Vector3(2.5f, 0.4f, 2.5f)); // 0.5 m above the eyes
+        Box("Roof", new Vector3(0f, roofY, 8f), new Vector3(2.5f, 0.4f, 2.5f));
         host.Log("player P 0 0 8");
         host.Players["P"].isCrouching = true;
         string log = host.Log("spawn Shifter 0 0 2", "tick 6");
 
+        if (roofY > 2.5f)
+        {
+            Assert.DoesNotContain("DroneCable", log);
+            return;
+        }
         Assert.Contains("DroneEngage -> DroneCable (target hiding under Roof", log);
         int hits = log.Split('\n').Count(l => l.Contains("cable hit check") && l.Contains(": hit"));
         Assert.True(hits >= 1, log);

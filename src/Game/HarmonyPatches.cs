@@ -80,8 +80,9 @@ namespace RallaNix.Game
 
                 if (gateFailed)
                 {
+                    // The Hurt prefix stays: it also keeps a blocking shifter from taking damage.
                     foreach (var type in gateApplied)
-                        UnpatchClass(type);
+                        if (type != typeof(EnemyHealthHurtPatch)) UnpatchClass(type);
 
                     // the game may be too new for the gate. keep Beigoma and Raigoma out of the spawn pool this session.
                     // Shifter stays on because it doesn't need the damage gate.

@@ -601,17 +601,17 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
     {
         if (_cableRetryTimer > 0f || _target == null ||
             !Game.TryGetLookUnderPoint(this, _target, out Vector3 under)) return false;
-        Vector3 feet = _target.Position.ToUnity();
-        float above = BodyPosition.y - feet.y;
-        // The drone must be between 1.5m below and 3m above the target's feet, or no cable attack
+        Vector3 eye = _target.Position.ToUnity();
+        float above = BodyPosition.y - eye.y;
+        // The drone must be between 1.5m below and 3m above the target's eyes, or no cable attack
         // starts.
         if (above < -1.5f || above > 3f) return false;
-        // Straight up from the target, a cover hit right above it
-        if (!ShifterPhysics.Raycast(feet + Vector3.up * SpawnFxDelay, Vector3.up,
+        // Straight up from the target's eyes, a cover hit right above it
+        if (!ShifterPhysics.Raycast(eye, Vector3.up,
                 1.2f, CoverLayers, EnemyRoot, true, out RaycastHit cover)) return false;
         _cablePoint = under;
         SetMode(Mode.DroneCable, $"target hiding under {cover.collider.name} " +
-                                 $"({cover.distance + SpawnFxDelay:F1}m above the eyes, drone {above:F1}m higher, last navmesh {under})");
+                                 $"({cover.distance:F1}m above the eyes, drone {above:F1}m higher, last navmesh {under})");
         return true;
     }
 
