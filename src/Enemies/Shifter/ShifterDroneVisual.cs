@@ -896,9 +896,9 @@ namespace RallaNix.Enemies.Shifter
             {
                 // The anchor pose is read every frame, so the start point follows the semibot's
                 // head if it moves.
-                Matrix4x4 target = _anchor.localToWorldMatrix * _anchorOffset;
-                Vector3 riseX = target.GetColumn(3);
-                Quaternion targetRot = Quaternion.LookRotation(target.GetColumn(2), target.GetColumn(1));
+                Matrix4x4 headPose = _anchor.localToWorldMatrix * _anchorOffset;
+                Vector3 headPos = headPose.GetColumn(3);
+                Quaternion headRot = Quaternion.LookRotation(headPose.GetColumn(2), headPose.GetColumn(1));
                 float seq = _time / TimeScale;
                 float riseT = Mathf.SmoothStep(0f, 1f, RiseProgress(seq));
                 float poseT = Mathf.SmoothStep(0f, 1f, PoseProgress(seq));
@@ -907,9 +907,9 @@ namespace RallaNix.Enemies.Shifter
                 // measured, and OnEnable resets it.
                 if (_extraHeight < 0f && riseT > 0f)
                 {
-                    _extraHeight = ExtraHeightUnderCeiling(riseX);
+                    _extraHeight = ExtraHeightUnderCeiling(headPos);
                 }
-                Vector3 raised = riseX + Vector3.up * Mathf.Max(0f, _extraHeight);
+                Vector3 raised = headPos + Vector3.up * Mathf.Max(0f, _extraHeight);
 
                 // The descent uses real time and starts only after SequenceSeconds. Until then the
                 // drone holds at the raised point above the head. The descent plays only while the
@@ -921,8 +921,8 @@ namespace RallaNix.Enemies.Shifter
                 // riseT moves the body from the head position onto that path, and poseT turns it
                 // from the head's orientation to the drone's smoothed one. Both run on sequence
                 // seconds.
-                finalPos = Vector3.Lerp(riseX, flying, riseT);
-                finalRot = Quaternion.Slerp(targetRot, finalRot, poseT);
+                finalPos = Vector3.Lerp(headPos, flying, riseT);
+                finalRot = Quaternion.Slerp(headRot, finalRot, poseT);
             }
 
             // The world pose is written directly here, which is why OnDisable puts the rest local
