@@ -1343,8 +1343,7 @@ namespace RallaNix.Enemies.Shifter
             {
                 height = Mathf.Min(height, Mathf.Max(0f, hit.distance - 0.5f));
             }
-            float riseHeight = height;
-            ModLog.Debug(() => string.Format("[Shifter] transform rise height = {0:F2} m", riseHeight));
+            ModLog.Debug(() => string.Format("[Shifter] transform rise height = {0:F2} m", height));
             return height;
         }
 
