@@ -1347,25 +1347,25 @@ namespace RallaNix.Enemies.Shifter
             return height;
         }
 
-        private float RiseProgress(float st)
+        private float RiseProgress(float seq)
         {
             // A zero or negative riseSeconds snaps progress from 0 to 1 at riseStartTime.
             if (riseSeconds > 0f)
             {
-                return Mathf.Clamp01((st - riseStartTime) / riseSeconds);
+                return Mathf.Clamp01((seq - riseStartTime) / riseSeconds);
             }
-            return st >= riseStartTime ? 1f : 0f;
+            return seq >= riseStartTime ? 1f : 0f;
         }
 
-        private float PoseProgress(float st)
+        private float PoseProgress(float seq)
         {
             // The pose stage begins when the rise ends.
             float start = riseStartTime + Mathf.Max(0f, riseSeconds);
             if (poseSeconds > 0f)
             {
-                return Mathf.Clamp01((st - start) / poseSeconds);
+                return Mathf.Clamp01((seq - start) / poseSeconds);
             }
-            return st >= start ? 1f : 0f;
+            return seq >= start ? 1f : 0f;
         }
 
         private void CaptureRest()
