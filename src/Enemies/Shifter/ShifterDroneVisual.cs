@@ -668,7 +668,7 @@ namespace RallaNix.Enemies.Shifter
 
             // Wind charge moves at 3 per second, reaching full in about 0.33 s.
             _windCharge = Mathf.MoveTowards(_windCharge, _windOn ? 1f : 0f, dt * 3f);
-            float flap = 1f;
+            float propSpinUp = 1f;
             if (_props.Count > 0)
             {
                 // The prop stages follow each other: slide from propStart, turn after the slide,
@@ -686,8 +686,8 @@ namespace RallaNix.Enemies.Shifter
                 float spinT = propSpinUpSeconds > 0f
                     ? Mathf.Clamp01((seq - spinAt) / propSpinUpSeconds)
                     : 1f;
-                // flap stays 0 before spin-up, which also holds back the motor cables.
-                flap = seq >= spinAt ? EaseOut(spinT) : 0f;
+                // propSpinUp stays 0 before spin-up, which also holds back the motor cables.
+                propSpinUp = seq >= spinAt ? EaseOut(spinT) : 0f;
                 if (inTransform && !_propStarted && seq >= spinAt)
                 {
                     _propStarted = true;
@@ -747,7 +747,7 @@ namespace RallaNix.Enemies.Shifter
             _cableShow = t > ThickCableShowAt;
             // Thin cables feed out with the arms, and thick cables show once the head is 2% open.
             _cableHangOut = EaseOut(armT);
-            _cableMotorConnect = flap;
+            _cableMotorConnect = propSpinUp;
         }
 
         /// <summary>
