@@ -2171,7 +2171,7 @@ namespace RallaNix.Enemies.Shifter
                 _throat = throat;
             }
 
-            internal void Apply(float amount, ShifterDroneVisual v)
+            internal void Apply(float amount, ShifterDroneVisual owner)
             {
                 // Without _Throat, the jet's own position is the back end of the flame direction.
                 Vector3 from = _throat != null ? _throat.position : _jet.position;
@@ -2189,10 +2189,10 @@ namespace RallaNix.Enemies.Shifter
                     {
                         return;
                     }
-                    _ps = Create(v, length);
+                    _ps = Create(owner, length);
                 }
                 _ps.transform.SetPositionAndRotation(_nozzle.position, Quaternion.LookRotation(dir / length));
-                float rate = v.jetFlameRate * Mathf.Max(0f, amount);
+                float rate = owner.jetFlameRate * Mathf.Max(0f, amount);
                 // Emission is written only when the rate changes.
                 if (!Mathf.Approximately(rate, _rate))
                 {
@@ -2202,7 +2202,7 @@ namespace RallaNix.Enemies.Shifter
                 }
             }
 
-            private ParticleSystem Create(ShifterDroneVisual v, float length)
+            private ParticleSystem Create(ShifterDroneVisual owner, float length)
             {
                 GameObject go = new GameObject(_nozzle.name + " Flame");
                 go.transform.SetParent(_nozzle, false);
@@ -2211,7 +2211,7 @@ namespace RallaNix.Enemies.Shifter
                 // The system is stopped and cleared before setup because Unity does not allow
                 // setting duration on a playing system.
                 ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-                float size = length * v.jetFlameSize;
+                float size = length * owner.jetFlameSize;
 
                 ParticleSystem.MainModule main = ps.main;
                 main.loop = true;
@@ -2222,9 +2222,9 @@ namespace RallaNix.Enemies.Shifter
                 // 3.33 m/s. The slowest particle moves at 0.8 of that, and the shortest life is
                 // 0.7 of the longest.
                 main.startSpeed = new ParticleSystem.MinMaxCurve(
-                    length * v.jetFlameLength / 0.12f * 0.8f, length * v.jetFlameLength / 0.12f);
+                    length * owner.jetFlameLength / 0.12f * 0.8f, length * owner.jetFlameLength / 0.12f);
                 main.startSize = new ParticleSystem.MinMaxCurve(size * 0.7f, size);
-                main.startColor = v.jetFlameColor;
+                main.startColor = owner.jetFlameColor;
                 main.simulationSpace = ParticleSystemSimulationSpace.World;
                 main.scalingMode = ParticleSystemScalingMode.Shape;
                 main.maxParticles = 64;
@@ -2244,9 +2244,9 @@ namespace RallaNix.Enemies.Shifter
                 gradient.SetKeys(
                     new[]
                     {
-                        new GradientColorKey(v.jetFlameCoreColor, 0f),
-                        new GradientColorKey(v.jetFlameColor, 0.35f),
-                        new GradientColorKey(v.jetFlameColor, 1f),
+                        new GradientColorKey(owner.jetFlameCoreColor, 0f),
+                        new GradientColorKey(owner.jetFlameColor, 0.35f),
+                        new GradientColorKey(owner.jetFlameColor, 1f),
                     },
                     new[]
                     {
