@@ -241,14 +241,14 @@ public sealed class ShifterSemibotVisual : MonoBehaviour
     {
         if (semibotRoot == null)
             return;
-        GameObject template = null;
+        GameObject holder = null;
         try
         {
             // The holder is inactive, so the copy is created inactive in the hierarchy. Its copied
             // scripts never wake up before they are stripped.
-            template = new GameObject("Shifter Body Remnant Holder");
-            template.SetActive(false);
-            GameObject copy = Instantiate(semibotRoot.gameObject, semibotRoot.position, semibotRoot.rotation, template.transform);
+            holder = new GameObject("Shifter Body Remnant Holder");
+            holder.SetActive(false);
+            GameObject copy = Instantiate(semibotRoot.gameObject, semibotRoot.position, semibotRoot.rotation, holder.transform);
             copy.name = "Shifter Body Remnant";
             StripToVisualOnly(copy);
             Transform head = copy.transform.FindDeep("ANIM HEAD BOT");
@@ -261,7 +261,7 @@ public sealed class ShifterSemibotVisual : MonoBehaviour
             // The copy was made with semibotRoot's local scale under a unit-scale holder. Setting
             // the world scale makes it match the visible semibot, including any squash from
             // SetPresence or a scaled parent.
-            copy.transform.localScale = semibotRoot.lossyScale;   // コピーはテンプレ配下 — スケールを先に切り離す
+            copy.transform.localScale = semibotRoot.lossyScale;   // コピーはホルダー配下 — スケールを先に切り離す
             copy.AddComponent<ShifterBodyRemnant>().Begin(remaining, _explosionDamage, _enemy);
             ModLog.Debug(() => $"[Shifter] body left behind, explodes in {remaining:F2}s");
         }
@@ -273,8 +273,8 @@ public sealed class ShifterSemibotVisual : MonoBehaviour
         {
             // The holder is always destroyed, even after an exception. A copy already detached
             // survives; one that failed before detaching goes with the holder.
-            if (template != null)
-                Destroy(template);
+            if (holder != null)
+                Destroy(holder);
         }
     }
 
