@@ -1122,13 +1122,13 @@ public sealed class ShifterSemibotVisual : MonoBehaviour
         foreach (MonoBehaviour m in root.GetComponentsInChildren<MonoBehaviour>(true))
         {
             // Scripts that are already disabled are skipped and not reported.
-            if (m == null || !((Behaviour)m).enabled || m is PlayerMaterial || m is AudioLowPassLogic)
+            if (m == null || !m.enabled || m is PlayerMaterial || m is AudioLowPassLogic)
                 continue;   // 材質の切り替え / 音の低域処理は止めない
             if (m is PlayerAvatarRightArm || m is PlayerAvatarLeftArm || m is MapToolController
                 || m is Photon.Pun.PhotonView
                 || m.GetType().Assembly == typeof(PlayerAvatar).Assembly)
             {
-                ((Behaviour)m).enabled = false;
+                m.enabled = false;
                 ModLog.Warn($"[Shifter] disabled leftover player script {m.GetType().Name} on '{m.name}' (remove or uncheck it in the prefab)");
             }
         }
