@@ -12,8 +12,7 @@ namespace RallaNix.Enemies.Shifter
     internal sealed class ShifterBomb : MonoBehaviour
     {
         /// <summary>
-        /// Used for the sphere cast, for the stand-off from surfaces, and as a floor for the fuse
-        /// in the blink formula.
+        /// Used for the sphere cast and for the stand-off from surfaces.
         /// </summary>
         private const float Radius = 0.1f;
         private const float Gravity = 9.8f;
@@ -237,9 +236,9 @@ namespace RallaNix.Enemies.Shifter
             if (_light != null)
             {
                 // Blink rate goes from 4 at launch to 16 near the end. With fuse 3 and age 1.5, t
-                // = 0.5 and rate = 10. Max(Radius, _fuse) avoids dividing by a zero fuse.
+                // = 0.5 and rate = 10. Max(0.1, _fuse) avoids dividing by a zero fuse.
                 float timeLeft = Mathf.Max(0.05f, _fuse - _age);
-                float rate = Mathf.Lerp(16f, 4f, Mathf.Clamp01(timeLeft / Mathf.Max(Radius, _fuse)));
+                float rate = Mathf.Lerp(16f, 4f, Mathf.Clamp01(timeLeft / Mathf.Max(0.1f, _fuse)));
                 // The light is bright for half of each sine period. A rate of 10 gives about 0.63
                 // s per blink.
                 _light.intensity = Mathf.Sin(_age * rate) > 0f ? 2.5f : 0.2f;
