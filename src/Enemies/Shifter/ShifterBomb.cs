@@ -278,9 +278,9 @@ namespace RallaNix.Enemies.Shifter
 
         private bool TryHit(Vector3 from, Vector3 dir, float length, out RaycastHit nearest)
         {
-            // ~(1 << 2) excludes Unity's built-in Ignore Raycast layer.
+            // ShifterPhysics.HitLayers excludes Unity's built-in Ignore Raycast layer.
             return ShifterPhysics.SphereCast(from, Radius, dir, length,
-                ~(1 << 2), _ignoreRoot, false, true, out nearest);
+                ShifterPhysics.HitLayers, _ignoreRoot, false, true, out nearest);
         }
 
         private void Explode()
