@@ -151,7 +151,7 @@ namespace RallaNix.Enemies.Shifter
                 // Gradient key times are fractions of the light's lifetime, so the green key sits
                 // at 0.3 of it; the light stays white until then and fades out by the end.
                 lightColors.SetKeys(
-                    new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(EnergyColor, ShellSeconds), new GradientColorKey(EnergyColor * 0.4f, 1f) },
+                    new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(EnergyColor, 0.3f), new GradientColorKey(EnergyColor * 0.4f, 1f) },
                     new GradientAlphaKey[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0.8f, 0.4f), new GradientAlphaKey(0f, 1f) });
                 explosion.lightColorOverTime = lightColors;
                 explosion.light.enabled = true;
@@ -265,7 +265,7 @@ namespace RallaNix.Enemies.Shifter
             var coreSize = core.sizeOverLifetime;
             coreSize.enabled = true;
             // The core shrinks to 0.3 of its start size over its 0.18 second life.
-            coreSize.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, ShellSeconds));
+            coreSize.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.3f));
             var coreRenderer = coreObject.GetComponent<ParticleSystemRenderer>();
             coreRenderer.sharedMaterial = material;
             coreRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
