@@ -366,7 +366,7 @@ namespace RallaNix.Enemies.Shifter
         }
 
         /// <summary>One soft material burst of stretched wind streaks.</summary>
-        private static void SpawnWindStreaks(string name, Vector3 position, Quaternion rotation, float speed, float lifetimeSeconds, ParticleSystemShapeType shapeType, float arc, float shapeRadius, float delaySeconds, short count)
+        private static void SpawnWindStreaks(string name, Vector3 position, Quaternion rotation, float speed, float lifetimeSeconds, ParticleSystemShapeType shapeType, float coneAngle, float shapeRadius, float delaySeconds, short count)
         {
             try
             {
@@ -394,7 +394,7 @@ namespace RallaNix.Enemies.Shifter
                 emission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(delaySeconds, count) });
                 var shape = ps.shape;
                 shape.shapeType = shapeType;
-                shape.angle = arc;
+                shape.angle = coneAngle;
                 shape.radius = shapeRadius;
                 var colorOverLifetime = ps.colorOverLifetime;
                 colorOverLifetime.enabled = true;
