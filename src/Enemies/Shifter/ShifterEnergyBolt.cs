@@ -9,14 +9,14 @@ namespace RallaNix.Enemies.Shifter;
 internal sealed class ShifterEnergyBolt : MonoBehaviour
 {
 	/// <summary>
-	/// Matches the cast radius written in TryHit; change both together.
+	/// Radius of the sphere TryHit sweeps along the path.
 	/// </summary>
 	private const float Radius = 0.12f;
 
 	private const float MaxSeconds = 4f;
 
 	/// <summary>
-	/// Matches the core scale and halo shape size in BuildVisual.
+	/// Sets the core scale and halo shape size in BuildVisual.
 	/// </summary>
 	private const float CoreLength = 0.55f;
 
@@ -72,7 +72,7 @@ internal sealed class ShifterEnergyBolt : MonoBehaviour
 		Object.Destroy(core.GetComponent<Collider>());
 		core.name = "Core";
 		core.transform.SetParent(base.transform, false);
-		core.transform.localScale = new Vector3(0.07f, 0.07f, 0.55f);
+		core.transform.localScale = new Vector3(CoreThickness, CoreThickness, CoreLength);
 		Renderer coreRenderer = core.GetComponent<Renderer>();
 		// If no glow material comes back, the primitive keeps its default material.
 		Material glowMaterial = ShifterEffects.GlowMaterial(Color.Lerp(color, Color.white, 0.6f), 4f, coreRenderer.sharedMaterial);
@@ -108,7 +108,7 @@ internal sealed class ShifterEnergyBolt : MonoBehaviour
 			emission.rateOverDistance = 25f;
 			ParticleSystem.ShapeModule shape = _halo.shape;
 			shape.shapeType = ParticleSystemShapeType.Box;
-			shape.scale = new Vector3(0.07f, 0.07f, 0.55f);
+			shape.scale = new Vector3(CoreThickness, CoreThickness, CoreLength);
 			ParticleSystem.ColorOverLifetimeModule colorOverLifetime = _halo.colorOverLifetime;
 			colorOverLifetime.enabled = true;
 			Gradient gradient = new Gradient();
@@ -159,7 +159,7 @@ internal sealed class ShifterEnergyBolt : MonoBehaviour
 		{
 			base.transform.position = position + _direction * step;
 			// Lifetime is checked only on frames with no hit.
-			if (_age >= 4f)
+			if (_age >= MaxSeconds)
 			{
 				Finish();
 			}
@@ -168,7 +168,7 @@ internal sealed class ShifterEnergyBolt : MonoBehaviour
 
 	private bool TryHit(Vector3 from, float step, out RaycastHit nearest)
 	{
-		if (!ShifterPhysics.SphereCast(from, 0.12f, _direction, step, ShifterPhysics.HitLayers, _ignoreRoot, staticOnly: false, skipStartOverlap: false, out nearest))
+		if (!ShifterPhysics.SphereCast(from, Radius, _direction, step, ShifterPhysics.HitLayers, _ignoreRoot, staticOnly: false, skipStartOverlap: false, out nearest))
 		{
 			return false;
 		}
