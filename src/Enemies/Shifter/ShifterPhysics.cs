@@ -42,8 +42,8 @@ internal static class ShifterPhysics
 		{
 			return false;
 		}
-		int num = Physics.RaycastNonAlloc(from, dir, Buffer, length, mask, QueryTriggerInteraction.Ignore);
-		return PickNearest(num, ignoreRoot, staticOnly, skipStartOverlap: false, out nearest);
+		int hitCount = Physics.RaycastNonAlloc(from, dir, Buffer, length, mask, QueryTriggerInteraction.Ignore);
+		return PickNearest(hitCount, ignoreRoot, staticOnly, skipStartOverlap: false, out nearest);
 	}
 
 	public static bool SphereCast(Vector3 from, float radius, Vector3 dir, float length, int mask, Transform ignoreRoot, bool staticOnly, bool skipStartOverlap, out RaycastHit nearest)
@@ -53,14 +53,14 @@ internal static class ShifterPhysics
 		{
 			return false;
 		}
-		int num = Physics.SphereCastNonAlloc(from, radius, dir, Buffer, length, mask, QueryTriggerInteraction.Ignore);
-		return PickNearest(num, ignoreRoot, staticOnly, skipStartOverlap, out nearest);
+		int hitCount = Physics.SphereCastNonAlloc(from, radius, dir, Buffer, length, mask, QueryTriggerInteraction.Ignore);
+		return PickNearest(hitCount, ignoreRoot, staticOnly, skipStartOverlap, out nearest);
 	}
 
 	private static bool PickNearest(int count, Transform ignoreRoot, bool staticOnly, bool skipStartOverlap, out RaycastHit nearest)
 	{
 		nearest = default(RaycastHit);
-		float num = float.MaxValue;
+		float nearestDistance = float.MaxValue;
 		for (int i = 0; i < count; i++)
 		{
 			RaycastHit hit = Buffer[i];
@@ -75,14 +75,14 @@ internal static class ShifterPhysics
 			{
 				if (!staticOnly || !(collider.attachedRigidbody != null))
 				{
-					if ((!skipStartOverlap || !(hit.distance <= 0f)) && hit.distance < num)
+					if ((!skipStartOverlap || !(hit.distance <= 0f)) && hit.distance < nearestDistance)
 					{
-						num = hit.distance;
+						nearestDistance = hit.distance;
 						nearest = hit;
 					}
 				}
 			}
 		}
-		return num < float.MaxValue;
+		return nearestDistance < float.MaxValue;
 	}
 }
