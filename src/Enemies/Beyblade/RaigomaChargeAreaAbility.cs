@@ -1,4 +1,5 @@
 using System;
+using RallaNix.Enemies.Beyblade.Logic;
 using RallaNix.Game;
 using Photon.Pun;
 using UnityEngine;
@@ -64,9 +65,7 @@ public sealed class RaigomaChargeAreaAbility : BeybladeAbility
     {
         // 倒されると消滅処理で見えなくなるので、倒された位置で発生させる
         if (!Owner.GameBridge.IsHost()) return;
-        // The fallback of 100 matches RaigomaDefaults.ChargeAreaOnDefeatChance. Change both
-        // together.
-        var chance = RallaNixPlugin.RaigomaAbilities?.ChargeAreaOnDefeatChance ?? 100f;
+        var chance = RallaNixPlugin.RaigomaAbilities?.ChargeAreaOnDefeatChance ?? RaigomaDefaults.ChargeAreaOnDefeatChance;
         TryStart(position, chance, "defeated");
     }
 
@@ -77,8 +76,7 @@ public sealed class RaigomaChargeAreaAbility : BeybladeAbility
         // The cooldown only counts from the last area that actually spawned. Failed rolls do not
         // restart it.
         if (Time.time - _lastWallAreaTime < wallImpactCooldown) return;
-        // The fallback of 20 matches RaigomaDefaults.ChargeAreaOnWallImpactChance.
-        var chance = RallaNixPlugin.RaigomaAbilities?.ChargeAreaOnWallImpactChance ?? 20f;
+        var chance = RallaNixPlugin.RaigomaAbilities?.ChargeAreaOnWallImpactChance ?? RaigomaDefaults.ChargeAreaOnWallImpactChance;
         if (TryStart(Owner.BodyPosition.ToUnity(), chance, $"wall impact (level {level})"))
         {
             _lastWallAreaTime = Time.time;

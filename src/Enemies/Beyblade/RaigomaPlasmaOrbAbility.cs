@@ -1,4 +1,5 @@
 using System;
+using RallaNix.Enemies.Beyblade.Logic;
 using RallaNix.Game;
 using Photon.Pun;
 using UnityEngine;
@@ -103,8 +104,7 @@ public sealed class RaigomaPlasmaOrbAbility : BeybladeAbility
         }
 
         _baseScale = orb.localScale;
-        // The fallback of 50 matches RaigomaDefaults.OrbDamage.
-        _damage = RallaNixPlugin.RaigomaAbilities?.OrbDamage ?? 50;
+        _damage = RallaNixPlugin.RaigomaAbilities?.OrbDamage ?? RaigomaDefaults.OrbDamage;
         _hurt = Owner.GameBridge.SetupPlayerHurtCollider(Owner, orb.gameObject, _damage, damageCooldown);
 
         if (loopSound != null && loopSound.Source == null)
