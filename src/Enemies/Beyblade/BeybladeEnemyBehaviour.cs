@@ -1085,8 +1085,8 @@ namespace RallaNix.Enemies.Beyblade
             }
 
             Game.WalkTo(this, _destination, ApproachSpeed);
-            Vec3 toTarget = (_destination - Position).Horizontal();
-            Game.FaceDirection(this, toTarget, 180f);
+            Vec3 toDestination = (_destination - Position).Horizontal();
+            Game.FaceDirection(this, toDestination, 180f);
 
             _modeTimer -= dt;
             // After 6 s of approaching, the enemy rams from wherever it has reached.
