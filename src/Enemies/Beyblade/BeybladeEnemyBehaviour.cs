@@ -214,10 +214,10 @@ namespace RallaNix.Enemies.Beyblade
             float speed = _rotation.Tick(_mode == Mode.Charge);
             if (_mode == Mode.Windup)
             {
-                float f = 1f - Mathf.Clamp01(_modeTimer / WindupDuration);
+                float progress = 1f - Mathf.Clamp01(_modeTimer / WindupDuration);
                 // Eases in quadratically from 720 to 1440 deg/s. At half the windup (0.75 s left),
-                // f = 0.5 and f² = 0.25, giving 720 + 0.25 * 720 = 900 deg/s.
-                speed = Mathf.Lerp(BaseSpinSpeed, BaseSpinSpeed * ChargeSpinMultiplier, f * f);
+                // progress = 0.5 and progress² = 0.25, giving 720 + 0.25 * 720 = 900 deg/s.
+                speed = Mathf.Lerp(BaseSpinSpeed, BaseSpinSpeed * ChargeSpinMultiplier, progress * progress);
             }
             return speed;
         }
