@@ -136,7 +136,7 @@ namespace RallaNix.Enemies.Beyblade
         // the first Update can run before the enemy registry is initialized, which
         // would leave the enemy blind with no error (it never noticed players).
         // Retrying is safe because every hook is bound to this exact instance.
-        private bool _hooked;
+        private bool _eventsHooked;
         private bool _spawnHooked;
         private bool _deathHooked;
         private bool _impactHooked;
@@ -387,7 +387,7 @@ namespace RallaNix.Enemies.Beyblade
         private void TryHookGameEvents(float dt)
         {
             // Stops retrying once every hook is bound or the attempts ran out.
-            if (_hookGaveUp || (_hooked && _spawnHooked && _deathHooked && _impactHooked)) return;
+            if (_hookGaveUp || (_eventsHooked && _spawnHooked && _deathHooked && _impactHooked)) return;
 
             // Re-bind in small intervals: the first binds can run before the enemy
             // registry is initialized (the enemy then never sees any player). Binding
@@ -399,12 +399,12 @@ namespace RallaNix.Enemies.Beyblade
             _hookRetryTimer = HookRetrySeconds;
             _hookAttempts++;
 
-            if (!_hooked)
+            if (!_eventsHooked)
             {
-                _hooked = Game.HookGameEvents(this, OnPlayerSeen, OnPlayerTouched, OnNoiseHeard, OnGrabbedByPlayer);
+                _eventsHooked = Game.HookGameEvents(this, OnPlayerSeen, OnPlayerTouched, OnNoiseHeard, OnGrabbedByPlayer);
                 // Vision is re-applied after a successful bind, in case the earlier setting came
                 // before the game was ready.
-                if (_hooked)
+                if (_eventsHooked)
                     ApplyVision();
                 else
                     ModLog.ErrorOnce(LogTag + ".HookGameEvents",
@@ -418,14 +418,14 @@ namespace RallaNix.Enemies.Beyblade
 
             // Give up once retried too long. The enemy still moves on its own; only
             // the missing events/callbacks stay unbound.
-            if (!_hooked || !_spawnHooked || !_deathHooked || !_impactHooked)
+            if (!_eventsHooked || !_spawnHooked || !_deathHooked || !_impactHooked)
             {
                 // Ten attempts cover about 9 s after the first update.
                 if (_hookAttempts >= HookMaxAttempts)
                 {
                     _hookGaveUp = true;
                     ModLog.Warn($"[{LogTag}] Giving up hooking game events after {_hookAttempts} attempts " +
-                        $"(events={_hooked}, spawn={_spawnHooked}, death={_deathHooked}, impact={_impactHooked})");
+                        $"(events={_eventsHooked}, spawn={_spawnHooked}, death={_deathHooked}, impact={_impactHooked})");
                 }
             }
         }
