@@ -740,8 +740,7 @@ namespace RallaNix.Enemies.Beyblade
             {
                 _missedCharges = 0;
                 _hitsOnTarget = 0;
-                Vec3 d = (player.Position - Position).Horizontal();
-                float dist = d.Magnitude;
+                float dist = (player.Position - Position).Horizontal().Magnitude;
                 NotifyEngage(player);
                 Engage($"saw player at {dist:F1}m{(provoked ? " (provoked)" : string.Empty)}");
             }
@@ -913,8 +912,7 @@ namespace RallaNix.Enemies.Beyblade
         private void OnNoiseHeard(Vec3 position)
         {
             if (!Game.IsHost()) return;
-            Vec3 toNoise = position - Position;
-            toNoise = toNoise.Horizontal();
+            Vec3 toNoise = (position - Position).Horizontal();
             bool leaveInterrupt = _mode == Mode.Leave
                 && toNoise.Magnitude <= NoiseInterruptLeaveDistance;
             // Leave is only interrupted by noise within 8 m, measured on the ground plane.
