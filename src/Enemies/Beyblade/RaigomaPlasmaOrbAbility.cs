@@ -220,10 +220,10 @@ public sealed class RaigomaPlasmaOrbAbility : BeybladeAbility
         }
 
         // Repeat keeps the angle within 0–360 so it never grows without bound.
-        _angle = Mathf.Repeat(_angle + orbitSpeed * dt, 360f);
+        _orbitAngle = Mathf.Repeat(_orbitAngle + orbitSpeed * dt, 360f);
         // World forward, flattened onto the spin plane, is the angle-0 reference for the orbit.
         var flat = Vector3.ProjectOnPlane(Vector3.forward, up).normalized;
-        orb.position = center + Quaternion.AngleAxis(_angle, up) * flat * orbitRadius;
+        orb.position = center + Quaternion.AngleAxis(_orbitAngle, up) * flat * orbitRadius;
 
         _spin = Mathf.Repeat(_spin + selfSpinSpeed * dt, 360f);
 
@@ -231,7 +231,7 @@ public sealed class RaigomaPlasmaOrbAbility : BeybladeAbility
         orb.rotation = Quaternion.AngleAxis(_spin, up);
     }
 
-    private float _angle;
+    private float _orbitAngle;
 
     private void Show()
     {
