@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using RallaNix.Enemies.Beyblade.Logic;
 
 namespace RallaNix.Config;
 
@@ -13,8 +14,7 @@ public sealed class RaigomaAbilityConfig {
     /// reuse its names, or Bind resolves to the same entry.
     /// </summary>
     public RaigomaAbilityConfig(ConfigFile cfg, string section) {
-        // The defaults are inline literals, because only Raigoma binds these keys.
-        _orbDamage = cfg.Bind(section, "OrbDamage", 50,
+        _orbDamage = cfg.Bind(section, "OrbDamage", RaigomaDefaults.OrbDamage,
             ConfigText.IntRange(
                 ConfigText.Damage("プラズマ球 (攻撃中に本体の周りを回る雷の玉) に触れたとき",
                     "when touching the plasma orb that circles the body while attacking",
@@ -24,7 +24,7 @@ public sealed class RaigomaAbilityConfig {
         // This is a 0–100 percentage, not a 0–1 fraction, so the default of 100 means every
         // defeat.
         _chargeAreaOnDefeatChance = cfg.Bind(section, "ChargeAreaOnDefeatChance",
-            100f,
+            RaigomaDefaults.ChargeAreaOnDefeatChance,
             new ConfigDescription(
                 "撃破したときに、武器・道具のバッテリーを充電できるエリアが少しの間出る確率 (%)。0 = 出ない。\n" +
                 "Chance (%) to leave a short-lived battery charging area when defeated. 0 = never.",
@@ -33,7 +33,7 @@ public sealed class RaigomaAbilityConfig {
         // The default of 20 means about one in five medium or heavy stunned impacts, before the
         // cooldown is counted.
         _chargeAreaOnWallImpactChance = cfg.Bind(section, "ChargeAreaOnWallImpactChance",
-            20f,
+            RaigomaDefaults.ChargeAreaOnWallImpactChance,
             new ConfigDescription(
                 "スタン中に壁などへ中程度以上にぶつかったときに、充電エリアが出る確率 (%)。" +
                 "一度出ると、しばらくは出ない。0 = 出ない。\n" +
