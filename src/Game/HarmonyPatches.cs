@@ -19,7 +19,7 @@ namespace RallaNix.Game
     internal static class HarmonyPatches
     {
         /// <summary>
-        /// UnpatchSelf removes only patches registered under this id.
+        /// UnpatchAll(HarmonyId) removes only patches registered under this id.
         /// </summary>
         private const string HarmonyId = "Dalviren.RallaNix.harmony";
         private const float LogInterval = 0.5f; // throttle noisy hit logs
