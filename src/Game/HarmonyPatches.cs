@@ -455,14 +455,14 @@ namespace RallaNix.Game
                 if (setup == null) return false;
 
                 // The first entry in Setups that matches wins.
-                foreach (var (setupName2, label2, getChance2) in Setups)
+                foreach (var (entrySetupName, entryLabel, entryGetChance) in Setups)
                 {
                     // match the setup's own name or the prefab name of any of its spawn objects.
-                    if (MatchesName(setup, setupName2))
+                    if (MatchesName(setup, entrySetupName))
                     {
-                        setupName = setupName2;
-                        label = label2;
-                        getChance = getChance2;
+                        setupName = entrySetupName;
+                        label = entryLabel;
+                        getChance = entryGetChance;
                         return true;
                     }
                 }
