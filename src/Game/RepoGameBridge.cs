@@ -16,7 +16,7 @@ namespace RallaNix.Game;
 // Base pipeline: NavMeshAgent + Jump/Grounded/Animator + Body-follow + BeybladeVisual spin.
 public sealed class RepoGameBridge : IRepoGameBridge
 {
-    // NavMesh-projection radius for body and LevelPoint positions.
+    // NavMesh-projection radius for body and destination positions.
     private const float NavMeshSampleRadius = 3f;
 
     private const float BounceFollowDisableSeconds = 0.35f;
@@ -367,7 +367,7 @@ public sealed class RepoGameBridge : IRepoGameBridge
                 const float ChangedPointRaycastDistance = 5f;
                 // The point is jittered within 3 m before sampling, so repeated picks of the same
                 // LevelPoint give different spots.
-                if (!NavMesh.SamplePosition(spot.transform.position + UnityEngine.Random.insideUnitSphere * NavMeshSampleRadius,
+                if (!NavMesh.SamplePosition(spot.transform.position + UnityEngine.Random.insideUnitSphere * 3f,
                         out var navHit, ChangedPointRaycastDistance, NavMesh.AllAreas)) continue;
                 if (!Physics.Raycast(navHit.position, Vector3.down, ChangedPointRaycastDistance,
                         LayerMask.GetMask("Default"))) continue; // no floor below the navmesh point -> drop it
