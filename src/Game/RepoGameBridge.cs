@@ -364,12 +364,12 @@ public sealed class RepoGameBridge : IRepoGameBridge
                 var spot = i < 4 ? SemiFunc.LevelPointGet(physPos, MinSpotDistance, 15f) : null;
                 if (spot == null) spot = SemiFunc.LevelPointGet(physPos, 0f, 999f);
                 if (spot == null) continue;
-                const float ChangedPointRaycastDistance = 5f;
+                const float SpotProbeDistance = 5f;
                 // The point is jittered within 3 m before sampling, so repeated picks of the same
                 // LevelPoint give different spots.
                 if (!NavMesh.SamplePosition(spot.transform.position + UnityEngine.Random.insideUnitSphere * 3f,
-                        out var navHit, ChangedPointRaycastDistance, NavMesh.AllAreas)) continue;
-                if (!Physics.Raycast(navHit.position, Vector3.down, ChangedPointRaycastDistance,
+                        out var navHit, SpotProbeDistance, NavMesh.AllAreas)) continue;
+                if (!Physics.Raycast(navHit.position, Vector3.down, SpotProbeDistance,
                         LayerMask.GetMask("Default"))) continue; // no floor below the navmesh point -> drop it
                 if (gameEnemy == null) continue;
                 if (!TryGetPath(gameEnemy, navHit.position, out Vector3 end, out bool complete)) continue;
