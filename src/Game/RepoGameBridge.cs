@@ -409,11 +409,11 @@ public sealed class RepoGameBridge : IRepoGameBridge
             // If no point 25 to 50 m from the players exists, the point furthest from them is used
             // instead.
             if (!spot) spot = SemiFunc.LevelPointGetFurthestFromPlayer(pos, 5f);
-            bool arrived = false;
+            bool found = false;
             if (spot)
             {
                 destination = spot.transform.position.ToVec3();
-                arrived = true;
+                found = true;
             }
             else
             {
@@ -423,7 +423,7 @@ public sealed class RepoGameBridge : IRepoGameBridge
             // Leaving is started whether or not a point was found. The return value only tells
             // whether `destination` holds one.
             SemiFunc.EnemyLeaveStart(ge);
-            return arrived;
+            return found;
         }
         catch (Exception ex) { ModLog.WarnThrottled("TryPickLeaveDestination", "[Game] TryPickLeaveDestination failed: " + ex.Message); return false; }
     }
