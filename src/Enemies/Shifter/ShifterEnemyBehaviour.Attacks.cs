@@ -314,7 +314,7 @@ namespace RallaNix.Enemies.Shifter
             {
                 ModLog.WarnThrottled("WhipTarget",
                     $"[Shifter] whip target not found ({command}, view {viewId})",
-                    VoicePrepareLateRetrySeconds);
+                    30f);
             }
             drone.SetWhip(command, point, player, obj);
         }
@@ -478,7 +478,7 @@ namespace RallaNix.Enemies.Shifter
 
         private void SpawnBomb(Vector3 position, Vector3 velocity, int damage)
         {
-            ShifterBomb.Launch(position, velocity, RunSpeed, damage,
+            ShifterBomb.Launch(position, velocity, 3.8f, damage,
                 1.2f, 3f, EnemyRoot, GameEnemy, BombTickClip(),
                 () => ReportLocalHit(AttackKind.Grenade));
             PlaySound(bombDropSound, position);

@@ -17,7 +17,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		float distance = delta.magnitude;
 		// Very short moves skip the cast. This also keeps delta / distance away from dividing by
 		// zero.
-		if (distance < SemibotCeilingMargin) {
+		if (distance < 0.05f) {
 			return false;
 		}
 		return ShifterPhysics.SphereCast(from + BodyCenterOffset, BodySweepRadius, delta / distance, distance, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, skipStartOverlap: true, out var _);
@@ -38,7 +38,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 	private Vector3 LimitFlyHeight(Vector3 want) {
 		Vector3 origin = want + BodyCenterOffset;
 		// With no floor within this length, the wanted point is returned unchanged.
-		if (!TryHitSolid(origin, Vector3.down, VoicePrepareLateRetrySeconds, out var distance)) {
+		if (!TryHitSolid(origin, Vector3.down, 30f, out var distance)) {
 			return want;
 		}
 		float floorY = origin.y - distance;
@@ -509,7 +509,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			return;
 		}
 		if (kind < 0 || kind >= 5) {
-			ModLog.WarnThrottled("ShifterHitRPC", $"[Shifter] ignored invalid attack kind from client: {kind}", VoicePrepareLateRetrySeconds);
+			ModLog.WarnThrottled("ShifterHitRPC", $"[Shifter] ignored invalid attack kind from client: {kind}", 30f);
 		} else {
 			RecordHit((AttackKind)kind);
 		}
@@ -524,7 +524,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		}
 		int count = ((MetaManager.instance != null && MetaManager.instance.colors != null) ? MetaManager.instance.colors.Count : 0);
 		if (colorIndex < 0 || colorIndex >= count) {
-			ModLog.WarnThrottled("ShifterColorRPC", $"[Shifter] ignored invalid color index from host: {colorIndex}", VoicePrepareLateRetrySeconds);
+			ModLog.WarnThrottled("ShifterColorRPC", $"[Shifter] ignored invalid color index from host: {colorIndex}", 30f);
 		} else {
 			ApplyColor(colorIndex);
 		}
@@ -536,7 +536,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			return;
 		}
 		if (!Enum.IsDefined(typeof(Form), form)) {
-			ModLog.WarnThrottled("ShifterFormRPC", $"[Shifter] ignored invalid form from host: {form}", VoicePrepareLateRetrySeconds);
+			ModLog.WarnThrottled("ShifterFormRPC", $"[Shifter] ignored invalid form from host: {form}", 30f);
 		} else {
 			ApplyForm((Form)form);
 		}
@@ -549,7 +549,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		}
 		// Valid cannon states are 0 to 3.
 		if (state < 0 || state > 3) {
-			ModLog.WarnThrottled("ShifterCannonRPC", $"[Shifter] ignored invalid cannon state from host: {state}", VoicePrepareLateRetrySeconds);
+			ModLog.WarnThrottled("ShifterCannonRPC", $"[Shifter] ignored invalid cannon state from host: {state}", 30f);
 		} else {
 			ApplyCannon(state, aim, chargeSeconds);
 		}
@@ -561,7 +561,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			return;
 		}
 		if (!Enum.IsDefined(typeof(WhipCommand), command)) {
-			ModLog.WarnThrottled("ShifterWhipRPC", $"[Shifter] ignored invalid whip command from host: {command}", VoicePrepareLateRetrySeconds);
+			ModLog.WarnThrottled("ShifterWhipRPC", $"[Shifter] ignored invalid whip command from host: {command}", 30f);
 		} else {
 			ApplyWhip((WhipCommand)command, point, viewId, null, null);
 		}
@@ -573,7 +573,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			return;
 		}
 		if (phase < 0 || phase > 2) {
-			ModLog.WarnThrottled("ShifterWindRPC", $"[Shifter] ignored invalid wind phase from host: {phase}", VoicePrepareLateRetrySeconds);
+			ModLog.WarnThrottled("ShifterWindRPC", $"[Shifter] ignored invalid wind phase from host: {phase}", 30f);
 		} else {
 			ApplyWind(phase, origin, ClampDamage(damage));
 		}
@@ -657,7 +657,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			_escaping = false;
 			BeginWarpFx(appear: true, dest);
 		} else {
-			ModLog.WarnThrottled("ShifterEscapeRPC", $"[Shifter] ignored invalid escape message from host: phase={phase}", VoicePrepareLateRetrySeconds);
+			ModLog.WarnThrottled("ShifterEscapeRPC", $"[Shifter] ignored invalid escape message from host: phase={phase}", 30f);
 		}
 	}
 

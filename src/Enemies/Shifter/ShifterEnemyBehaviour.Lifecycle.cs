@@ -79,9 +79,9 @@ namespace RallaNix.Enemies.Shifter
                     _stagePoint.y -= 2.25f * dt;
                     Vector3 p = LimitFlyHeight(_stagePoint);
                     // If LimitFlyHeight pushed the lowered point back up by more than
-                    // SemibotCeilingMargin, the floor has stopped the descent. A running
+                    // 0.05, the floor has stopped the descent. A running
                     // stuck-fire timer also ends it.
-                    bool ceilingStop = p.y > _stagePoint.y + SemibotCeilingMargin || _stuckFireTimer > 0f;
+                    bool ceilingStop = p.y > _stagePoint.y + 0.05f || _stuckFireTimer > 0f;
                     if (above < 0f || ceilingStop)
                     {
                         // Tells the caller to halt this frame; the stage or mode has already been
@@ -323,9 +323,9 @@ namespace RallaNix.Enemies.Shifter
         {
             Vector3 toFrom = new Vector3(from.x - eye.x, 0f, from.z - eye.z);
             float len = toFrom.magnitude;
-            // When the drone is within SpawnFxDelay of the target horizontally, a fixed forward
+            // When the drone is within 0.1 m of the target horizontally, a fixed forward
             // direction replaces the division by a near-zero length.
-            Vector3 dir = len > SpawnFxDelay ? toFrom / len : Vector3.forward;
+            Vector3 dir = len > 0.1f ? toFrom / len : Vector3.forward;
 
             if (TryOverwatchPointAt(from, eye, aim, dir, 4f, out point))
                 return true;
@@ -436,7 +436,7 @@ namespace RallaNix.Enemies.Shifter
         /// </summary>
         private ShifterConfig ShifterSettings => Parameters as ShifterConfig;
 
-        private float TransformSeconds => ShifterSettings?.TransformSeconds ?? HurtSeenSeconds;
+        private float TransformSeconds => ShifterSettings?.TransformSeconds ?? ShifterDefaults.TransformSeconds;
 
         private ShifterSpawnForm SpawnFormSetting =>
             ShifterSettings?.SpawnForm ?? ShifterSpawnForm.DroneAfterTransform;
@@ -639,7 +639,7 @@ namespace RallaNix.Enemies.Shifter
             BindVisual();
             if (_spawnGraceTimer > 0f) _spawnGraceTimer -= dt;
 
-            // A presence failure is logged, throttled by VoicePrepareLateRetrySeconds, and never
+            // A presence failure is logged, throttled to once per 30 s, and never
             // stops the frame.
             try
             {
@@ -648,7 +648,7 @@ namespace RallaNix.Enemies.Shifter
             catch (Exception e)
             {
                 ModLog.WarnThrottled("shifter.presenceUpdate", "[Shifter] presence update failed: " + e.Message,
-                                     VoicePrepareLateRetrySeconds);
+                                     30f);
             }
 
             // Hooks are retried every frame until each reports success; detection is reapplied

@@ -357,11 +357,11 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         }
 
         // Step aside for anyone in the way, keep the idle spot otherwise; once nudging, small
-        // pushes below the ceiling margin end it
+        // pushes of 0.05 or less end it
         Vec3 sep = SeparationOffset();
-        // The nudge starts above 0.2 and then lasts while the push exceeds SemibotCeilingMargin,
+        // The nudge starts above 0.2 and then lasts while the push exceeds 0.05,
         // so small jitter does not toggle it every frame.
-        _idleNudging = _idleNudging ? sep.Magnitude > SemibotCeilingMargin : sep.Magnitude > 0.2f;
+        _idleNudging = _idleNudging ? sep.Magnitude > 0.05f : sep.Magnitude > 0.2f;
         if (_idleNudging)
         {
             EndLookout();
@@ -454,7 +454,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             }
 
             _destination = Game.ClampToReachable(this, _destination);
-            _modeTimer = HurtSeenSeconds;
+            _modeTimer = 10f;
         }
 
         if (WalkAndCheckArrived(_destination, RunSpeed, 1f, dt))

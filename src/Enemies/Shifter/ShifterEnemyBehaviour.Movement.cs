@@ -50,7 +50,7 @@ namespace RallaNix.Enemies.Shifter
             }
             if (state == 2)
             {
-                _chargeDuration = Mathf.Max(SemibotCeilingMargin, chargeSeconds);
+                _chargeDuration = Mathf.Max(0.05f, chargeSeconds);
                 _chargeTime = 0f;
                 var muzzle = Position.ToUnity();
                 if (semibotVisual != null && semibotVisual.Drone != null)
@@ -827,7 +827,7 @@ namespace RallaNix.Enemies.Shifter
         {
             var touching = new System.Collections.Generic.List<string>();
             var hits = Physics.OverlapSphere(
-                bodyPos + BodyCenterOffset, BodySweepRadius + SpawnFxDelay,
+                bodyPos + BodyCenterOffset, BodySweepRadius + 0.1f,
                 ~0, QueryTriggerInteraction.Ignore);
             foreach (var collider in hits)
             {
@@ -991,6 +991,6 @@ namespace RallaNix.Enemies.Shifter
         private float BodySweepRadius => (_capsule != null
                                              ? Mathf.Max(_capsule.bounds.extents.x, _capsule.bounds.extents.y,
                                                  _capsule.bounds.extents.z)
-                                             : 0f) + SemibotCeilingMargin;
+                                             : 0f) + 0.05f;
     }
 }

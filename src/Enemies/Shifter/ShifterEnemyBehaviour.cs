@@ -436,7 +436,7 @@ namespace RallaNix.Enemies.Shifter
         {
           // The 4 and 2 passed here are also written as literals in the log texts and leave
           // reasons, so change them together. The 5 equals AttackKindCount.
-          _fight = new ShifterFightRecord(4, 2, HurtSeenSeconds, 5);
+          _fight = new ShifterFightRecord(4, 2, 10f, 5);
         }
         return _fight;
       }
@@ -471,10 +471,10 @@ namespace RallaNix.Enemies.Shifter
         _ignoreSightTimer -= dt;
       }
       // Tick returns true on the frame the fight record ends because the target was not found
-      // again for HurtSeenSeconds.
+      // again for 10 s.
       if (Fight.Tick(dt))
       {
-        ModLog.Debug(() => string.Format("[Shifter] fight over (not found again for {0:F0}s)", HurtSeenSeconds));
+        ModLog.Debug(() => string.Format("[Shifter] fight over (not found again for {0:F0}s)", 10f));
       }
     }
 
@@ -580,9 +580,9 @@ namespace RallaNix.Enemies.Shifter
         return;
       }
       ModLog.Debug(() => string.Format("[Shifter] search failed -> react at once (lost {0}/{1}, ", Fight.LostFights, 2)
-        + string.Format("fight ends in {0:F0}s)", HurtSeenSeconds));
+        + string.Format("fight ends in {0:F0}s)", 10f));
       // Idle is used so the shifter can notice the target again right away. The fight record keeps
-      // its counts until its own countdown of HurtSeenSeconds ends it.
+      // its counts until its own 10 s countdown ends it.
       SetMode(Mode.Idle, "search failed");
     }
 
@@ -815,7 +815,7 @@ namespace RallaNix.Enemies.Shifter
         return;
       }
       // The target may go unseen for up to 4 s before a search starts. Attacking needs sight
-      // within the shorter DroneNoticeSeconds window.
+      // within the shorter 0.6 s window.
       if (!SeenWithin(4f))
       {
         LoseSightInCombat("lost sight");
@@ -824,7 +824,7 @@ namespace RallaNix.Enemies.Shifter
       Vector3 bodyPos = BodyPosition;
       Vector3 targetPos = _target.Position.ToUnity();
       Vector3 aim = TargetAim();
-      bool seenRecently = SeenWithin(DroneNoticeSeconds);
+      bool seenRecently = SeenWithin(0.6f);
       // Movement is stopped each tick before the stage logic runs. Any move command issued later
       // in the same tick, such as in UpdateRecover, comes after this stop.
       CmdStop();
@@ -847,7 +847,7 @@ namespace RallaNix.Enemies.Shifter
         return;
       }
       // Readiness must hold without a break. Any frame that is not ready, or in which the target
-      // was not seen within DroneNoticeSeconds, restarts the ready timer and adds to the
+      // was not seen within 0.6 s, restarts the ready timer and adds to the
       // unreachable time.
       if (!stageReady || !seenRecently)
       {
