@@ -61,8 +61,8 @@ namespace RallaNix.Enemies.Shifter
             _whipPlayer = player;
             _whipPhase = WhipPhase.HoldPlayer;
             // Hold lasts a random 4 to 6 s before the fling.
-            _modeTimer = UnityEngine.Random.Range(4f, 6f);
-            _whipReachTimer = 2.5f;
+            _modeTimer = UnityEngine.Random.Range(WhipHoldMinSeconds, WhipHoldMaxSeconds);
+            _whipReachTimer = WhipReachTimeout;
             _whipTumbleOverrideTimer = 0f;
             _whipTumbleSetTimer = 0f;
             _whipLiftBase = BodyPosition;
@@ -82,7 +82,7 @@ namespace RallaNix.Enemies.Shifter
             PlayerAvatar player = _whipPlayer;
             // Leash of 20 m between the player's body and the hold point.
             if (!ShifterWhipGame.PlayerHoldable(player) ||
-                (player.tumble.rb.position - WhipHoldPoint()).magnitude > 20f)
+                (player.tumble.rb.position - WhipHoldPoint()).magnitude > WhipMaxHoldDistance)
             {
                 ModLog.Debug("[Shifter] whip lost the player");
                 EndWhipToRecover();
@@ -97,7 +97,7 @@ namespace RallaNix.Enemies.Shifter
             }
 
             // Give up when the player stays out of tumbling for too long.
-            _whipReachTimer = player.tumble.isTumbling ? 2.5f : _whipReachTimer - dt;
+            _whipReachTimer = player.tumble.isTumbling ? WhipReachTimeout : _whipReachTimer - dt;
             if (_whipReachTimer <= 0f)
             {
                 ModLog.Debug("[Shifter] whip could not wrap the player");
@@ -113,7 +113,7 @@ namespace RallaNix.Enemies.Shifter
             Vector3 away = player.tumble.rb.position - Position.ToUnity();
             away.y = 0f;
             away = away.sqrMagnitude > 0.0001f ? away.normalized : transform.forward;
-            away = Quaternion.Euler(0f, UnityEngine.Random.Range(-45f, 45f), 0f) * away;
+            away = Quaternion.Euler(0f, UnityEngine.Random.Range(-WhipFlingConeAngle, WhipFlingConeAngle), 0f) * away;
             // The 0.35 upward kick on a unit vector gives about 19° of elevation: (1, 0.35, 0)
             // normalised is roughly (0.94, 0.33, 0).
             Vector3 dir = (away + Vector3.up * 0.35f).normalized;
@@ -130,7 +130,7 @@ namespace RallaNix.Enemies.Shifter
         {
             _whipObject = obj;
             _whipPhase = WhipPhase.HoldObject;
-            _modeTimer = 0.9f; // brief hover before the throw
+            _modeTimer = WhipObjectHoldSeconds; // brief hover before the throw
             // The object is freed from players' grabs before the cable takes it.
             ShifterWhipGame.ReleaseFromPlayers(obj);
             SendWhip(WhipCommand.Object, Vector3.zero,
@@ -168,7 +168,7 @@ namespace RallaNix.Enemies.Shifter
         {
             PhysGrabObject obj = _whipObject;
             if (obj == null || obj.rb == null || !obj.gameObject.activeInHierarchy
-                || (obj.centerPoint - WhipHoldPoint()).magnitude > 20f)
+                || (obj.centerPoint - WhipHoldPoint()).magnitude > WhipMaxHoldDistance)
             {
                 ModLog.Debug("[Shifter] whip lost the object");
                 EndWhipToRecover();
@@ -191,7 +191,7 @@ namespace RallaNix.Enemies.Shifter
             dir = Quaternion.Euler(0f, UnityEngine.Random.Range(-15f, 15f), 0f) * dir;
             // Taken before the throw, so the snap-back click plays where the object left the hook.
             Vector3 fromCenter = obj.centerPoint;
-            ShifterWhipGame.ThrowObject(obj, dir + Vector3.up * 0.35f, 20f, WhipThrowForceMax);
+            ShifterWhipGame.ThrowObject(obj, dir + Vector3.up * WhipThrowUp, WhipThrowForce, WhipThrowForceMax);
             ModLog.Debug(() => $"[Shifter] whip threw object {obj.name}");
             EndWhipToRecover(fromCenter);
         }
@@ -204,7 +204,7 @@ namespace RallaNix.Enemies.Shifter
         {
             ReleaseWhip(thrownAt);
             _whipPhase = WhipPhase.Recover;
-            _modeTimer = 1.5f;
+            _modeTimer = WhipRecoverSeconds;
         }
 
         // Stops the cable and releases whatever it holds.
@@ -350,7 +350,7 @@ namespace RallaNix.Enemies.Shifter
                 _modeEntered = true;
                 Game.AlignAgentToBody(this);
                 _windPhase = 0;
-                _modeTimer = 0.9f;
+                _modeTimer = WindTellSeconds;
                 _windBase = BodyPosition;
                 SendWind(1, Vector3.zero, 0);
                 ModLog.Debug("[Shifter] wind tell");
@@ -358,12 +358,12 @@ namespace RallaNix.Enemies.Shifter
             CmdStop();
             if (_target != null)
             {
-                CmdFace((_target.Position - Position).Horizontal(), 360f);
+                CmdFace((_target.Position - Position).Horizontal(), TurnSpeed);
             }
             _modeTimer -= dt;
             if (_windPhase == 0)
             {
-                CmdFly(LimitFlyHeight(_windBase + Vector3.up * 0.6f), 1.2f, true);
+                CmdFly(LimitFlyHeight(_windBase + Vector3.up * WindRiseHeight), WindRiseSpeed, true);
                 if (_modeTimer > 0f)
                 {
                     return;
@@ -373,11 +373,11 @@ namespace RallaNix.Enemies.Shifter
                 SendWind(2, origin, windDmg);
                 ModLog.Debug(() => $"[Shifter] wind blast (damage {windDmg})");
                 _windPhase = 1;
-                _modeTimer = 1.2f;
+                _modeTimer = WindRecoverSeconds;
             }
             else
             {
-                CmdFly(LimitFlyHeight(_windBase), 8f, true);
+                CmdFly(LimitFlyHeight(_windBase), WindReleaseSpeed, true);
                 if (_modeTimer <= 0f)
                 {
                     FinishAttack(AttackKind.Wind);
@@ -469,8 +469,8 @@ namespace RallaNix.Enemies.Shifter
                 ? flat.normalized
                 : Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward;
             player.tumble.TumbleRequest(true, false);
-            player.tumble.TumbleOverrideTime(1.2f);
-            player.tumble.TumbleForce((dir + Vector3.up * 0.35f).normalized * WindPushForce);
+            player.tumble.TumbleOverrideTime(WindTumbleSeconds);
+            player.tumble.TumbleForce((dir + Vector3.up * WindPushUp).normalized * WindPushForce);
             ModLog.Debug(() =>
                 $"[Shifter] wind hit local player ({distance:F1}m, damage {damage})");
             ReportLocalHit(AttackKind.Wind);
@@ -479,7 +479,7 @@ namespace RallaNix.Enemies.Shifter
         private void SpawnBomb(Vector3 position, Vector3 velocity, int damage)
         {
             ShifterBomb.Launch(position, velocity, 3.8f, damage,
-                1.2f, 3f, EnemyRoot, GameEnemy, BombTickClip(),
+                GrenadeExplosionSize, GrenadeForce, EnemyRoot, GameEnemy, BombTickClip(),
                 () => ReportLocalHit(AttackKind.Grenade));
             PlaySound(bombDropSound, position);
         }
@@ -529,7 +529,7 @@ namespace RallaNix.Enemies.Shifter
             {
                 Vector3 sp = Position.ToUnity();
                 CmdFace(new Vec3(_blasterAim.x - sp.x, 0f, _blasterAim.z - sp.z),
-                    360f);
+                    TurnSpeed);
             }
             // While firing, shots stay within the front arc.
             Vector3 aim = _attackPhase == AttackPhase.Firing ? ClampToFront(_blasterAim) : _blasterAim;
@@ -635,7 +635,7 @@ namespace RallaNix.Enemies.Shifter
             // every 0.15 s.
             if (!_cannonAiming || _aimSendTimer <= 0f)
             {
-                _aimSendTimer = 0.15f;
+                _aimSendTimer = AimSendInterval;
                 SendCannon(1, aim, 0f);
             }
         }
@@ -671,7 +671,7 @@ namespace RallaNix.Enemies.Shifter
         private void SpawnBolt(Vector3 origin, Vector3 dir, bool knockback, int damage,
             Action<bool> onHit)
         {
-            ShifterEnergyBolt.Launch(origin, dir, 14f, damage, 0.3f,
+            ShifterEnergyBolt.Launch(origin, dir, 14f, damage, ShotExplosionSize,
                 knockback, EnemyRoot, GameEnemy, onHit);
             _chargeTime = -1f;
             Drone?.PlayCannonFire();
@@ -688,7 +688,7 @@ namespace RallaNix.Enemies.Shifter
         {
             // Impacts below level 2 are ignored. The slam sound plays at most once per 0.25 s, at
             // full volume for level 3 and up and at 0.7 for level 2.
-            if (level < 2 || Time.time - _lastSlamSoundTime < 0.25f)
+            if (level < 2 || Time.time - _lastSlamSoundTime < SlamSoundInterval)
             {
                 return;
             }
@@ -746,8 +746,8 @@ namespace RallaNix.Enemies.Shifter
                 float charge = Drone != null ? Drone.WindCharge : 0f;
                 // Stunned gives pitch 0.6. Otherwise the pitch follows the wind charge, e.g.
                 // charge 0.5 gives 1.3.
-                float pitch = stunned ? 0.6f : Mathf.Lerp(1f, 1.6f, charge);
-                droneLoopSound.PlayLoop(active, 4f, 4f, pitch,
+                float pitch = stunned ? 0.6f : Mathf.Lerp(1f, WindLoopPitch, charge);
+                droneLoopSound.PlayLoop(active, LoopFadeSpeed, LoopFadeSpeed, pitch,
                     stunned ? 0.5f : 1f);
             }
             catch (Exception ex)
@@ -846,12 +846,12 @@ namespace RallaNix.Enemies.Shifter
         {
             if (avatar == null)
             {
-                return eye + Vector3.up * -0.5f;
+                return eye + Vector3.up * AimOffset;
             }
             float floor_y = avatar.transform.position.y;
             // Never less than 0.2 m above the feet. Eye 1.5 m above the feet gives 1.5 ×
             // AimHeightRatio.
-            float above = Mathf.Max(0.2f, (eye.y - floor_y) * AimHeightRatio);
+            float above = Mathf.Max(AimMinHeight, (eye.y - floor_y) * AimHeightRatio);
             return new Vector3(eye.x, floor_y + above, eye.z);
         }
 

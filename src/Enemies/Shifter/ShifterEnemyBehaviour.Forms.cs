@@ -44,10 +44,10 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		float floorY = origin.y - distance;
 		// Minimum height above the floor. Hover height 0.5 gives 0.7, 0 gives 1, and 1.2 gives
 		// 1.2.
-		float minY = floorY + (_lowFlight ? LowFlightPivotHeight : Mathf.Max((_hoverHeight > 0f) ? _hoverHeight : 1f, 0.7f));
+		float minY = floorY + (_lowFlight ? LowFlightPivotHeight : Mathf.Max((_hoverHeight > 0f) ? _hoverHeight : 1f, FlyClearance));
 		float targetY = Mathf.Max(want.y, minY);
 		float topOffset = (_capsule != null) ? (BodyCenterOffset.y + _capsule.bounds.extents.y) : 0f;
-		float headroom = topOffset + 0.5f;
+		float headroom = topOffset + PropClearance;
 		float radius = (_capsule != null) ? Mathf.Max(_capsule.bounds.extents.x, _capsule.bounds.extents.z) : 0f;
 		// The sphere starts with its bottom 0.3 above the floor, so the floor itself is not hit.
 		Vector3 sweepOrigin = new Vector3(want.x, floorY + 0.3f + radius, want.z);
@@ -69,7 +69,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 	/// Pivot height that puts the capsule bottom 0.15 above the floor. With a bounds centre of 0.6
 	/// and y extent 0.5, the bottom is 0.1 above the pivot, so this is 0.05.
 	/// </summary>
-	private float LowFlightPivotHeight => 0.15f - ((_capsule != null) ? (BodyCenterOffset.y - _capsule.bounds.extents.y) : 0f);
+	private float LowFlightPivotHeight => CableFloorClearance - ((_capsule != null) ? (BodyCenterOffset.y - _capsule.bounds.extents.y) : 0f);
 
 	private bool TryHitSolid(Vector3 from, Vector3 dir, float length, out float distance) {
 		bool result = ShifterPhysics.Raycast(from, dir, length, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, out var hitInfo);
@@ -83,7 +83,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		// The path direction is fetched again every 0.2 s, or when the destination moves more than
 		// 0.5.
 		if (_pathTimer <= 0f || (destination - _pathDest).Magnitude > 0.5f) {
-			_pathTimer = 0.2f;
+			_pathTimer = PathCheckInterval;
 			_pathDest = destination;
 			_pathDir = Game.GetPathDirection(this, destination);
 		}
@@ -99,7 +99,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			return true;
 		}
 		CmdWalk(destination, speed);
-		CmdFace(direction, 360f);
+		CmdFace(direction, TurnSpeed);
 		return false;
 	}
 
@@ -111,9 +111,8 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			return 0f;
 		}
 		float dot = dirA.X * dirB.X + dirA.Z * dirB.Z;
-		// The clamp keeps rounding error inside Acos's domain. 57.29578 converts radians to
-		// degrees.
-		return Mathf.Acos(Mathf.Clamp(dot, -1f, 1f)) * 57.29578f;
+		// The clamp keeps rounding error inside Acos's domain.
+		return Mathf.Acos(Mathf.Clamp(dot, -1f, 1f)) * Mathf.Rad2Deg;
 	}
 
 	private bool WalkAndCheckArrived(Vec3 destination, float speed, float arriveDistance, float dt) {
@@ -126,7 +125,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		}
 		// The mode timer only counts down while the body has been stuck for over 2 s, and reaching
 		// zero counts as arrival. This stops a walk that can't finish from hanging forever.
-		if (Game.GetNotMovingSeconds(this) > 2f) {
+		if (Game.GetNotMovingSeconds(this) > StuckSeconds) {
 			_modeTimer -= dt;
 		}
 		return offset.Magnitude < arriveDistance || _modeTimer <= 0f;
@@ -173,7 +172,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 
 	private void OnGameSpawn() {
 		Game.SpawnTeleport(this);
-		_spawnGraceTimer = 1f;
+		_spawnGraceTimer = SpawnPathGraceSeconds;
 		if (ModLog.Verbose) {
 			ModLog.Debug(() => $"[Shifter] spawned (game spawn) (form={_form}, color={_colorIndex}, presence={_presence:F2}, pos={Position})");
 		}
@@ -395,8 +394,8 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 				_standWait += Time.deltaTime;
 				// Standing up waits until the tilt is 35° or less, or 1.5 s have passed. It then
 				// blends over 0.35 s.
-				if (tilt <= 35f || _standWait >= 1.5f) {
-					_standBlend = Mathf.MoveTowards(_standBlend, 1f, Time.deltaTime / 0.35f);
+				if (tilt <= SemibotStandUpMaxTilt || _standWait >= SemibotStandUpMaxWait) {
+					_standBlend = Mathf.MoveTowards(_standBlend, 1f, Time.deltaTime / SemibotStandUpSeconds);
 				}
 				center = Vector3.Lerp(_droneCapsuleCenter, center, _standBlend);
 				radius = Mathf.Lerp(semibotTumbleColliderRadius, radius, _standBlend);
@@ -508,7 +507,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		if (Game == null || !Game.IsHost()) {
 			return;
 		}
-		if (kind < 0 || kind >= 5) {
+		if (kind < 0 || kind >= AttackKindCount) {
 			ModLog.WarnThrottled("ShifterHitRPC", $"[Shifter] ignored invalid attack kind from client: {kind}", 30f);
 		} else {
 			RecordHit((AttackKind)kind);
@@ -649,11 +648,11 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			return;
 		}
 		// Phase 0 starts the escape. Phase 1 needs a finite destination.
-		if (phase == 0) {
+		if (phase == EscapePhaseHide) {
 			StartEscape();
 			return;
 		}
-		if (phase == 1 && IsFinite(dest)) {
+		if (phase == EscapePhaseAppear && IsFinite(dest)) {
 			_escaping = false;
 			BeginWarpFx(appear: true, dest);
 		} else {

@@ -138,7 +138,7 @@ namespace RallaNix.Enemies.Shifter
             bool hasSight = _target != null && SeenWithin(0.6f);
 
             CmdStop();
-            CmdFace((_lastSeenPosition - Position).Horizontal(), 360f);
+            CmdFace((_lastSeenPosition - Position).Horizontal(), TurnSpeed);
             KeepAiming(hasSight && _target != null ? TargetAim() : AimPointOf(null, _lastSeenPosition.ToUnity()), dt);
             if (!hasSight)
             {
@@ -369,7 +369,7 @@ namespace RallaNix.Enemies.Shifter
                 return null;
             // The retry window is set before the attempt, so a failed lookup is not repeated for 5
             // real seconds. realtimeSinceStartup ignores timeScale.
-            _bombTickRetryAt = Time.realtimeSinceStartup + 5f;
+            _bombTickRetryAt = Time.realtimeSinceStartup + BombTickRetrySeconds;
             try
             {
                 var fromPrefab = BorrowedAssets.GrenadeTickClips();
@@ -439,9 +439,9 @@ namespace RallaNix.Enemies.Shifter
         private float TransformSeconds => ShifterSettings?.TransformSeconds ?? ShifterDefaults.TransformSeconds;
 
         private ShifterSpawnForm SpawnFormSetting =>
-            ShifterSettings?.SpawnForm ?? ShifterSpawnForm.DroneAfterTransform;
+            ShifterSettings?.SpawnForm ?? ShifterDefaults.SpawnForm;
 
-        private float DroneDetectionRadiusSetting => ShifterSettings?.DroneDetectionRadius ?? 12f;
+        private float DroneDetectionRadiusSetting => ShifterSettings?.DroneDetectionRadius ?? ShifterDefaults.DroneDetectionRadius;
 
         /// <summary>
         /// The default is one string with '|' between phrases.
@@ -449,19 +449,19 @@ namespace RallaNix.Enemies.Shifter
         private string ChatPhrasesSetting =>
             ShifterSettings?.ChatPhrases ?? "hello?|is anyone there?|wait for me|this way|i found something|let's go|hmm|over here|help me|sos sos|please help|i need help|i'm stuck|i can't move|come here quick|don't leave me|can anyone hear me?|please come back";
 
-        private int BombDamageSetting => ShifterSettings?.BombDamage ?? 100;
+        private int BombDamageSetting => ShifterSettings?.BombDamage ?? ShifterDefaults.BombDamage;
 
-        private int CableSwingDamageSetting => ShifterSettings?.CableSwingDamage ?? 15;
+        private int CableSwingDamageSetting => ShifterSettings?.CableSwingDamage ?? ShifterDefaults.CableSwingDamage;
 
-        private int WhipThrowDamageSetting => ShifterSettings?.WhipThrowDamage ?? 50;
+        private int WhipThrowDamageSetting => ShifterSettings?.WhipThrowDamage ?? ShifterDefaults.WhipThrowDamage;
 
-        private int WindDamageSetting => ShifterSettings?.WindDamage ?? 20;
+        private int WindDamageSetting => ShifterSettings?.WindDamage ?? ShifterDefaults.WindDamage;
 
-        private int EnergyShotDamageSetting => ShifterSettings?.EnergyShotDamage ?? 25;
+        private int EnergyShotDamageSetting => ShifterSettings?.EnergyShotDamage ?? ShifterDefaults.EnergyShotDamage;
 
-        private int BodyExplosionDamageSetting => ShifterSettings?.BodyExplosionDamage ?? 100;
+        private int BodyExplosionDamageSetting => ShifterSettings?.BodyExplosionDamage ?? ShifterDefaults.BodyExplosionDamage;
 
-        private bool TransformInvincibleSetting => ShifterSettings?.TransformInvincible ?? true;
+        private bool TransformInvincibleSetting => ShifterSettings?.TransformInvincible ?? ShifterDefaults.TransformInvincible;
 
         private Vector3 BodyPosition
         {
@@ -538,9 +538,9 @@ namespace RallaNix.Enemies.Shifter
             _presenceTarget = 0f;
             semibotVisual?.SetPresence(0f);
             _spawnFxTimer = SpawnFxDelay;
-            _voicePrepareTimer = UnityEngine.Random.Range(1f, 8f);
+            _voicePrepareTimer = UnityEngine.Random.Range(VoicePrepareMinSeconds, VoicePrepareMaxSeconds);
             _voicePrepareFailures = 0;
-            _spawnGraceTimer = 1f;
+            _spawnGraceTimer = SpawnPathGraceSeconds;
             _enableTime = Time.time;
             _collapsedSeconds = 0f;
             if (ModLog.Verbose)
@@ -680,7 +680,7 @@ namespace RallaNix.Enemies.Shifter
             if (_shapeCaptured) UpdateBodyShape();
             UpdateKillLookAt();
             TickLocalizedName(dt, DisplayNameEn, DisplayNameJa);
-            if (IsLocked) Game.HoldInPlace(this, 0.3f);
+            if (IsLocked) Game.HoldInPlace(this, HoldSeconds);
             UpdateCannonVisual(dt);
             UpdateVoicePrepare(dt);
             UpdatePendingChat();
@@ -752,7 +752,7 @@ namespace RallaNix.Enemies.Shifter
                 bool transforming = _mode == Mode.Transform;
                 // Passes 3 when the despawn hits mid-transform, else 0.
                 WarpOut($"despawn requested by game (mode was {_mode}, cause={Game.DescribeDespawnCause(this)})",
-                        transforming ? 3f : 0f);
+                        transforming ? WarpRespawnSeconds : 0f);
                 return;
             }
 

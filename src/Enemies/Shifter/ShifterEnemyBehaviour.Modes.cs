@@ -20,9 +20,9 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         {
             Vector3 bodyPos = Position.ToUnity();
             // && binds before ||, so a return flight always counts as trying while other moves
-            // count only when driving in a walking mode. The 1.5f is passed through as the stuck
+            // count only when driving in a walking mode. WalkStuckSeconds is the stuck
             // limit.
-            if (TickTryingStuck(bodyPos, driving && walking || returning, dt, 1.5f))
+            if (TickTryingStuck(bodyPos, driving && walking || returning, dt, WalkStuckSeconds))
             {
                 if (OnPathApproach && !returning)
                 {
@@ -153,7 +153,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         // Updates happen every 0.25s, and only while the target was seen within 4s. Once sight is
         // older than that, this does not revive it.
         if (!(IsDroneFight(_mode) || _mode == Mode.Stalk) || !SeenWithin(4f)) return;
-        _trackSightTimer = 0.25f;
+        _trackSightTimer = TrackSightInterval;
         Vector3 from = _eye != null ? _eye.position : Position.ToUnity() + BodyCenterOffset;
         Vector3 to = TargetAim();
         // Sight counts only within 15m and with a clear shot.
@@ -173,7 +173,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         Rigidbody rb = body != null ? body.GetComponent<Rigidbody>() : null;
         // Falling faster than 5 down arms a 0.5s window. The timer keeps falling below zero, and
         // only values above zero matter.
-        if (rb != null && rb.linearVelocity.y < -5f) _fallTimer = 0.5f;
+        if (rb != null && rb.linearVelocity.y < -FallSpeed) _fallTimer = FallMemorySeconds;
         else _fallTimer -= dt;
     }
 
@@ -183,13 +183,13 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
     {
         // The grab check runs before the fall check, so a shifter grabbed within 3s and then
         // dropped still counts as hurt by a player.
-        if (Time.time - _lastGrabbedTime <= 3f) return "";
+        if (Time.time - _lastGrabbedTime <= HurtGrabbedSeconds) return "";
         if (_fallTimer > 0f) return "fell";
         float nearest = NearestPlayerDistance(BodyPosition);
         bool swungRecently = _lastSeenTime > 0f && SeenWithin(HurtSeenSeconds);
         // A non-player reason needs both conditions: no active player within 15m and no sighting
         // within HurtSeenSeconds. A player at 20m seen a moment ago still counts as the attacker.
-        return nearest > 15f && !swungRecently
+        return nearest > HurtPlayerRange && !swungRecently
             ? "no player within 15m"
             : "";
     }
@@ -208,7 +208,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         if (_voicePrepareTimer > 0f) return;
         if (NearestPlayerDistance(BodyPosition) <= 15f)
         {
-            _voicePrepareTimer = 1f;
+            _voicePrepareTimer = VoicePrepareNearRetrySeconds;
             return;
         }
 
@@ -225,8 +225,8 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         // Failures retry after 5s. From the third failure on, retries wait
         // VoicePrepareLateRetrySeconds.
         if (_voice.Ensure(body)) _voicePrepareTimer = -1f;
-        else if (++_voicePrepareFailures >= 3) _voicePrepareTimer = VoicePrepareLateRetrySeconds;
-        else _voicePrepareTimer = 5f;
+        else if (++_voicePrepareFailures >= VoicePrepareMaxFailures) _voicePrepareTimer = VoicePrepareLateRetrySeconds;
+        else _voicePrepareTimer = VoicePrepareRetrySeconds;
     }
 
     // Rare chat phrase in body form, spoken only near a player and sent to the other clients
@@ -234,24 +234,24 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
     {
         if (_form != Form.Semibot || _mode == Mode.Transform || Game.IsStunned(this)) return;
         // A negative timer means no roll yet. The first line comes 5–15s in.
-        if (_chatTimer < 0f) _chatTimer = UnityEngine.Random.Range(5f, 15f); // first roll happens soon after spawn
+        if (_chatTimer < 0f) _chatTimer = UnityEngine.Random.Range(ChatFirstMinSeconds, ChatFirstMaxSeconds); // first roll happens soon after spawn
         _chatTimer -= dt;
         if (_chatTimer > 0f) return;
         string[] phrases = ChatPhraseList.Parse(ChatPhrasesSetting);
         // With no phrases, a line playing, or nobody within 15m, the check repeats every second. A
         // voice that is not ready rechecks every half second below.
-        if (phrases.Length == 0 || _voice.IsSpeaking || NearestPlayerDistance(Position.ToUnity()) > 15f)
+        if (phrases.Length == 0 || _voice.IsSpeaking || NearestPlayerDistance(Position.ToUnity()) > ChatHearRange)
         {
             _chatTimer = 1f;
             return;
         }
         if (!CanStartChat())
         {
-            _chatTimer = 0.5f;
+            _chatTimer = ChatRetrySeconds;
             return;
         }
 
-        _chatTimer = UnityEngine.Random.Range(20f, 45f);
+        _chatTimer = UnityEngine.Random.Range(ChatMinSeconds, ChatMaxSeconds);
         string phrase = phrases[UnityEngine.Random.Range(0, phrases.Length)];
         ModLog.Debug(() => $"[Shifter] chat: \"{phrase}\"");
         ApplyChat(phrase);
@@ -268,7 +268,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             // Only one line is held. A newer line replaces the older one, and each line is held
             // for 2s at most.
             _pendingChat = text;
-            _pendingChatDeadline = Time.time + 2f;
+            _pendingChatDeadline = Time.time + ChatPendingMaxSeconds;
         }
     }
 
@@ -282,7 +282,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         Transform body = Game.GetBodyTransform(this);
         if (body == null || !CanStartChat()) return false;
         // Lines are spaced at least 0.5s apart.
-        _nextChatStartTime = Time.time + 0.5f; // pace lines so they do not chain back to back
+        _nextChatStartTime = Time.time + ChatStartGapSeconds; // pace lines so they do not chain back to back
         _voice.Speak(body, text);
         return true;
     }
@@ -347,9 +347,9 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         {
             _modeEntered = true;
             Game.AlignAgentToBody(this);
-            _modeTimer = UnityEngine.Random.Range(2f, 5f);
+            _modeTimer = UnityEngine.Random.Range(IdleMinSeconds, IdleMaxSeconds);
             // In body form there is a 35% chance of 2 extra idle seconds with the map open.
-            if (_form == Form.Semibot && UnityEngine.Random.value < 0.35f)
+            if (_form == Form.Semibot && UnityEngine.Random.value < IdleMapChance)
             {
                 _modeTimer += 2f;
                 SetMapOpen(true);
@@ -365,7 +365,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         if (_idleNudging)
         {
             EndLookout();
-            CmdWalk(Position + sep * 1.5f, 2f);
+            CmdWalk(Position + sep * 1.5f, WalkSpeed);
         }
         else
         {
@@ -395,12 +395,12 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
                 return;
             }
 
-            _modeTimer = 5f;
-            _roamWithMap = _form == Form.Semibot && UnityEngine.Random.value < 0.2f;
+            _modeTimer = RoamTimeout;
+            _roamWithMap = _form == Form.Semibot && UnityEngine.Random.value < RoamMapChance;
             SetMapOpen(_roamWithMap);
         }
 
-        float arrival = _roamWithMap ? 1f : 2f;
+        float arrival = _roamWithMap ? WalkSpeed * MapWalkMultiplier : WalkSpeed;
         if (WalkAndCheckArrived(_destination, arrival, 1f, dt))
         {
             SetMode(Mode.Idle, "roam arrived/timeout");
@@ -425,7 +425,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         bool blocked = _walkBlocked;
         if (blocked && ModLog.Verbose)
             ModLog.Debug(() => $"[Shifter] investigate blocked on path ({(_destination - Position).Horizontal().Magnitude:F1}m left) -> treat as arrived");
-        if (_lookout || blocked || WalkAndCheckArrived(_destination, 2f, 1f, dt))
+        if (_lookout || blocked || WalkAndCheckArrived(_destination, WalkSpeed, 1f, dt))
         {
             // A drone must finish looking up at the noise spot before going idle. A body goes idle
             // on arrival.
@@ -471,7 +471,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             _modeEntered = true;
             Game.AlignAgentToBody(this);
             // A drone stares 0.6s before engaging.
-            _modeTimer = drone ? 0.6f : UnityEngine.Random.Range(NoticeMinSeconds, NoticeMaxSeconds);
+            _modeTimer = drone ? DroneNoticeSeconds : UnityEngine.Random.Range(NoticeMinSeconds, NoticeMaxSeconds);
         }
         if (_target == null || !SeenWithin(4f))
         {
@@ -486,7 +486,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
 
         Vec3 to = (_target.Position - Position).Horizontal();
         CmdStop();
-        CmdFace(to, drone ? 360f : NoticeTurnSpeed);
+        CmdFace(to, drone ? TurnSpeed : NoticeTurnSpeed);
         if (drone)
         {
             KeepAiming(TargetAim(), dt);
@@ -522,31 +522,31 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         Vec3 toTarget = (_target.Position - Position).Horizontal();
         float distance = toTarget.Magnitude;
 
-        bool fleeing = Game.GetTargetHorizontalSpeed(_target) >= 3.5f;
+        bool fleeing = Game.GetTargetHorizontalSpeed(_target) >= TargetRunningSpeed;
         // Running starts beyond 6m, or beyond 3.5m while the target moves at 3.5 or faster. It
         // stops only under 4m with the target not fleeing, so there is a band in between that
         // keeps the current gait.
-        if (!_stalkRunning && (distance > 6f || fleeing && distance > 3.5f))
+        if (!_stalkRunning && (distance > StalkRunDistance || fleeing && distance > 3.5f))
             _stalkRunning = true;
-        else if (_stalkRunning && distance < 4f && !fleeing)
+        else if (_stalkRunning && distance < StalkWalkDistance && !fleeing)
             _stalkRunning = false;
 
         Vec3 setpoint = SeparationOffset();
         // This is 2.5m short of the target on the line toward it, plus separation. With a target
         // 10m away, the point is 7.5m from the shifter.
-        Vec3 holdPoint = _target.Position - toTarget.Normalized() * 2.5f + setpoint;
+        Vec3 holdPoint = _target.Position - toTarget.Normalized() * StalkKeepDistance + setpoint;
         // Holding starts at 4m and ends only past StalkResumeDistance, so the stalk does not
         // flicker at the edge.
-        _stalkHolding = _stalkHolding ? distance <= StalkResumeDistance : distance <= 4f;
+        _stalkHolding = _stalkHolding ? distance <= StalkResumeDistance : distance <= StalkStopDistance;
         if (!_stalkHolding)
         {
-            WalkFacingPath(holdPoint, _stalkRunning ? RunSpeed : 2f, StalkTurnInPlaceAngle, dt);
+            WalkFacingPath(holdPoint, _stalkRunning ? RunSpeed : WalkSpeed, StalkTurnInPlaceAngle, dt);
         }
         else
         {
             _stalkRunning = false;
             CmdStop();
-            CmdFace(toTarget, 360f);
+            CmdFace(toTarget, TurnSpeed);
         }
     }
 
@@ -567,7 +567,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         CmdFlyPinned();
         if (_target != null)
         {
-            CmdFace((_target.Position - Position).Horizontal(), 360f);
+            CmdFace((_target.Position - Position).Horizontal(), TurnSpeed);
             KeepAiming(TargetAim(), dt);
         }
 
@@ -605,10 +605,10 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         float above = BodyPosition.y - eye.y;
         // The drone must be between 1.5m below and 3m above the target's eyes, or no cable attack
         // starts.
-        if (above < -1.5f || above > 3f) return false;
+        if (above < -1.5f || above > CableMaxBodyHeight) return false;
         // Straight up from the target's eyes, a cover hit right above it
         if (!ShifterPhysics.Raycast(eye, Vector3.up,
-                1.2f, CoverLayers, EnemyRoot, true, out RaycastHit cover)) return false;
+                CableCoverHeight, CoverLayers, EnemyRoot, true, out RaycastHit cover)) return false;
         _cablePoint = under;
         SetMode(Mode.DroneCable, $"target hiding under {cover.collider.name} " +
                                  $"({cover.distance:F1}m above the eyes, drone {above:F1}m higher, last navmesh {under})");
@@ -626,14 +626,14 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             _modeEntered = true;
             _cablePhase = 0;
             // The drone has 6s to get over the spot before the fight picks another attack.
-            _modeTimer = 6f;
+            _modeTimer = CableApproachSeconds;
             _cableHits = 0;
             _lowFlight = true;
         }
 
         Vector3 bodyPos = BodyPosition;
         CmdStop();
-        if (_target != null) CmdFace((_target.Position - Position).Horizontal(), 360f);
+        if (_target != null) CmdFace((_target.Position - Position).Horizontal(), TurnSpeed);
         CmdFly(_cablePoint, 4.5f, false);
         _modeTimer -= dt;
         switch (_cablePhase)
@@ -641,7 +641,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             case 0: // hovering until over the hiding spot, then attack
                 // The distance is horizontal only. The height is left to the low flight.
                 float dist = new Vector2(bodyPos.x - _cablePoint.x, bodyPos.z - _cablePoint.z).magnitude;
-                if (dist <= 1.2f)
+                if (dist <= CableArriveDistance)
                 {
                     _cablePhase = 1;
                     _modeTimer = ShifterDroneVisual.CableSwingTotalSeconds;
@@ -671,7 +671,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
                 {
                     _cablePhase = 2;
                     // 1.5s is left for the arms to go back before the attack ends.
-                    _modeTimer = 1.5f;
+                    _modeTimer = CableRecoverSeconds;
                     SendCable(false);
                 }
 
@@ -692,7 +692,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         Vector3 e = _target.Position.ToUnity();
         float flat = new Vector2(e.x - bodyPos.x, e.z - bodyPos.z).magnitude;
         // A strike reaches 2m across and 1.5m up or down from the body.
-        bool inReach = flat <= 2f && Mathf.Abs(e.y - bodyPos.y) <= 1.5f;
+        bool inReach = flat <= CableReach && Mathf.Abs(e.y - bodyPos.y) <= CableReachHeight;
         int damage = CableSwingDamageSetting;
         PlayerAvatar p = Game.GetPlayerAvatar(_target);
         int hp = p != null && p.playerHealth != null ? p.playerHealth.health : -1;
@@ -707,7 +707,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
     {
         _lowFlight = false;
         // TryStartCable refuses for 3s after this.
-        _cableRetryTimer = 3f;
+        _cableRetryTimer = CableRetrySeconds;
         if (_cableSwinging) SendCable(false);
     }
 
@@ -754,7 +754,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         forward.y = 0f;
         // A forward pointing straight up or down flattens to zero, so world forward is used.
         forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
-        return body + BodyCenterOffset + forward * WhipHoldDistance - Vector3.up * 0.6f;
+        return body + BodyCenterOffset + forward * WhipHoldDistance - Vector3.up * WhipHoldDrop;
     }
 
     // Whip attack: a tell while the aim tracks the target, then the lash, then holding what it caught
@@ -781,11 +781,11 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         }
 
         CmdStop();
-        if (_whipPhase == WhipPhase.Tell && _target != null) CmdFace((_target.Position - Position).Horizontal(), 360f);
+        if (_whipPhase == WhipPhase.Tell && _target != null) CmdFace((_target.Position - Position).Horizontal(), TurnSpeed);
         if (_whipPhase == WhipPhase.HoldPlayer)
         {
             // The lift rises 0.35 per second and stops at 2.5, reached after about 7.1s.
-            _whipLift = Mathf.Min(2.5f, _whipLift + 0.35f * dt);
+            _whipLift = Mathf.Min(WhipLiftMax, _whipLift + WhipLiftSpeed * dt);
             CmdFly(LimitFlyHeight(_whipLiftBase + Vector3.up * _whipLift), 0.7f, true);
         }
         else CmdFlyPinned();
@@ -827,7 +827,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         Vector3 toAim = aimTo - _whipLashFrom;
         // The lash reaches 1.5m past the aim and is capped at 8m: a 4m aim gives 5.5m, a 7m aim
         // gives 8m.
-        _whipLashLength = Mathf.Min(toAim.magnitude + 1.5f, 8f);
+        _whipLashLength = Mathf.Min(toAim.magnitude + WhipOvershoot, WhipMaxLength);
         // A zero-length aim has no direction, so the body's forward is used.
         _whipLashDir = toAim.sqrMagnitude > 0.0001f ? toAim.normalized : base.transform.forward;
         _whipLashDone = 0f;

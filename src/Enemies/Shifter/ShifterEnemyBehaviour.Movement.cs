@@ -98,7 +98,7 @@ namespace RallaNix.Enemies.Shifter
                 _settling = true;
                 // Waits up to 3 s for the visual to settle. The transform starts when it settles
                 // or when that time runs out.
-                _modeTimer = 3f;
+                _modeTimer = SettleMaxSeconds;
                 SetMapOpen(false);
             }
             if (!_transformStarted)
@@ -117,7 +117,7 @@ namespace RallaNix.Enemies.Shifter
                 _modeTimer = sequence;
                 // The timeout runs 3 s longer than the sequence. If it runs out, the transform is
                 // abandoned through an escape.
-                _transformTimeout = sequence + 3f;
+                _transformTimeout = sequence + TransformTimeoutExtra;
                 var explosionDamage = BodyExplosionDamageSetting;
                 BeginTransformVisual(explosionDamage);
                 Game.SendRpc(this,
@@ -159,7 +159,7 @@ namespace RallaNix.Enemies.Shifter
 
         private void WarpReset(string reason)
         {
-            WarpOut(reason, 3f);
+            WarpOut(reason, WarpRespawnSeconds);
         }
 
         private void EscapeTransform(string reason)
@@ -181,7 +181,7 @@ namespace RallaNix.Enemies.Shifter
             Game.SendRpc(this,
                 nameof(DalvirenShifterEscapeRPC),
                 false,
-                0,
+                EscapePhaseHide,
                 Vector3.zero);
         }
 
@@ -189,7 +189,7 @@ namespace RallaNix.Enemies.Shifter
         {
             _escaping = true;
             _escapeMoved = false;
-            _escapeTimer = 3f;
+            _escapeTimer = EscapeHideSeconds;
             _propSoundTimer = -1f;
             _propStartupDone = false;
             var drone = Drone;
@@ -214,7 +214,7 @@ namespace RallaNix.Enemies.Shifter
                 _escaping = false;
                 return;
             }
-            if (!Game.TryRelocate(this, RelocateMinDistance, 35f, out var dest))
+            if (!Game.TryRelocate(this, RelocateMinDistance, RelocateMaxDistance, out var dest))
             {
                 ModLog.Debug(() => "[Shifter] escape transform: no relocation point; despawning instead");
                 _escaping = false;
@@ -236,7 +236,7 @@ namespace RallaNix.Enemies.Shifter
             Game.SendRpc(this,
                 nameof(DalvirenShifterEscapeRPC),
                 false,
-                1,
+                EscapePhaseAppear,
                 dest);
         }
 
@@ -260,7 +260,7 @@ namespace RallaNix.Enemies.Shifter
             _blinking = false;
             _escaping = false;
             _settling = false;
-            _warpTimer = 0.4f;
+            _warpTimer = WarpSeconds;
             _warpDespawned = false;
             _warpRetried = false;
             SetMapOpen(false);
@@ -279,7 +279,7 @@ namespace RallaNix.Enemies.Shifter
             if (!_warpDespawned)
             {
                 _warpDespawned = true;
-                _warpWaitTimer = 3f;
+                _warpWaitTimer = WarpDespawnWaitSeconds;
                 Game.RequestDespawn(this);
                 // Only a positive delay is passed on; zero leaves the respawn delay unchanged.
                 if (_warpRespawnDelay > 0f)
@@ -296,7 +296,7 @@ namespace RallaNix.Enemies.Shifter
             if (!_warpRetried)
             {
                 _warpRetried = true;
-                _warpWaitTimer = 3f;
+                _warpWaitTimer = WarpDespawnWaitSeconds;
                 ModLog.Warn("[Shifter] still not despawned after the warp; requesting despawn again");
                 Game.RequestDespawn(this);
                 return;
@@ -344,7 +344,7 @@ namespace RallaNix.Enemies.Shifter
             var dest = Game.GetDefaultFollowPoint(this);
             // Within 0.8 m no blink happens. It returns false so the caller knows nothing was
             // started.
-            if ((dest - Position.ToUnity()).magnitude < 0.8f)
+            if ((dest - Position.ToUnity()).magnitude < BlinkMinDistance)
             {
                 return false;
             }
@@ -421,7 +421,7 @@ namespace RallaNix.Enemies.Shifter
             if (_presenceTarget >= 1f && semibotVisual != null && semibotVisual.IsCollapsed)
             {
                 _collapsedSeconds += dt;
-                if (_collapsedSeconds >= 2f)
+                if (_collapsedSeconds >= CollapsedForceSeconds)
                 {
                     _collapsedSeconds = 0f;
                     _presence = 1f;
@@ -449,7 +449,7 @@ namespace RallaNix.Enemies.Shifter
                 // apart.
                 var delta = (sum - other.Position).Horizontal();
                 var distance = delta.Magnitude;
-                if (distance >= 1.6f)
+                if (distance >= SeparationRadius)
                 {
                     continue;
                 }
@@ -463,7 +463,7 @@ namespace RallaNix.Enemies.Shifter
                         : new Vec3(-1f, 0f, 0f);
                 // The push grows as they close in: at 1.0 m apart it is (1.6 - 1.0) * 1.5 = 0.9,
                 // and at 0 m it is 2.4. Pushes from several neighbours add up.
-                outward += away * ((1.6f - distance) * 1.5f);
+                outward += away * ((SeparationRadius - distance) * SeparationStrength);
             }
             return outward;
         }
@@ -495,7 +495,7 @@ namespace RallaNix.Enemies.Shifter
                 walking = _moveKind == MoveKind.Walk;
                 // While flying, the agent is kept under the body at a speed of at least 4.5 * 1.5
                 // = 6.75.
-                Game.KeepAgentUnderBody(this, Mathf.Max(_moveSpeed, 4.5f) * 1.5f, 3f);
+                Game.KeepAgentUnderBody(this, Mathf.Max(_moveSpeed, 4.5f) * 1.5f, AgentWarpDistance);
             }
             else
                 switch (_moveKind)
@@ -506,11 +506,11 @@ namespace RallaNix.Enemies.Shifter
                     case MoveKind.Walk:
                         walking = true;
                         // WalkTo is only issued when KeepAgentNearBody returns false.
-                        if (!Game.KeepAgentNearBody(this, 0.7f))
+                        if (!Game.KeepAgentNearBody(this, AgentLeashDistance))
                         {
                             Game.WalkTo(this, _moveDest, _moveSpeed);
                         }
-                        Game.OverrideBodyFollow(this, _moveSpeed + 1f, 8f);
+                        Game.OverrideBodyFollow(this, _moveSpeed + BodyFollowExtraSpeed, BodyTurnSpeed);
                         break;
                 }
             if (_faceSet)
@@ -542,7 +542,7 @@ namespace RallaNix.Enemies.Shifter
             }
             var goal = Game.GetDefaultFollowPoint(this);
             var gap = goal - point.position;
-            if (gap.magnitude < 0.8f)
+            if (gap.magnitude < PathReturnDistance)
             {
                 _pathState = PathState.OnPath;
                 _lookoutDescend = false;
@@ -555,14 +555,14 @@ namespace RallaNix.Enemies.Shifter
             }
             if (_lookoutDescend)
             {
-                Game.OverrideBodyFollow(this, 5f, 8f);
+                Game.OverrideBodyFollow(this, LookoutMoveSpeed, BodyTurnSpeed);
             }
             // The blink is tried once per return, when the state leaves Unchecked.
             if (_pathState == PathState.Unchecked)
             {
                 _pathState = PathState.Returning;
                 // Short gaps (3 m or less) with a clear line are closed without a blink.
-                var comfortable = gap.magnitude <= 3f && !IsFlightBlocked(point.position, goal);
+                var comfortable = gap.magnitude <= PathReturnFlyMaxDistance && !IsFlightBlocked(point.position, goal);
                 if (!comfortable)
                 {
                     BlinkToPath(string.Format("back to path (off {0}) before {1}", gap, _mode));
@@ -588,7 +588,7 @@ namespace RallaNix.Enemies.Shifter
             Game.SetBodyFollowPoint(this, point);
             // Reapplied on every call, even after the lookout finishes, so the body stays at the
             // point until EndLookout.
-            Game.OverrideBodyFollow(this, 5f, 8f);
+            Game.OverrideBodyFollow(this, LookoutMoveSpeed, BodyTurnSpeed);
             if (_lookoutFinished)
             {
                 return true;
@@ -605,7 +605,7 @@ namespace RallaNix.Enemies.Shifter
             if (!_lookoutSpinning)
             {
                 // Spinning only starts once the body is within 0.5 m of the point.
-                if ((body.position - point).magnitude > 0.5f)
+                if ((body.position - point).magnitude > LookoutArriveDistance)
                 {
                     return false;
                 }
@@ -622,7 +622,7 @@ namespace RallaNix.Enemies.Shifter
             // progress. DeltaAngle wraps, so going from 170 to -170 degrees counts as 20.
             _lookoutSpun += Mathf.Max(0f, Mathf.DeltaAngle(_lookoutYaw, yaw));
             _lookoutYaw = yaw;
-            if (_lookoutSpun >= 360f)
+            if (_lookoutSpun >= LookoutSpinDegrees)
             {
                 _lookoutFinished = true;
                 ModLog.Debug(() => string.Format("[Shifter] lookout done ({0:F1}s)", _lookoutTime));
@@ -655,7 +655,7 @@ namespace RallaNix.Enemies.Shifter
             }
             if (_lookout)
             {
-                RunLookout(_lookoutPoint, 8f, dt);
+                RunLookout(_lookoutPoint, LookoutTimeout, dt);
             }
         }
 
@@ -688,19 +688,19 @@ namespace RallaNix.Enemies.Shifter
             {
                 // A solid hit within 2.5 m in any lookout direction cancels the lookout, so it
                 // only happens in open space.
-                if (TryHitSolid(origin, side, 2.5f, out _))
+                if (TryHitSolid(origin, side, LookoutWallClearance, out _))
                 {
                     return false;
                 }
             }
             var normal = Game.GetDefaultFollowPoint(this);
-            var ceiling = LimitFlyHeight(new Vector3(bodyPos.x, normal.y + 3.5f, bodyPos.z)).y;
+            var ceiling = LimitFlyHeight(new Vector3(bodyPos.x, normal.y + LookoutMaxRise, bodyPos.z)).y;
             // Example: path height 10 and the ceiling limited to 12 give a rise of min(2 * 0.7,
             // 3.5) = 1.4. With the ceiling at 11 the rise is 0.7 and the 0.8 check below rejects
             // the lookout.
-            var rise = Mathf.Min((ceiling - normal.y) * 0.7f, 3.5f);
+            var rise = Mathf.Min((ceiling - normal.y) * LookoutCeilingFraction, LookoutMaxRise);
             point = LimitFlyHeight(new Vector3(bodyPos.x, normal.y + rise, bodyPos.z));
-            return point.y - normal.y >= 0.8f && !IsFlightBlocked(bodyPos, point);
+            return point.y - normal.y >= LookoutMinRise && !IsFlightBlocked(bodyPos, point);
         }
 
         private bool InDroneCombat =>
@@ -795,9 +795,9 @@ namespace RallaNix.Enemies.Shifter
             // Re-route every 0.15 s, when the goal moves more than 1 m (sqrMagnitude above 1), or
             // when a nav waypoint is within 0.5 m.
             if (_flyRouteTimer <= 0f || (goal - _flyGoalUsed).sqrMagnitude > 1f
-                || (_flyFollowsNav && (_flyAim - bodyPos).magnitude < 0.5f))
+                || (_flyFollowsNav && (_flyAim - bodyPos).magnitude < FlyArriveDistance))
             {
-                _flyRouteTimer = 0.15f;
+                _flyRouteTimer = FlyRouteInterval;
                 _flyGoalUsed = goal;
                 _flyAim = PickFlyAim(bodyPos, goal, out _flyFollowsNav);
             }
@@ -811,14 +811,14 @@ namespace RallaNix.Enemies.Shifter
             var dist = toAim.magnitude;
             // The follow point is at most 0.8 m ahead of the body. Example: an aim 3 m away puts
             // it 0.8 m along that line.
-            _flyPoint = dist <= 0.8f ? _flyAim : bodyPos + toAim / dist * 0.8f;
-            _flyTrying = dist > 0.8f;
+            _flyPoint = dist <= FlyLead ? _flyAim : bodyPos + toAim / dist * FlyLead;
+            _flyTrying = dist > FlyLead;
             if (UpdateFlyStuck(bodyPos, _flyTrying, !assigned, dt))
             {
                 _flyPoint = LimitFlyHeight(bodyPos + _unstickDir * 0.8f);
             }
             Game.SetBodyFollowPoint(this, _flyPoint);
-            Game.OverrideBodyFollow(this, speed, 8f);
+            Game.OverrideBodyFollow(this, speed, BodyTurnSpeed);
             // A direct-flight request only lasts for the CmdFly call that made it.
             _flyPreferDirect = false;
         }
@@ -875,7 +875,7 @@ namespace RallaNix.Enemies.Shifter
                 _holdPoint = bodyPos;
                 // Capping the hold just under the height where it got stuck stops HoldGoal from
                 // pushing back up into the same obstacle.
-                _holdCapY = bodyPos.y - 0.2f;
+                _holdCapY = bodyPos.y - HoldBlockedDrop;
                 _flyRouteTimer = 0f;
                 ModLog.Debug(() => "[Shifter] hold blocked, " + where + " -> stay at this height");
                 return false;
@@ -906,7 +906,7 @@ namespace RallaNix.Enemies.Shifter
             // Counts as stuck only while trying to move and staying within 0.4 m of the anchor.
             // Moving further moves the anchor and restarts the count. After firing the timer
             // restarts, so it fires again every `seconds`.
-            if (!trying || (bodyPos - _tryingStuckFrom).magnitude > 0.4f)
+            if (!trying || (bodyPos - _tryingStuckFrom).magnitude > StuckMoveDistance)
             {
                 _tryingStuckFrom = bodyPos;
                 _tryingStuckTimer = 0f;

@@ -435,8 +435,8 @@ namespace RallaNix.Enemies.Shifter
         if (_fight == null)
         {
           // The 4 and 2 passed here are also written as literals in the log texts and leave
-          // reasons, so change them together. The 5 equals AttackKindCount.
-          _fight = new ShifterFightRecord(4, 2, 10f, 5);
+          // reasons, so change them together.
+          _fight = new ShifterFightRecord(4, 2, 10f, AttackKindCount);
         }
         return _fight;
       }
