@@ -411,8 +411,8 @@ namespace RallaNix.Enemies.Shifter
             {
                 PlaySound(windBlastSound, origin);
                 // Gust height comes from solid ground within 7 m below, else 5.
-                float halfHeight = TryHitSolid(origin, Vector3.down, 7f, out float floorY)
-                    ? floorY
+                float halfHeight = TryHitSolid(origin, Vector3.down, 7f, out float floorDistance)
+                    ? floorDistance
                     : 5f;
                 ShifterEffects.SpawnWindGust(origin, halfHeight, 2.4f);
                 // Damage travels in the RPC, so every client applies the same value to its own
@@ -430,11 +430,11 @@ namespace RallaNix.Enemies.Shifter
             {
                 return;
             }
-            Vector3 player_pos = player.PlayerVisionTarget != null
+            Vector3 playerPos = player.PlayerVisionTarget != null
                 && player.PlayerVisionTarget.VisionTransform != null
                     ? AimPointOf(player, player.PlayerVisionTarget.VisionTransform.position)
                     : player.transform.position + Vector3.up;
-            Vector3 offset = player_pos - origin;
+            Vector3 offset = playerPos - origin;
             // Positive when the player is below the blast origin.
             float height = -offset.y;
             Vector3 flat = new Vector3(offset.x, 0, offset.z);
@@ -454,10 +454,10 @@ namespace RallaNix.Enemies.Shifter
             EnemyParent parent = ParentEnemy;
             Enemy gameEnemy = parent != null ? parent.GetComponentInChildren<Enemy>(true) : null;
             // -1 when no game Enemy is found under the parent.
-            int by_index = gameEnemy != null ? SemiFunc.EnemyGetIndex(gameEnemy) : -1;
+            int enemyIndex = gameEnemy != null ? SemiFunc.EnemyGetIndex(gameEnemy) : -1;
             if (damage > 0)
             {
-                player.playerHealth.Hurt(damage, true, by_index, false);
+                player.playerHealth.Hurt(damage, true, enemyIndex, false);
             }
             // No push for a player this hit has killed.
             if (player.playerHealth.health <= 0)
@@ -787,10 +787,10 @@ namespace RallaNix.Enemies.Shifter
         private void StopAttack()
         {
             // Read before _attackPhase is overwritten below.
-            bool was_pinned = _cannonAiming || _attackPhase != AttackPhase.Cooldown;
+            bool cannonActive = _cannonAiming || _attackPhase != AttackPhase.Cooldown;
             _attackPhase = AttackPhase.Cooldown;
             // Only the host broadcasts the stop.
-            if (was_pinned && Game != null && Game.IsHost())
+            if (cannonActive && Game != null && Game.IsHost())
             {
                 // Tell every client the cannon charge stopped.
                 SendCannon(0, Vector3.zero, 0f);
@@ -848,11 +848,11 @@ namespace RallaNix.Enemies.Shifter
             {
                 return eye + Vector3.up * AimOffset;
             }
-            float floor_y = avatar.transform.position.y;
+            float feetY = avatar.transform.position.y;
             // Never less than 0.2 m above the feet. Eye 1.5 m above the feet gives 1.5 ×
             // AimHeightRatio.
-            float above = Mathf.Max(AimMinHeight, (eye.y - floor_y) * AimHeightRatio);
-            return new Vector3(eye.x, floor_y + above, eye.z);
+            float above = Mathf.Max(AimMinHeight, (eye.y - feetY) * AimHeightRatio);
+            return new Vector3(eye.x, feetY + above, eye.z);
         }
 
         // A segment between the two points is unobstructed by level geometry.

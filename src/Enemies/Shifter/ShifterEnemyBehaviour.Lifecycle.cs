@@ -81,8 +81,8 @@ namespace RallaNix.Enemies.Shifter
                     // If LimitFlyHeight pushed the lowered point back up by more than
                     // 0.05, the floor has stopped the descent. A running
                     // stuck-fire timer also ends it.
-                    bool ceilingStop = p.y > _stagePoint.y + 0.05f || _stuckFireTimer > 0f;
-                    if (above < 0f || ceilingStop)
+                    bool floorStop = p.y > _stagePoint.y + 0.05f || _stuckFireTimer > 0f;
+                    if (above < 0f || floorStop)
                     {
                         // Tells the caller to halt this frame; the stage or mode has already been
                         // switched.

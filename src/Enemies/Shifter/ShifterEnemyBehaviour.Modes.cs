@@ -53,11 +53,11 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         {
             // Another player takes over only once it is clearly closer than the current target,
             // so the two of them are not re-picked every frame
-            bool drone = _mode == Mode.Stalk || _mode == Mode.DroneEngage;
+            bool canSwitch = _mode == Mode.Stalk || _mode == Mode.DroneEngage;
             // Switching applies in Stalk and DroneEngage only. The newcomer must be more than 1m
             // closer: with the target at 10m, a player at 9.5m changes nothing and one at 8.9m
             // takes over.
-            if (drone && Game.GetTargetId(player) != Game.GetTargetId(_target)
+            if (canSwitch && Game.GetTargetId(player) != Game.GetTargetId(_target)
                       && (player.Position - Position).Magnitude < (_target.Position - Position).Magnitude - 1f)
                 _target = player;
         }
@@ -186,10 +186,10 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         if (Time.time - _lastGrabbedTime <= HurtGrabbedSeconds) return "";
         if (_fallTimer > 0f) return "fell";
         float nearest = NearestPlayerDistance(BodyPosition);
-        bool swungRecently = _lastSeenTime > 0f && SeenWithin(HurtSeenSeconds);
+        bool seenRecently = _lastSeenTime > 0f && SeenWithin(HurtSeenSeconds);
         // A non-player reason needs both conditions: no active player within 15m and no sighting
         // within HurtSeenSeconds. A player at 20m seen a moment ago still counts as the attacker.
-        return nearest > HurtPlayerRange && !swungRecently
+        return nearest > HurtPlayerRange && !seenRecently
             ? "no player within 15m"
             : "";
     }
@@ -400,8 +400,8 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             SetMapOpen(_roamWithMap);
         }
 
-        float arrival = _roamWithMap ? WalkSpeed * MapWalkMultiplier : WalkSpeed;
-        if (WalkAndCheckArrived(_destination, arrival, 1f, dt))
+        float speed = _roamWithMap ? WalkSpeed * MapWalkMultiplier : WalkSpeed;
+        if (WalkAndCheckArrived(_destination, speed, 1f, dt))
         {
             SetMode(Mode.Idle, "roam arrived/timeout");
             return;
@@ -531,10 +531,10 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         else if (_stalkRunning && distance < StalkWalkDistance && !fleeing)
             _stalkRunning = false;
 
-        Vec3 setpoint = SeparationOffset();
+        Vec3 separation = SeparationOffset();
         // This is 2.5m short of the target on the line toward it, plus separation. With a target
         // 10m away, the point is 7.5m from the shifter.
-        Vec3 holdPoint = _target.Position - toTarget.Normalized() * StalkKeepDistance + setpoint;
+        Vec3 holdPoint = _target.Position - toTarget.Normalized() * StalkKeepDistance + separation;
         // Holding starts at 4m and ends only past StalkResumeDistance, so the stalk does not
         // flicker at the edge.
         _stalkHolding = _stalkHolding ? distance <= StalkResumeDistance : distance <= StalkStopDistance;

@@ -437,7 +437,7 @@ namespace RallaNix.Enemies.Shifter
 
         private Vec3 SeparationOffset()
         {
-            var sum = Position;
+            var here = Position;
             var outward = Vec3.Zero;
             foreach (var other in ActiveShifters)
             {
@@ -447,7 +447,7 @@ namespace RallaNix.Enemies.Shifter
                 }
                 // Only horizontal distance counts, so shifters stacked vertically are still pushed
                 // apart.
-                var delta = (sum - other.Position).Horizontal();
+                var delta = (here - other.Position).Horizontal();
                 var distance = delta.Magnitude;
                 if (distance >= SeparationRadius)
                 {
@@ -535,13 +535,13 @@ namespace RallaNix.Enemies.Shifter
             {
                 return true;
             }
-            var point = Game.GetBodyTransform(this);
-            if (point == null)
+            var body = Game.GetBodyTransform(this);
+            if (body == null)
             {
                 return true;
             }
             var goal = Game.GetDefaultFollowPoint(this);
-            var gap = goal - point.position;
+            var gap = goal - body.position;
             if (gap.magnitude < PathReturnDistance)
             {
                 _pathState = PathState.OnPath;
@@ -562,7 +562,7 @@ namespace RallaNix.Enemies.Shifter
             {
                 _pathState = PathState.Returning;
                 // Short gaps (3 m or less) with a clear line are closed without a blink.
-                var comfortable = gap.magnitude <= PathReturnFlyMaxDistance && !IsFlightBlocked(point.position, goal);
+                var comfortable = gap.magnitude <= PathReturnFlyMaxDistance && !IsFlightBlocked(body.position, goal);
                 if (!comfortable)
                 {
                     BlinkToPath(string.Format("back to path (off {0}) before {1}", gap, _mode));

@@ -860,7 +860,7 @@ namespace RallaNix.Enemies.Shifter
         StartAttack(_shortAttack, "over the target");
         return;
       }
-      if (!TryGetLongReach(bodyPos, aim, out bool longFirst, out bool longSecond, out bool longThird, out float longRange))
+      if (!TryGetLongReach(bodyPos, aim, out bool under, out bool canShoot, out bool canWhip, out float whipDistance))
       {
         _readyTime = 0f;
         _unreachTime += dt;
@@ -876,7 +876,7 @@ namespace RallaNix.Enemies.Shifter
       {
         return;
       }
-      StartLongAttack(longFirst, longSecond, longThird, longRange, stuck ? "stuck" : string.Format("n={0:F1}s", _readyNeed));
+      StartLongAttack(under, canShoot, canWhip, whipDistance, stuck ? "stuck" : string.Format("n={0:F1}s", _readyNeed));
     }
   }
 }
