@@ -332,8 +332,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 			_shapeCaptured = true;
 			Transform bodyTransform = Game.GetBodyTransform(this);
 			if (bodyTransform != null) {
-				CapsuleCollider[] colliders = bodyTransform.GetComponentsInChildren<CapsuleCollider>(includeInactive: true);
-				foreach (CapsuleCollider collider in colliders) {
+				foreach (CapsuleCollider collider in bodyTransform.GetComponentsInChildren<CapsuleCollider>(includeInactive: true)) {
 					if (collider.name == "Collider") {
 						_capsule = collider;
 						break;
@@ -440,8 +439,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		// The list is rebuilt on every hit so parts added since are included. Only mesh and
 		// skinned renderers flash.
 		List<Renderer> renderers = new List<Renderer>();
-		Renderer[] allRenderers = EnemyRoot.GetComponentsInChildren<Renderer>(includeInactive: true);
-		foreach (Renderer renderer in allRenderers) {
+		foreach (Renderer renderer in EnemyRoot.GetComponentsInChildren<Renderer>(includeInactive: true)) {
 			if (renderer is MeshRenderer || renderer is SkinnedMeshRenderer) {
 				renderers.Add(renderer);
 			}
@@ -455,10 +453,9 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 
 	private void ResetHurtFlash() {
 		if (_flashRenderers != null) {
-			Renderer[] flashRenderers = _flashRenderers;
-			for (int i = 0; i < flashRenderers.Length; i++) {
-				if (flashRenderers[i] != null) {
-					flashRenderers[i].SetPropertyBlock(null);
+			for (int i = 0; i < _flashRenderers.Length; i++) {
+				if (_flashRenderers[i] != null) {
+					_flashRenderers[i].SetPropertyBlock(null);
 				}
 			}
 		}
@@ -475,8 +472,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		AnimationCurve curve = ((AssetManager.instance != null) ? AssetManager.instance.animationCurveImpact : null);
 		// Uses the impact curve when available, otherwise a linear fade.
 		float amount = ((_flashLerp >= 1f) ? 0f : ((curve != null) ? curve.Evaluate(_flashLerp) : (1f - _flashLerp)));
-		Renderer[] flashRenderers = _flashRenderers;
-		foreach (Renderer renderer in flashRenderers) {
+		foreach (Renderer renderer in _flashRenderers) {
 			if (!(renderer == null)) {
 				// The last step removes the override block.
 				if (_flashLerp >= 1f) {
