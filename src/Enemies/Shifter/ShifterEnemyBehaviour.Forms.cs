@@ -417,12 +417,12 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour {
 		if (_capsule == null || height <= radius * 2f) {
 			return height;
 		}
-		Transform transform = _capsule.transform;
-		float scale = Mathf.Abs(transform.lossyScale.y);
-		Vector3 bottom = transform.TransformPoint(semibotColliderCenter) - transform.up * (height * 0.5f * scale);
-		Vector3 origin = bottom + transform.up * (radius + SemibotCeilingMargin);
+		Transform capsuleTransform = _capsule.transform;
+		float scale = Mathf.Abs(capsuleTransform.lossyScale.y);
+		Vector3 bottom = capsuleTransform.TransformPoint(semibotColliderCenter) - capsuleTransform.up * (height * 0.5f * scale);
+		Vector3 origin = bottom + capsuleTransform.up * (radius + SemibotCeilingMargin);
 		float maxDistance = (height - radius * 2f) * scale;
-		if (!ShifterPhysics.SphereCast(origin, radius, transform.up, maxDistance, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, skipStartOverlap: true, out var hitInfo)) {
+		if (!ShifterPhysics.SphereCast(origin, radius, capsuleTransform.up, maxDistance, ShifterPhysics.SolidLayers, EnemyRoot, staticOnly: true, skipStartOverlap: true, out var hitInfo)) {
 			return height;
 		}
 		// Height in local units is hit distance plus diameter, divided by scale. With scale 1,
