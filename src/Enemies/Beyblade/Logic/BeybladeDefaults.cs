@@ -1,6 +1,3 @@
-using RallaNix.Template.Logic;
-using Vec3 = RallaNix.Template.Logic.Vec3;
-
 namespace RallaNix.Enemies.Beyblade.Logic;
 
 /// <summary>
