@@ -6,6 +6,7 @@ using RallaNix.Game;
 using RallaNix.Template;
 using RallaNix.Template.Logic;
 using UnityEngine;
+using static RallaNix.Enemies.Shifter.ShifterCombatTuning;
 
 namespace RallaNix.Enemies.Shifter
 {
@@ -28,7 +29,7 @@ namespace RallaNix.Enemies.Shifter
                     if (_overwatchTimer <= 0f)
                     {
                         // Overwatch search is throttled to every 0.25s of stage time.
-                        _overwatchTimer = 0.25f;
+                        _overwatchTimer = OverwatchRetargetInterval;
                         if (TryFindOverwatch(bodyPos, eye, aim, out var point))
                         {
                             // Logs only the first point found in this stage.
@@ -55,20 +56,20 @@ namespace RallaNix.Enemies.Shifter
                     // Throttled searches run every 0.25s, so a point older than 0.5s means about
                     // two searches in a row have failed to confirm it, and the drone gives the
                     // overwatch up.
-                    if (_overwatchOk && _stageTime - _overwatchFoundTime > 0.5f)
+                    if (_overwatchOk && _stageTime - _overwatchFoundTime > OverwatchLostGrace)
                     {
                         LeaveOverwatch(above, "lost the overwatch point");
                         return false;
                     }
 
                     // Leaves after more than 5s of _unreachTime.
-                    if (_unreachTime > 5f)
+                    if (_unreachTime > OverwatchTimeout)
                     {
                         LeaveOverwatch(above, $"could not fire for {5f:F0}s");
                         return false;
                     }
 
-                    if (_overwatchOk) CmdFly(_overwatchPoint, 4.5f, true);
+                    if (_overwatchOk) CmdFly(_overwatchPoint, DroneCombatSpeed, true);
                     else CmdFlyHold();   // no overwatch point yet: hold still rather than drift under the target
                     return true;
                 }
@@ -76,7 +77,7 @@ namespace RallaNix.Enemies.Shifter
                 {
                     // The stage point sinks 2.25 units/s, the same speed later passed to CmdFly,
                     // so the drone tracks it without lag.
-                    _stagePoint.y -= 2.25f * dt;
+                    _stagePoint.y -= DroneCombatSpeed * DescendSpeedRatio * dt;
                     Vector3 p = LimitFlyHeight(_stagePoint);
                     // If LimitFlyHeight pushed the lowered point back up by more than
                     // 0.05, the floor has stopped the descent. A running
@@ -102,26 +103,26 @@ namespace RallaNix.Enemies.Shifter
                     }
 
                     // Descent gives up after 8s in this stage.
-                    if (_stageTime > 8f)
+                    if (_stageTime > DescendTimeout)
                     {
                         SetStage(EngageStage.PathApproach, $"descend timed out ({8f:F0}s)");
                         return false;
                     }
 
-                    CmdFly(p, 2.25f, true);
+                    CmdFly(p, DroneCombatSpeed * DescendSpeedRatio, true);
                     return true;
                 }
                 default:
                 {
-                    CmdFly(eye + Vector3.up * 1.4f, 6.5f, false);
+                    CmdFly(eye + Vector3.up * GrenadeHeightAboveEye, DroneGrenadeSpeed, false);
                     // Returns true only once within 1.5m horizontally of the target; after 7s
                     // without that, it switches to PathApproach.
                     float horizDist = new Vector2(bodyPos.x - eye.x, bodyPos.z - eye.z).magnitude;
-                    if (horizDist <= 1.5f)
+                    if (horizDist <= GrenadeDropRadius)
                     {
                         return true;
                     }
-                    if (_stageTime > 7f)
+                    if (_stageTime > OverheadTimeout)
                     {
                         SetStage(EngageStage.PathApproach, "could not get over the target");
                     }
@@ -157,14 +158,14 @@ namespace RallaNix.Enemies.Shifter
                 if (arrived) { EndFloorSearch(_lookout ? "seen after the look-up" : "arrived"); return; }
                 // _pathSeenSince marks the start of unbroken sight, so this needs 1.5s of
                 // continuous sighting. It is -1 while not seen.
-                if (Time.time - _pathSeenSince >= 1.5f)
+                if (Time.time - _pathSeenSince >= PathFoundSeconds)
                 {
                     EndFloorSearch($"seen for {1.5f:F1}s");
                     return;
                 }
                 // Only after 2s in the stage; close means within 2m horizontally and 1.5m
                 // vertically.
-                if (_stageTime >= 2f && IsCloseOnSameFloor(bodyPos))
+                if (_stageTime >= PathCloseMinSeconds && IsCloseOnSameFloor(bodyPos))
                 {
                     EndFloorSearch($"close to the target ({2f:F0}m)");
                     return;
@@ -189,8 +190,8 @@ namespace RallaNix.Enemies.Shifter
                 return;
             }
             // The floor search gives up after 15s of walking.
-            if (_stageTime > 15f) { FloorSearchFailed("timed out (15s)"); return; }
-            CmdWalk(goal.ToVec3(), 4.5f);
+            if (_stageTime > PathApproachTimeout) { FloorSearchFailed("timed out (15s)"); return; }
+            CmdWalk(goal.ToVec3(), DroneCombatSpeed);
         }
 
         private void EndFloorSearch(string reason)
@@ -212,7 +213,7 @@ namespace RallaNix.Enemies.Shifter
             if (_target == null) return false;
             Vector3 t = _target.Position.ToUnity();
             float dist = new Vector2(bodyPos.x - t.x, bodyPos.z - t.z).magnitude;
-            return dist <= 2f && Mathf.Abs(bodyPos.y - t.y) <= 1.5f;
+            return dist <= PathCloseDistance && Mathf.Abs(bodyPos.y - t.y) <= PathCloseSameFloorHeight;
         }
 
         /// <summary>
@@ -242,7 +243,7 @@ namespace RallaNix.Enemies.Shifter
         {
             // The 1.6 threshold matches the height overwatch points are placed above the eye, so a
             // drone at or above that height descends rather than pathing.
-            SetStage(above >= 1.6f ? EngageStage.Descend : EngageStage.PathApproach, reason);
+            SetStage(above >= DescendMinAboveEye ? EngageStage.Descend : EngageStage.PathApproach, reason);
         }
 
         private bool TryGetLongReach(Vector3 bodyPos, Vector3 aim, out bool under, out bool canShoot,
@@ -327,11 +328,11 @@ namespace RallaNix.Enemies.Shifter
             // direction replaces the division by a near-zero length.
             Vector3 dir = len > 0.1f ? toFrom / len : Vector3.forward;
 
-            if (TryOverwatchPointAt(from, eye, aim, dir, 4f, out point))
+            if (TryOverwatchPointAt(from, eye, aim, dir, OverwatchKeepDistance, out point))
                 return true;
             // The second try uses the current horizontal distance clamped to 6–9. For example, 12m
             // gives 9m and 3m gives 6m.
-            float flankDist = Mathf.Clamp(len, 6f, 9f);
+            float flankDist = Mathf.Clamp(len, OverwatchMinDistance, OverwatchMaxDistance);
             return TryOverwatchPointAt(from, eye, aim, dir, flankDist, out point);
         }
 
@@ -339,9 +340,9 @@ namespace RallaNix.Enemies.Shifter
                                          float distance, out Vector3 point)
         {
             point = LimitFlyHeight(new Vector3(
-                eye.x + dir.x * distance, eye.y + 1.6f, eye.z + dir.z * distance));
+                eye.x + dir.x * distance, eye.y + OverwatchHeightAboveEye, eye.z + dir.z * distance));
             // The point is rejected when LimitFlyHeight has pushed it below eye + 0.6.
-            if (point.y < eye.y + 0.6f) return false;   // under the target
+            if (point.y < eye.y + OverwatchMinAboveEye) return false;   // under the target
             if (IsFlightBlocked(from, point)) return false;               // no clear flight line
             return HasClearShot(point, aim);
         }

@@ -2,6 +2,7 @@ using PhotonView = Photon.Pun.PhotonView;
 using UnityEngine;
 using RallaNix.Template;
 using RallaNix.Template.Logic;
+using static RallaNix.Enemies.Shifter.ShifterCombatTuning;
 
 namespace RallaNix.Enemies.Shifter
 {
@@ -728,7 +729,7 @@ namespace RallaNix.Enemies.Shifter
             _flyWant = null;
             // The hold stays at least 0.8 m above the target's height; with no target there is no
             // floor.
-            _holdMinY = _target != null ? _target.Position.ToUnity().y + 0.8f : float.MinValue;
+            _holdMinY = _target != null ? _target.Position.ToUnity().y + DroneCombatHeightAboveEye : float.MinValue;
         }
 
         private void CmdFlyPinned()

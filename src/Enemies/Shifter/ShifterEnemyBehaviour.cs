@@ -6,6 +6,7 @@ using RallaNix.Template;
 using RallaNix.Template.Logic;
 using UnityEngine;
 using UnityEngine.AI;
+using static RallaNix.Enemies.Shifter.ShifterCombatTuning;
 
 namespace RallaNix.Enemies.Shifter
 {
@@ -706,8 +707,8 @@ namespace RallaNix.Enemies.Shifter
         // When the body is within 0.1 m horizontally of the target, the away vector is too short
         // to normalise, so it backs off along its own facing instead.
         Vector3 dir = away.sqrMagnitude > 0.01f ? away.normalized : -transform.forward;
-        Vector3 retreat = new Vector3(eye.x + dir.x * 6f, eye.y + 0.8f, eye.z + dir.z * 6f);
-        CmdFly(retreat, 4.5f, false);
+        Vector3 retreat = new Vector3(eye.x + dir.x * GrenadeRetreatDistance, eye.y + DroneCombatHeightAboveEye, eye.z + dir.z * GrenadeRetreatDistance);
+        CmdFly(retreat, DroneCombatSpeed, false);
       }
       else
       {
@@ -746,7 +747,7 @@ namespace RallaNix.Enemies.Shifter
       _overwatchTimer = 0f;
       // The short flow needs no ready time, so it attacks on the first frame its stage reports
       // ready. The long flow waits a random 1 to 2.5 s at Overwatch and 1 s at any other stage.
-      _readyNeed = _flow == EngageFlow.Short ? 0f : next == EngageStage.Overwatch ? UnityEngine.Random.Range(1f, 2.5f) : 1f;
+      _readyNeed = _flow == EngageFlow.Short ? 0f : next == EngageStage.Overwatch ? UnityEngine.Random.Range(ReadyMinSeconds, ReadyMaxSeconds) : ReadyShortSeconds;
       _stagePoint = BodyPosition;
       // Engages are counted only on entry to FirstStage, which happens on every BeginEngage
       // (including after each Recover). A PathApproach search never counts, so a fight that only
