@@ -262,14 +262,14 @@ namespace RallaNix.Enemies.Shifter
                 float dist = (aim - muzzle).magnitude;
                 // The blaster reaches 22 units from the muzzle and needs a clear line; the whip
                 // reaches 8 units.
-                canShoot = dist <= 22f && HasClearShot(muzzle, aim);
+                canShoot = dist <= AttackRange && HasClearShot(muzzle, aim);
 
                 if (drone.HasArms)
                 {
                     Vector3 origin = WhipOrigin();
                     Vector3 whipAim = WhipAimPoint();
                     whipDistance = (whipAim - origin).magnitude;
-                    canWhip = whipDistance <= 8f && HasClearShot(origin, whipAim);
+                    canWhip = whipDistance <= WhipBandMax && HasClearShot(origin, whipAim);
                 }
             }
 
@@ -287,13 +287,13 @@ namespace RallaNix.Enemies.Shifter
             }
 
             float pWhip = 0f;
-            if (canWhip && whipDistance >= 2.5f)
+            if (canWhip && whipDistance >= WhipBandMin)
             {
                 // Whip chance is 0 below 2.5m, 1/3 from 2.5m to 6m, then falls linearly to 0 at
                 // 8m. For example, at 7m it is 1/3 * (1 - 1/2) = 1/6.
-                pWhip = whipDistance <= 6f
-                    ? 1f / 3f
-                    : 1f / 3f * Mathf.Clamp01(1f - (whipDistance - 6f) / 2f);
+                pWhip = whipDistance <= WhipBandFull
+                    ? WhipShare
+                    : WhipShare * Mathf.Clamp01(1f - (whipDistance - WhipBandFull) / (WhipBandMax - WhipBandFull));
             }
             float wWhip = pWhip * Repeat(AttackKind.Whip);
             float wShot = (1f - pWhip) * Repeat(AttackKind.Blaster);

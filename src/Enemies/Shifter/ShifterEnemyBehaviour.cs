@@ -654,7 +654,7 @@ namespace RallaNix.Enemies.Shifter
     {
       // The base short chance is 0.2, so with no repeat penalty about 80% of engages take the long
       // flow. Only one penalty applies, because LastKind holds a single kind.
-      float shortChance = 1f - 0.8f;
+      float shortChance = 1f - LongRangeChance;
       if (LastAttackWas(AttackKind.Wind))
       {
         shortChance *= Repeat(AttackKind.Wind);
@@ -669,8 +669,8 @@ namespace RallaNix.Enemies.Shifter
         // A grenade directly after a grenade is ruled out. With both weights at 0.5 the roll is
         // value * 1.0 < 0.5, an even split. If both weights are 0 the test 0 < 0 fails and Wind is
         // chosen.
-        float grenadeWeight = LastAttackWas(AttackKind.Grenade) ? 0f : 0.5f;
-        float windWeight = 0.5f * Repeat(AttackKind.Wind);
+        float grenadeWeight = LastAttackWas(AttackKind.Grenade) ? 0f : ShortGrenadeShare;
+        float windWeight = (1f - ShortGrenadeShare) * Repeat(AttackKind.Wind);
         _shortAttack = UnityEngine.Random.value * (grenadeWeight + windWeight) < grenadeWeight ? AttackKind.Grenade : AttackKind.Wind;
       }
       EnterStage(FirstStage);
@@ -686,7 +686,7 @@ namespace RallaNix.Enemies.Shifter
 
     private float Repeat(AttackKind kind)
     {
-      return Fight.RepeatFactor((int)kind, 0.5f, 0.2f);
+      return Fight.RepeatFactor((int)kind, RepeatPenalty2, RepeatPenalty3);
     }
 
     private void StartRecover()
