@@ -4,6 +4,7 @@ using UnityEngine;
 using Vec3 = RallaNix.Template.Logic.Vec3;
 using RallaNix.Game;
 using RallaNix.Template;
+using static RallaNix.Enemies.Shifter.ShifterCombatTuning;
 
 namespace RallaNix.Enemies.Shifter
 {
@@ -336,9 +337,9 @@ namespace RallaNix.Enemies.Shifter
             // Reach is 2.4 m flat, from 0.5 m above the body to 5 m below it.
             // HitLocalPlayerWithWind and the gust radius use the same numbers, so keep them in
             // step.
-            return flat <= 2.4f
+            return flat <= WindRadius
                    && height > -0.5f
-                   && height <= 5f;
+                   && height <= WindDownRange;
         }
 
         private void UpdateDroneWind(float dt)
@@ -414,7 +415,7 @@ namespace RallaNix.Enemies.Shifter
                 float halfHeight = TryHitSolid(origin, Vector3.down, 7f, out float floorDistance)
                     ? floorDistance
                     : 5f;
-                ShifterEffects.SpawnWindGust(origin, halfHeight, 2.4f);
+                ShifterEffects.SpawnWindGust(origin, halfHeight, WindRadius);
                 // Damage travels in the RPC, so every client applies the same value to its own
                 // player.
                 HitLocalPlayerWithWind(origin, damage);
@@ -439,8 +440,8 @@ namespace RallaNix.Enemies.Shifter
             float height = -offset.y;
             Vector3 flat = new Vector3(offset.x, 0, offset.z);
             float distance = offset.magnitude;
-            if (height < -0.5f || height > 5f
-                || flat.magnitude > 2.4f || distance < 0.01f)
+            if (height < -0.5f || height > WindDownRange
+                || flat.magnitude > WindRadius || distance < 0.01f)
             {
                 return;
             }
@@ -478,7 +479,7 @@ namespace RallaNix.Enemies.Shifter
 
         private void SpawnBomb(Vector3 position, Vector3 velocity, int damage)
         {
-            ShifterBomb.Launch(position, velocity, 3.8f, damage,
+            ShifterBomb.Launch(position, velocity, GrenadeFuseSeconds, damage,
                 GrenadeExplosionSize, GrenadeForce, EnemyRoot, GameEnemy, BombTickClip(),
                 () => ReportLocalHit(AttackKind.Grenade));
             PlaySound(bombDropSound, position);
@@ -510,12 +511,12 @@ namespace RallaNix.Enemies.Shifter
                 Game.AlignAgentToBody(this);
                 float roll = UnityEngine.Random.value;
                 // Pattern odds are 40% Single, 35% Burst and 25% Rapid.
-                _shotPattern = roll < 0.4f
+                _shotPattern = roll < SingleShotChance
                     ? ShotPattern.Single
-                    : roll < 0.75f ? ShotPattern.Burst : ShotPattern.Rapid;
+                    : roll < SingleShotChance + BurstShotChance ? ShotPattern.Burst : ShotPattern.Rapid;
                 _attackPhase = AttackPhase.Charging;
                 // Rapid charges for 1.65 s, the others for 1.1 s.
-                _phaseTimer = _shotPattern == ShotPattern.Rapid ? 1.6500001f : 1.1f;
+                _phaseTimer = _shotPattern == ShotPattern.Rapid ? RapidChargeSeconds : ChargeSeconds;
                 PinHere();
                 SendCannon(2, _blasterAim, _phaseTimer);
                 ModLog.Debug(() =>
@@ -563,8 +564,8 @@ namespace RallaNix.Enemies.Shifter
                 _shotsLeft--;
                 // Spacing between shots is 0.15 s for Burst, 0.35 s for Rapid and 0.3 s for
                 // Single.
-                _phaseTimer = _shotPattern == ShotPattern.Burst ? 0.15f
-                    : _shotPattern == ShotPattern.Rapid ? 0.35f : 0.3f;
+                _phaseTimer = _shotPattern == ShotPattern.Burst ? BurstInterval
+                    : _shotPattern == ShotPattern.Rapid ? RapidInterval : SingleShotAfterSeconds;
             }
         }
 
@@ -572,7 +573,7 @@ namespace RallaNix.Enemies.Shifter
         {
             _attackPhase = AttackPhase.Firing;
             _shotsLeft = _shotPattern == ShotPattern.Single ? 1
-                : _shotPattern == ShotPattern.Burst ? 3 : 6;
+                : _shotPattern == ShotPattern.Burst ? 3 : RapidShots;
             _rapidHit = false;
             _phaseTimer = 0f;
         }
@@ -593,11 +594,11 @@ namespace RallaNix.Enemies.Shifter
             // clamped to -90°, which moves the point to (-7.07, y, 0) relative, keeping the 7.07 m
             // flat distance.
             float signed = Vector3.SignedAngle(fwd, flat, Vector3.up);
-            if (Mathf.Abs(signed) <= 90f)
+            if (Mathf.Abs(signed) <= CannonYawLimit)
             {
                 return point;
             }
-            Vector3 bound = Quaternion.AngleAxis(Mathf.Sign(signed) * 90f, Vector3.up)
+            Vector3 bound = Quaternion.AngleAxis(Mathf.Sign(signed) * CannonYawLimit, Vector3.up)
                             * fwd.normalized * flat.magnitude;
             return new Vector3(pos.x + bound.x, point.y, pos.z + bound.z);
         }
@@ -622,8 +623,8 @@ namespace RallaNix.Enemies.Shifter
             _attackPhase = AttackPhase.Cooldown;
             _recoverKind = kind;
             // Recovery is 1 s after wind, 3.5 s after grenades and none after the others.
-            _recoverTimer = kind == AttackKind.Wind ? 1f
-                : kind == AttackKind.Grenade ? 3.5f : 0f;
+            _recoverTimer = kind == AttackKind.Wind ? WindAfterSeconds
+                : kind == AttackKind.Grenade ? GrenadeFuseSeconds - HatchHoldSeconds + GrenadeAfterBlastSeconds : 0f;
             CountAttackAndContinue($"{kind} done");
         }
 
@@ -671,7 +672,7 @@ namespace RallaNix.Enemies.Shifter
         private void SpawnBolt(Vector3 origin, Vector3 dir, bool knockback, int damage,
             Action<bool> onHit)
         {
-            ShifterEnergyBolt.Launch(origin, dir, 14f, damage, ShotExplosionSize,
+            ShifterEnergyBolt.Launch(origin, dir, BoltSpeed, damage, ShotExplosionSize,
                 knockback, EnemyRoot, GameEnemy, onHit);
             _chargeTime = -1f;
             Drone?.PlayCannonFire();

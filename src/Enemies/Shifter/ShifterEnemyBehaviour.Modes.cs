@@ -4,6 +4,7 @@ using RallaNix.Enemies.Shifter.Logic;
 using RallaNix.Template;
 using RallaNix.Template.Logic;
 using UnityEngine;
+using static RallaNix.Enemies.Shifter.ShifterCombatTuning;
 
 namespace RallaNix.Enemies.Shifter;
 
@@ -573,7 +574,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
 
         _modeTimer += dt;
         // The bomb drops once at 0.35s. The hatch closes at 1.15s, 0.8s after the drop.
-        if (!_bombDropped && _modeTimer >= 0.35f)
+        if (!_bombDropped && _modeTimer >= HatchOpenSeconds)
         {
             _bombDropped = true;
             ShifterDroneVisual drone = Drone;
@@ -588,7 +589,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             Game.SendRpc(this, "DalvirenShifterBombRPC", false, pos, dir, damage);
         }
 
-        if (_modeTimer >= 1.15f)
+        if (_modeTimer >= HatchOpenSeconds + HatchHoldSeconds)
         {
             SendHatch(false);
             FinishAttack(AttackKind.Grenade);
