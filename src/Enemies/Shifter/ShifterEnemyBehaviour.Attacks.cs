@@ -26,7 +26,7 @@ namespace RallaNix.Enemies.Shifter
                 float len = targetLength - _whipLashDone;
                 _whipLashDone = targetLength;
 
-                if (ShifterPhysics.SphereCast(from, 0.08f, _whipLashDir, len,
+                if (ShifterPhysics.SphereCast(from, WhipHitRadius, _whipLashDir, len,
                     ShifterWhipGame.HitLayers, EnemyRoot, false, false, out RaycastHit hit))
                 {
                     // A player is checked before a holdable object, so a player wins when the

@@ -738,7 +738,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         float feetY = p.transform.position.y;
         // The aim sits 35% of the way from the feet up to the center, at least 0.2m. Feet at 0
         // with the center at 1 give 0.35, and a center at 0.4 gives 0.14, which is raised to 0.2.
-        return new Vector3(center.x, feetY + Mathf.Max(0.2f, (center.y - feetY) * 0.35f), center.z);
+        return new Vector3(center.x, feetY + Mathf.Max(0.2f, (center.y - feetY) * WhipAimHeightRatio), center.z);
     }
 
     private Vector3 WhipOrigin()
@@ -767,7 +767,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             Game.AlignAgentToBody(this);
 
             _whipPhase = WhipPhase.Tell;
-            _modeTimer = 1f;
+            _modeTimer = WhipTellSeconds;
             _whipPlayer = null;
             _whipObject = null;
             PlayerAvatar player = _target != null ? Game.GetPlayerAvatar(_target) : null;
@@ -800,7 +800,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
                     if (SeenWithin(0.6f)) _whipAim = WhipAimPoint();
                     // The aim follows the target only while it was seen within 0.6s, and it
                     // freezes for the last 0.25s of the 1s tell.
-                    if (_modeTimer <= 0.25f) _whipAimLocked = true;
+                    if (_modeTimer <= WhipAimLockLead) _whipAimLocked = true;
                 }
 
                 if (_modeTimer <= 0f) StartWhipLash();
