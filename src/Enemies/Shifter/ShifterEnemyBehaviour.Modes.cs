@@ -449,13 +449,13 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             if (!Game.TryPickLeaveDestination(this, out _destination))
             {
                 // A shifter leaving its own fight with no leave point ignores sightings for 8s.
-                if (_leavingAfterAttacks) _ignoreSightTimer = 8f;
+                if (_leavingAfterAttacks) _ignoreSightTimer = LeaveFallbackSeconds;
                 SetMode(Mode.Idle, "no leave point");
                 return;
             }
 
             _destination = Game.ClampToReachable(this, _destination);
-            _modeTimer = 10f;
+            _modeTimer = LeaveTimeout;
         }
 
         if (WalkAndCheckArrived(_destination, RunSpeed, 1f, dt))

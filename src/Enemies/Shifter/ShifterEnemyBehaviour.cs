@@ -414,7 +414,7 @@ namespace RallaNix.Enemies.Shifter
     /// </summary>
     private bool LastEngage
     {
-      get { return Fight.Engages >= 10; }
+      get { return Fight.Engages >= EngageCycleLimit; }
     }
 
     // ---------- セミボットの立ち上がり ----------
@@ -435,9 +435,7 @@ namespace RallaNix.Enemies.Shifter
       {
         if (_fight == null)
         {
-          // The 4 and 2 passed here are also written as literals in the log texts and leave
-          // reasons, so change them together.
-          _fight = new ShifterFightRecord(4, 2, 10f, AttackKindCount);
+          _fight = new ShifterFightRecord(AttacksPerFight, LostFightsBeforeLeave, LostFightResetSeconds, AttackKindCount);
         }
         return _fight;
       }
@@ -475,15 +473,14 @@ namespace RallaNix.Enemies.Shifter
       // again for 10 s.
       if (Fight.Tick(dt))
       {
-        ModLog.Debug(() => string.Format("[Shifter] fight over (not found again for {0:F0}s)", 10f));
+        ModLog.Debug(() => string.Format("[Shifter] fight over (not found again for {0:F0}s)", LostFightResetSeconds));
       }
     }
 
     private string CombatStatusText()
     {
-      // The 4, 2 and 10 here are the limits used by ShifterFightRecord and LastEngage.
-      return string.Format("fight={0}/{1} lost={2}/{3} ", Fight.Attacks, 4, Fight.LostFights, 2)
-        + string.Format("engages={0}/{1} hits={2} ", Fight.Engages, 10, Fight.TotalHits)
+      return string.Format("fight={0}/{1} lost={2}/{3} ", Fight.Attacks, AttacksPerFight, Fight.LostFights, LostFightsBeforeLeave)
+        + string.Format("engages={0}/{1} hits={2} ", Fight.Engages, EngageCycleLimit, Fight.TotalHits)
         + (_mode == Mode.DroneEngage
           ? string.Format("engage={0}/{1} t={2:F1}s ready={3:F1}/{4:F1}s unreach={5:F1}s", _flow, _stage, _stageTime, _readyTime, _readyNeed, _unreachTime)
           : "");
@@ -503,7 +500,7 @@ namespace RallaNix.Enemies.Shifter
     {
       if (LastEngage)
       {
-        StartLeaveAfterFight(string.Format("{0} engages ({1})", 10, reason));
+        StartLeaveAfterFight(string.Format("{0} engages ({1})", EngageCycleLimit, reason));
         return;
       }
       _recoverTimer = 0f;
@@ -577,11 +574,11 @@ namespace RallaNix.Enemies.Shifter
       // leaves instead of going back to Idle.
       if (Fight.SearchFailed())
       {
-        StartLeaveAfterFight(string.Format("lost the target {0} times", 2));
+        StartLeaveAfterFight(string.Format("lost the target {0} times", LostFightsBeforeLeave));
         return;
       }
-      ModLog.Debug(() => string.Format("[Shifter] search failed -> react at once (lost {0}/{1}, ", Fight.LostFights, 2)
-        + string.Format("fight ends in {0:F0}s)", 10f));
+      ModLog.Debug(() => string.Format("[Shifter] search failed -> react at once (lost {0}/{1}, ", Fight.LostFights, LostFightsBeforeLeave)
+        + string.Format("fight ends in {0:F0}s)", LostFightResetSeconds));
       // Idle is used so the shifter can notice the target again right away. The fight record keeps
       // its counts until its own 10 s countdown ends it.
       SetMode(Mode.Idle, "search failed");
@@ -602,13 +599,13 @@ namespace RallaNix.Enemies.Shifter
     {
       // Both chance arguments are 0 here. The reason text tells a leave at the 4-attack cap apart
       // from a leave by chance.
-      bool leave = Fight.CountAttack(0f, 0f, UnityEngine.Random.value);
-      ModLog.Debug(() => string.Format("[Shifter] attack {0}/{1} counted ({2})", Fight.Attacks, 4, reason));
+      bool leave = Fight.CountAttack(LeaveChanceBase, LeaveChancePerAttack, UnityEngine.Random.value);
+      ModLog.Debug(() => string.Format("[Shifter] attack {0}/{1} counted ({2})", Fight.Attacks, AttacksPerFight, reason));
       if (leave)
       {
         // The reason is "4 attacks" only when the cap was reached. Otherwise the leave came from
         // the random roll.
-        StartLeaveAfterFight(Fight.Attacks >= 4 ? string.Format("{0} attacks", 4) : "leave chance");
+        StartLeaveAfterFight(Fight.Attacks >= AttacksPerFight ? string.Format("{0} attacks", AttacksPerFight) : "leave chance");
         return;
       }
       ContinueFight(reason);
@@ -618,7 +615,7 @@ namespace RallaNix.Enemies.Shifter
     {
       if (LastEngage)
       {
-        StartLeaveAfterFight(string.Format("{0} engages ({1})", 10, reason));
+        StartLeaveAfterFight(string.Format("{0} engages ({1})", EngageCycleLimit, reason));
         return;
       }
       SetMode(Mode.DroneEngage, reason);
@@ -675,8 +672,8 @@ namespace RallaNix.Enemies.Shifter
       }
       EnterStage(FirstStage);
       ModLog.Debug(() => string.Format("[Shifter] engage {0}{1} n={2:F1}s ", _flow, _flow == EngageFlow.Short ? "/" + _shortAttack : "", _readyNeed)
-        + string.Format("(attack {0}/{1}, lost {2}/{3}, ", Fight.Attacks, 4, Fight.LostFights, 2)
-        + string.Format("engage {0}/{1})", Fight.Engages, 10));
+        + string.Format("(attack {0}/{1}, lost {2}/{3}, ", Fight.Attacks, AttacksPerFight, Fight.LostFights, LostFightsBeforeLeave)
+        + string.Format("engage {0}/{1})", Fight.Engages, EngageCycleLimit));
     }
 
     private bool LastAttackWas(AttackKind kind)
@@ -729,7 +726,7 @@ namespace RallaNix.Enemies.Shifter
       // Entering a floor search on the last engage ends the fight instead.
       if (next == EngageStage.PathApproach && LastEngage)
       {
-        StartLeaveAfterFight(string.Format("{0} engages ({1})", 10, reason));
+        StartLeaveAfterFight(string.Format("{0} engages ({1})", EngageCycleLimit, reason));
         return;
       }
       EnterStage(next);
@@ -757,7 +754,7 @@ namespace RallaNix.Enemies.Shifter
         Fight.NoteEngage();
         if (LastEngage)
         {
-          ModLog.Debug(() => string.Format("[Shifter] engage {0}/{1}: the fight ends after this one", Fight.Engages, 10));
+          ModLog.Debug(() => string.Format("[Shifter] engage {0}/{1}: the fight ends after this one", Fight.Engages, EngageCycleLimit));
         }
       }
       _searchLooked = false;
