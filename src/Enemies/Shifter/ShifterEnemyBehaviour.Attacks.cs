@@ -501,7 +501,7 @@ namespace RallaNix.Enemies.Shifter
             }
             // Track the target's aim point while it was seen recently;
             // otherwise the last aim is kept.
-            if (_target != null && SeenWithin(0.6f) || !_modeEntered)
+            if (_target != null && SeenWithin(LostAimSeconds) || !_modeEntered)
             {
                 _blasterAim = TargetAim();
             }

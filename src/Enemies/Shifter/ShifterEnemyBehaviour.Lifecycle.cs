@@ -136,7 +136,7 @@ namespace RallaNix.Enemies.Shifter
             Vector3 goal = PathApproachGoal();
             // A sighting counts for 0.6s after the last seen time, so brief occlusions do not
             // break sight.
-            bool hasSight = _target != null && SeenWithin(0.6f);
+            bool hasSight = _target != null && SeenWithin(LostAimSeconds);
 
             CmdStop();
             CmdFace((_lastSeenPosition - Position).Horizontal(), TurnSpeed);

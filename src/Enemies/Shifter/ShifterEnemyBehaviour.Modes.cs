@@ -153,18 +153,18 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         if (_trackSightTimer > 0f || _target == null) return;
         // Updates happen every 0.25s, and only while the target was seen within 4s. Once sight is
         // older than that, this does not revive it.
-        if (!(IsDroneFight(_mode) || _mode == Mode.Stalk) || !SeenWithin(4f)) return;
+        if (!(IsDroneFight(_mode) || _mode == Mode.Stalk) || !SeenWithin(LostSightSeconds)) return;
         _trackSightTimer = TrackSightInterval;
         Vector3 from = _eye != null ? _eye.position : Position.ToUnity() + BodyCenterOffset;
         Vector3 to = TargetAim();
         // Sight counts only within 15m and with a clear shot.
-        if ((to - from).magnitude <= 15f && HasClearShot(from, to))
+        if ((to - from).magnitude <= TrackSightRange && HasClearShot(from, to))
         {
             // Sight came back: the fight keeps going with a full stamp
             _lastSeenTime = Time.time;
             _lastSeenPosition = _target.Position;
         }
-        else if (SeenWithin(1f)) _lastSeenPosition = _target.Position;
+        else if (SeenWithin(LostTrackSeconds)) _lastSeenPosition = _target.Position;
     }
 
     // Remembers for a moment that the body was falling fast, so fall damage is not blamed on a player
@@ -426,7 +426,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         bool blocked = _walkBlocked;
         if (blocked && ModLog.Verbose)
             ModLog.Debug(() => $"[Shifter] investigate blocked on path ({(_destination - Position).Horizontal().Magnitude:F1}m left) -> treat as arrived");
-        if (_lookout || blocked || WalkAndCheckArrived(_destination, WalkSpeed, 1f, dt))
+        if (_lookout || blocked || WalkAndCheckArrived(_destination, WalkSpeed, InvestigateArriveDistance, dt))
         {
             // A drone must finish looking up at the noise spot before going idle. A body goes idle
             // on arrival.
@@ -474,7 +474,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             // A drone stares 0.6s before engaging.
             _modeTimer = drone ? DroneNoticeSeconds : UnityEngine.Random.Range(NoticeMinSeconds, NoticeMaxSeconds);
         }
-        if (_target == null || !SeenWithin(4f))
+        if (_target == null || !SeenWithin(LostSightSeconds))
         {
             // A drone that loses sight goes through combat sight loss. A body investigates where
             // the target was last seen.
@@ -512,7 +512,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             Game.AlignAgentToBody(this);
         }
 
-        if (_target == null || !SeenWithin(4f))
+        if (_target == null || !SeenWithin(LostSightSeconds))
         {
             _target = null;
             _destination = _lastSeenPosition;
@@ -797,7 +797,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
             case WhipPhase.Tell:
                 if (!_whipAimLocked)
                 {
-                    if (SeenWithin(0.6f)) _whipAim = WhipAimPoint();
+                    if (SeenWithin(LostAimSeconds)) _whipAim = WhipAimPoint();
                     // The aim follows the target only while it was seen within 0.6s, and it
                     // freezes for the last 0.25s of the 1s tell.
                     if (_modeTimer <= WhipAimLockLead) _whipAimLocked = true;

@@ -140,7 +140,7 @@ namespace RallaNix.Enemies.Shifter
             }
             _hurtPending = false;
             SetForm(Form.Drone, "transform");
-            var seesTarget = _target != null && SeenWithin(4f);
+            var seesTarget = _target != null && SeenWithin(LostSightSeconds);
             SetMode(seesTarget ? Mode.DroneEngage : Mode.Idle, "transform done");
         }
 

@@ -814,7 +814,7 @@ namespace RallaNix.Enemies.Shifter
       }
       // The target may go unseen for up to 4 s before a search starts. Attacking needs sight
       // within the shorter 0.6 s window.
-      if (!SeenWithin(4f))
+      if (!SeenWithin(LostSightSeconds))
       {
         LoseSightInCombat("lost sight");
         return;
@@ -822,7 +822,7 @@ namespace RallaNix.Enemies.Shifter
       Vector3 bodyPos = BodyPosition;
       Vector3 targetPos = _target.Position.ToUnity();
       Vector3 aim = TargetAim();
-      bool seenRecently = SeenWithin(0.6f);
+      bool seenRecently = SeenWithin(LostAimSeconds);
       // Movement is stopped each tick before the stage logic runs. Any move command issued later
       // in the same tick, such as in UpdateRecover, comes after this stop.
       CmdStop();
