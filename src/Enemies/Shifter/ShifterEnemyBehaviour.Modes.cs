@@ -635,7 +635,7 @@ public sealed partial class ShifterEnemyBehaviour : EnemyTemplateBehaviour
         Vector3 bodyPos = BodyPosition;
         CmdStop();
         if (_target != null) CmdFace((_target.Position - Position).Horizontal(), TurnSpeed);
-        CmdFly(_cablePoint, 4.5f, false);
+        CmdFly(_cablePoint, DroneCombatSpeed, false);
         _modeTimer -= dt;
         switch (_cablePhase)
         {

@@ -496,7 +496,7 @@ namespace RallaNix.Enemies.Shifter
                 walking = _moveKind == MoveKind.Walk;
                 // While flying, the agent is kept under the body at a speed of at least 4.5 * 1.5
                 // = 6.75.
-                Game.KeepAgentUnderBody(this, Mathf.Max(_moveSpeed, 4.5f) * 1.5f, AgentWarpDistance);
+                Game.KeepAgentUnderBody(this, Mathf.Max(_moveSpeed, DroneCombatSpeed) * 1.5f, AgentWarpDistance);
             }
             else
                 switch (_moveKind)
@@ -788,7 +788,7 @@ namespace RallaNix.Enemies.Shifter
                     _holdCapY = float.MaxValue;
                 }
                 goal = HoldGoal();
-                speed = 4.5f;
+                speed = DroneCombatSpeed;
             }
             var assigned = _flyWant != null;
             _flyWant = null;
@@ -860,7 +860,7 @@ namespace RallaNix.Enemies.Shifter
                 _unstickTimer -= dt;
                 return true;
             }
-            if (!TickTryingStuck(bodyPos, trying, dt, 0.8f))
+            if (!TickTryingStuck(bodyPos, trying, dt, FlyStuckSeconds))
             {
                 return false;
             }
@@ -870,7 +870,7 @@ namespace RallaNix.Enemies.Shifter
                 ? string.Format("mode={0} followsNav={1} aim={2} body={3} touching={4}",
                     _mode, _flyFollowsNav, _flyAim, bodyPos, DescribeTouching(bodyPos))
                 : "";
-            _stuckFireTimer = 0.3f;
+            _stuckFireTimer = StuckFireWindow;
             if (holding)
             {
                 _holdPoint = bodyPos;
@@ -888,7 +888,7 @@ namespace RallaNix.Enemies.Shifter
             {
                 // For 1.5 s the straight line and climb routes are skipped and the nav path is
                 // used, unless the caller asked for direct flight.
-                _noDirectTimer = 1.5f;
+                _noDirectTimer = NoDirectSeconds;
             }
             var fromAim = bodyPos - _flyAim;
             fromAim.y = 0f;
@@ -898,7 +898,7 @@ namespace RallaNix.Enemies.Shifter
             // straight above or below, it backs away from the facing instead.
             _unstickDir = ((fromAim.sqrMagnitude > 0.0001f ? fromAim.normalized : -transform.forward) * 0.7f
                            + backOff * 0.7f).normalized;
-            _unstickTimer = 0.5f;
+            _unstickTimer = UnstickSeconds;
             return true;
         }
 
